@@ -30,7 +30,6 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
     /// A new culture lookup on every access; it gives comma decimals and space thousand separators
     /// for quantities and money.
     /// </summary>
-    private static CultureInfo Cz => CultureInfo.GetCultureInfo("cs-CZ");
 
     public static void Nahled(string cislo, IEnumerable<Radek> radky, string? titul, string? nadpis, bool ceny, string prilohy, MojeFirma firma, PrijatyPartner? obchodnik, VydanaFaktura? faktura)
     {

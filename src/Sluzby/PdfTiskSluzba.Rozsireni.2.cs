@@ -180,5 +180,5 @@ public static partial class PdfTiskSluzba
     /// </summary>
     internal static IContainer BunkaSRameckem(IContainer e) => e.Border(0.5f).BorderColor("#9CA3AF").Padding(6);
     internal static IContainer BunkaSRameckemVysoka(IContainer e) => e.Border(0.5f).BorderColor("#9CA3AF").Padding(6).MinHeight(75);
-    private sealed record Radek(string Popis, decimal Mnozstvi, string Jednotka, decimal Cena, int Sazba, decimal Zaklad, decimal Dph, decimal Celkem);
+    public sealed record Radek(string Popis, decimal Mnozstvi, string Jednotka, decimal Cena, int Sazba, decimal Zaklad, decimal Dph, decimal Celkem);
 }

@@ -79,7 +79,6 @@ public static partial class PdfTiskSluzba
     /// <summary>
     /// With the cs-CZ culture, 1234.5 prints as "1 234,50 Kč".
     /// </summary>
-    static string Penize(decimal hodnota) => hodnota.ToString("N2", Cz) + " Kč";
 
     /// <summary>
     /// Reads the first company row without change tracking, and throws when the table is empty
