@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Účetní.Dialogy;
 using Účetní.Modely;
 using Účetní.Sluzby;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using Účetní.Dialogy;
 using Účetní.Sluzby;
 using WpfButton = System.Windows.Controls.Button;
 using WpfCheckBox = System.Windows.Controls.CheckBox;

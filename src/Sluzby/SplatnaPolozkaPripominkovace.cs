@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Účetní.Data;
 using Účetní.Modely;
 
 namespace Účetní.Sluzby;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;
 using System.Windows;
-using Účetní.Dialogy;
 using Účetní.Modely;
 using Účetní.Sluzby;
 

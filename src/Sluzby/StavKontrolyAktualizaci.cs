@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using System.Windows;
-using Účetní.Dialogy;
 using Účetní.Modely;
 
 namespace Účetní.Sluzby;

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Windows;
-using Účetní.Dialogy;
 using Účetní.Modely;
 
 namespace Účetní.Sluzby;

@@ -5,7 +5,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using System.Windows;
-using Účetní.Dialogy;
 
 namespace Účetní.Sluzby;
 
