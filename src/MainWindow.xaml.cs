@@ -10,6 +10,7 @@
  * for an asynchronous shutdown.
  */
 using System.ComponentModel;
+using Microsoft.EntityFrameworkCore;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -378,7 +379,7 @@ public partial class MainWindow : Window
         try
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(spustitZalohu: false);
+            db.Inicializovat(false);
             AktualizovatPripominky(db);
         }
         catch
@@ -460,7 +461,7 @@ public partial class MainWindow : Window
                 // The background task opens its own context; a context created on the UI thread is
                 // not shared with it.
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(spustitZalohu: false);
+                db.Inicializovat(false);
                 var licence = new SpravaLicenceSluzba(db);
                 // With neither trial mode nor the Agenda module, the check reports "not allowed"
                 // and the UI is left unchanged.
@@ -557,7 +558,7 @@ public partial class MainWindow : Window
         using (NacitaciOkno.Zobrazit(this, "Otevírám Připomínkovač…"))
         using (var db = new UcetniDatabaze())
         {
-            db.Inicializovat(spustitZalohu: false);
+            db.Inicializovat(false);
             pocetSplatnych = PripominkySluzba.NacistVsechnySplatne(db, NastaveniProgramu.PracovniDatum, true).Count;
         }
 
@@ -655,7 +656,7 @@ public partial class MainWindow : Window
         bool rokExistuje;
         try
         {
-            db.Inicializovat(spustitZalohu: false);
+            db.Inicializovat(false);
             // The year counts as set up only when AgendaSluzba returns an agenda record for it.
             rokExistuje = AgendaSluzba.NacistAgenduProRok(db, aktivniRok) is not null;
         }
@@ -707,7 +708,7 @@ public partial class MainWindow : Window
         db.Database.OpenConnection();
         try
         {
-            db.Inicializovat(spustitZalohu: false);
+            db.Inicializovat(false);
             var rok = NastaveniProgramu.AktivniUcetniRok;
             var statistiky = StatistikySluzba.Nacist(db, rok, NastaveniProgramu.PracovniDatum);
 
@@ -858,7 +859,7 @@ public partial class MainWindow : Window
             // With a valid decoded licence, the developer tab lists its modules; otherwise it
             // shows the trial notice. NavModulyLicence_Selected shows the same text.
             var dekodovanaLicence = licence.NacistLicenci();
-            TxtVyvojarskaLicence.Text = dekodovanaLicence.JePlatna
+            TxtVyvojarskaLicence.Text = dekodovanaLicence.JePlnaLicence
                 ? LicencniAlgoritmus.PopisModulu(dekodovanaLicence.Moduly)
                 : "Zkušební režim – není aktivní placená licence.";
             // Locked means neither trial mode nor the Agenda module. Then the Obchod and Peníze

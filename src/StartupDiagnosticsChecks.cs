@@ -103,7 +103,7 @@ internal static class StartupDiagnosticsChecks
             new object?[] { encrypted, new Func<string, string>(_ => ico!) })!;
         if (DiagnoseOptional(null) != StavDatabaze.ChybiKonfiguraceIco ||
             DiagnoseOptional("87654321") != StavDatabaze.ChybneHesloNeboIco ||
-            DiagnoseOptional("12345678") != StavDatabaze.Otevrena)
+            DiagnoseOptional("12345678") != StavDatabaze.VPoradku)
             throw new Exception("Diagnostika šifrované databáze nebo IČO selhala.");
 
         Console.WriteLine("StartupDiagnosticsChecks: missing and corrupt configuration, legacy and encrypted database, missing and locked files OK.");

@@ -521,8 +521,8 @@ public partial class App : Application
                 {
                     vyberAgendyPriStartuProveden = true;
                     var volbyAgend = NastaveniProgramu.NacistStartovniVolbyAgend();
-                    string? posledniDatabaze = volbyAgend.databaze;
-                    bool otevritSeznamAgend = volbyAgend.zobrazit;
+                    string? posledniDatabaze = volbyAgend.VychoziCestaAgendy;
+                    bool otevritSeznamAgend = volbyAgend.ZobrazitVyberPriStartu;
                     var pouzitelneAgendy = NastaveniProgramu.NacistSeznamAgend()
                         .Where(a => !string.IsNullOrWhiteSpace(a.CestaKDatabazi) && File.Exists(a.CestaKDatabazi))
                         .ToList();

@@ -401,7 +401,7 @@ public class UcetniDatabaze : DbContext
         // and is rejected, as is clearing the flag.
         if (zmeny.Any(e => e.Entity is MojeFirma zmenenaFirma &&
                 e.State == EntityState.Modified &&
-                e.OriginalValues.GetValue<bool>(nameof(MojeFirma.JeCvicnaAgenda)) &&
+                e.OriginalValues.GetValue<bool>(nameof(Modely.MojeFirma.JeCvicnaAgenda)) &&
                 (!zmenenaFirma.JeCvicnaAgenda ||
                     !string.Equals(
                         (zmenenaFirma.Ico ?? string.Empty).Trim().PadLeft(8, '0'),
@@ -516,8 +516,8 @@ public class UcetniDatabaze : DbContext
                 firmaProLicenci != null &&
                 ukladanaFirma.Id == firmaProLicenci.Id &&
                 zaznam.Properties.Where(p => p.IsModified).All(p =>
-                    p.Metadata.Name == nameof(MojeFirma.LicencniKlic) ||
-                    p.Metadata.Name == nameof(MojeFirma.Ico)))
+                    p.Metadata.Name == nameof(Modely.MojeFirma.LicencniKlic) ||
+                    p.Metadata.Name == nameof(Modely.MojeFirma.Ico)))
             {
                 jeUlozeniLicence = true;
             }
@@ -1077,7 +1077,7 @@ public class UcetniDatabaze : DbContext
 );");
         DoplnitSloupecPokudChybi("MojeFirma", "LogoObrazek", "BLOB NULL");
         DoplnitSloupecPokudChybi("MojeFirma", "RazitkoObrazek", "BLOB NULL");
-        DoplnitSloupecPokudChybi("MojeFirma", nameof(MojeFirma.LicencniKlic), "TEXT NULL");
+        DoplnitSloupecPokudChybi("MojeFirma", nameof(Modely.MojeFirma.LicencniKlic), "TEXT NULL");
 
         Database.ExecuteSqlRaw(@"CREATE TABLE IF NOT EXISTS ""NastaveniAgendy"" (
     ""Id"" INTEGER NOT NULL CONSTRAINT ""PK_NastaveniAgendy"" PRIMARY KEY AUTOINCREMENT,
@@ -1144,7 +1144,7 @@ public class UcetniDatabaze : DbContext
     ""Aktivni"" INTEGER NOT NULL,
     ""JeSystemovy"" INTEGER NOT NULL DEFAULT 0
 );");
-        DoplnitSloupecPokudChybi("Predkontace", nameof(Predkontace.JeSystemovy), "INTEGER NOT NULL DEFAULT 0");
+        DoplnitSloupecPokudChybi("Predkontace", nameof(Modely.Predkontace.JeSystemovy), "INTEGER NOT NULL DEFAULT 0");
 
         // Received invoices, including the legacy attachment columns, which are ensured before the
         // cleanup below clears them.

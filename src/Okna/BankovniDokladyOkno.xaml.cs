@@ -275,7 +275,7 @@ namespace Účetní.Okna
                     // A blank recognised-format name falls back to the label "XML".
                     string format = string.IsNullOrWhiteSpace(vysledek.RozpoznanyFormat) ? "XML" : vysledek.RozpoznanyFormat;
                     MessageBox.Show($"Import bankovního výpisu ({format}) byl úspěšně dokončen.\n\n" +
-                                    $"- Naimportováno nových pohybů: {vysledek.ImportovanoPohybU}\n" +
+                                    $"- Naimportováno nových pohybů: {vysledek.ImportovanoPohybu}\n" +
                                     $"- Automaticky spárováno s fakturami: {vysledek.SparovanoSFakturami}\n" +
                                     $"- Přeskočeno duplicit: {vysledek.PreskocenoDuplicit}\n" +
                                     $"- Doplněno zůstatků u starších dokladů: {vysledek.DoplnenoZustatku}\n" +
@@ -310,7 +310,7 @@ namespace Účetní.Okna
                 {
                     var vysledek = ImportCsobCsvSluzba.ImportovatCsv(dialog.FileName);
                     MessageBox.Show($"Import výpisu z ČSOB byl úspěšně dokončen.\n\n" +
-                                    $"- Naimportováno nových pohybů: {vysledek.ImportovanoPohybU}\n" +
+                                    $"- Naimportováno nových pohybů: {vysledek.ImportovanoPohybu}\n" +
                                     $"- Automaticky spárováno s fakturami: {vysledek.SparovanoSFakturami}\n" +
                                     $"- Přeskočeno duplicit: {vysledek.PreskocenoDuplicit}\n" +
                                     $"- Doplněno zůstatků u starších dokladů: {vysledek.DoplnenoZustatku}\n" +

@@ -565,7 +565,7 @@ public static class DanovePodkladySluzba
             .Select(g => new RozpisPredkontacePodkladu(
                 Zkratka: g.Key.Item1,
                 Nazev: g.Key.Item2,
-                PocetPolozek: g.Count(),
+                PocetZaznamu: g.Count(),
                 Celkem: g.Sum(z => z.Castka)))
             .OrderByDescending(r => r.Celkem)
             .ThenBy(r => r.Zkratka, StringComparer.CurrentCultureIgnoreCase)

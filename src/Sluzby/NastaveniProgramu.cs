@@ -237,7 +237,7 @@ namespace Účetní.Sluzby
             {
                 if ((File.Exists(zbyvajici) || Directory.Exists(zbyvajici))
                     && (File.GetAttributes(zbyvajici) & (FileAttributes.Offline
-                        | FileAttributes.RecallOnOpen | FileAttributes.RecallOnDataAccess)) != 0)
+                        | (FileAttributes)0x40000 | (FileAttributes)0x400000)) != 0)
                     return true;
             }
             return false;
@@ -356,7 +356,7 @@ namespace Účetní.Sluzby
         {
             cesta = Path.GetFullPath(cesta);
             if (!File.Exists(cesta)) return null;
-            if ((File.GetAttributes(cesta) & (FileAttributes.Offline | FileAttributes.RecallOnDataAccess)) != 0)
+            if ((File.GetAttributes(cesta) & (FileAttributes.Offline | (FileAttributes)0x400000)) != 0)
                 throw new IOException("Soubor databáze není plně dostupný v počítači. Vyčkejte na stažení a dokončení synchronizace.");
             // A zero-length sidecar file is ignored; only one with content stops the check.
             foreach (var sidecar in new[] { "-wal", "-journal" })
@@ -386,6 +386,20 @@ namespace Účetní.Sluzby
             return ctenar.Read()
                 ? new PosledniPristup(ctenar.GetString(0), ctenar.GetString(1), ctenar.GetString(3), casSouboru)
                 : null;
+        }
+
+        /// <summary>
+        /// Checks the last access without writing. When another computer worked with the database
+        /// last, the warning window is shown through interakce and only its Vstoupit lets the start
+        /// go on.
+        /// </summary>
+        internal static bool OveritPristupKDatabaziReadOnly(string cesta, Action<Action> interakce)
+        {
+            var pristup = NacistPosledniPristup(cesta);
+            if (pristup is null || !pristup.JinyPocitac) return true;
+            var vstoupit = false;
+            interakce(() => vstoupit = new Okna.KontrolaPristupuDatabazeOkno(pristup).ShowDialog() == true);
+            return vstoupit;
         }
 
         /// <summary>

@@ -16,6 +16,7 @@ using Účetní.Modely;
 using System.Diagnostics;
 using System.Globalization;
 using System.Collections.Generic;
+using PrijatyPartner = Účetní.Modely.Kontakt;
 
 namespace Účetní.Sluzby;
 

@@ -41,7 +41,7 @@ internal static class PrvniSpusteniSluzba
         {
             // A restore with an empty source path falls through to the exception, just like an
             // unknown option.
-            if (volba == Okna.VolbaPrvnihoSpusteni.NovaDatabaze) VytvoritSifrovanouDatabazi(pracovni, klic);
+            if (volba == Okna.VolbaPrvnihoSpusteni.Nova) VytvoritSifrovanouDatabazi(pracovni, klic);
             else if (volba == Okna.VolbaPrvnihoSpusteni.Obnovit && !string.IsNullOrEmpty(zdroj)) ZalohovaciSluzba.ObnovitKompletniZalohuDoNoveDatabaze(zdroj, heslo, pracovni, klic);
             else throw new InvalidOperationException("Nebyla vybrána platná možnost prvního spuštění.");
 

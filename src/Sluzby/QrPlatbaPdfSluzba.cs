@@ -25,7 +25,7 @@ public static class QrPlatbaPdfSluzba
     public static async Task<UdajeQrPlatby?> NacistAsync(string cesta)
     {
         StorageFile soubor = await StorageFile.GetFileFromPathAsync(Path.GetFullPath(cesta));
-        using PdfDocument dokument = await PdfDocument.LoadFromFileAsync(soubor);
+        PdfDocument dokument = await PdfDocument.LoadFromFileAsync(soubor);
         BarcodeReaderGeneric ctecka = new()
         {
             Options = new ZXing.Common.DecodingOptions { TryHarder = true }

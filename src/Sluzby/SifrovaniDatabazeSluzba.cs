@@ -53,7 +53,7 @@ internal static class SifrovaniDatabazeSluzba
 
     internal static SqliteConnectionStringBuilder VytvoritAktivniSpojeni(
         string cesta,
-        SqliteOpenMode rezim,
+        SqliteOpenMode rezim = SqliteOpenMode.ReadWrite,
         bool immutable = false)
     {
         var fullCesta = System.IO.Path.GetFullPath(cesta);
@@ -73,7 +73,7 @@ internal static class SifrovaniDatabazeSluzba
         };
     }
 
-    internal static string VytvoritHeslo(string ico, string? heslo)
+    internal static string VytvoritHeslo(string ico, string? heslo = null)
     {
         var icoBytes = Utf8.GetBytes(NormalizovatIco(ico));
         var hesloBytes = Utf8.GetBytes(heslo ?? string.Empty);
@@ -105,7 +105,7 @@ internal static class SifrovaniDatabazeSluzba
     internal static SqliteConnectionStringBuilder VytvoritSpojeni(
         string cesta,
         string klic,
-        bool pouzeCteni)
+        bool readOnly = false)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(cesta);
         ArgumentException.ThrowIfNullOrEmpty(klic);
@@ -114,7 +114,7 @@ internal static class SifrovaniDatabazeSluzba
         {
             DataSource = System.IO.Path.GetFullPath(cesta),
             Password = klic,
-            Mode = pouzeCteni ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite,
+            Mode = readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite,
             Pooling = false
         };
     }

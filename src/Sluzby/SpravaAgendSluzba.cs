@@ -64,10 +64,10 @@ namespace Účetní.Sluzby
             // the password built from the same normalized ICO.
             PrvniSpusteniSluzba.PripravitSifrovanouDatabazi(
                 VolbaPrvnihoSpusteni.Nova,
-                docasnaInicializacniHesla: null,
-                jednotneUlozeniHesel: null,
-                novyTrezorIco: normalizovaneIco,
-                nahraditCestu: plnaCesta);
+                zdroj: string.Empty,
+                heslo: string.Empty,
+                ico: normalizovaneIco,
+                cil: plnaCesta);
 
             string heslo = SifrovaniDatabazeSluzba.VytvoritHeslo(normalizovaneIco);
             // Clears pooled connections so the reopen below starts a fresh connection to the file

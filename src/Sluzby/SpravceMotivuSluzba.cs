@@ -298,7 +298,7 @@ namespace Účetní.Sluzby
                         Akcent: Barva("#007ACC"),
                         TextNaAkcentu: Barva("#FFFFFF"),
                         Ramecek: Barva("#3E3E42"),
-                        KontrastTextu: KontrastniPomer(Barva("#E5E7EB"), Barva("#1E1E1E")));
+                        KontrastTextuNaPlose: KontrastniPomer(Barva("#E5E7EB"), Barva("#1E1E1E")));
 
                 case MotivVlastni:
                     // The hex strings are validated and defaulted inside SestavitVlastniPaletu, so
@@ -452,7 +452,7 @@ namespace Účetní.Sluzby
                 Akcent: akcent,
                 TextNaAkcentu: textNaAkcentu,
                 Ramecek: ramecek,
-                KontrastTextu: KontrastniPomer(textHlavni, plocha));
+                KontrastTextuNaPlose: KontrastniPomer(textHlavni, plocha));
         }
 
         private static PaletaMotivu SestavitVlastniPaletu(string? plochaHex, string? panelHex, string? akcentHex, string? tabulkaHex = null, string? ramecekHex = null, string? textHex = null)
@@ -541,7 +541,7 @@ namespace Účetní.Sluzby
                 Akcent: akcent,
                 TextNaAkcentu: textNaAkcentu,
                 Ramecek: ramecek,
-                KontrastTextu: KontrastniPomer(textHlavni, plocha));
+                KontrastTextuNaPlose: KontrastniPomer(textHlavni, plocha));
         }
 
         // ---

@@ -842,6 +842,22 @@ namespace Účetní.Sluzby
         /// a .tmp file moved into place without overwrite, so only a complete copy ever carries the
         /// final name.
         /// </summary>
+        /// <summary>
+        /// Moves a finished database file to its final path. The target and its side files must not
+        /// exist yet, so an existing agenda is never replaced.
+        /// </summary>
+        internal static void PublikovatDatabaziBezPrepsani(string zdroj, string cil)
+        {
+            cil = Path.GetFullPath(cil);
+            foreach (string pripona in new[] { "", "-wal", "-shm", "-journal", ".lock" })
+            {
+                if (File.Exists(cil + pripona) || Directory.Exists(cil + pripona))
+                    throw new IOException("Cílový soubor " + Path.GetFileName(cil + pripona) + " již existuje. Nebude přepsán.");
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(cil)!);
+            File.Move(zdroj, cil, false);
+        }
+
         private static string VytvoritPojistnouZalohuPredObnovou(string zdroj, string? klicDatabaze)
         {
             // Původní databáze bezprostředně před zápisem hotové obnovy. Pokud by po ní další krok selhal,
