@@ -19,5 +19,14 @@ public class KontrolyPrvnihoCommitu
     }
 
     [Fact]
+    public void SessionLifecycle() => Spustit(SessionLifecycleChecks.Run);
+
+    [Fact]
+    public void LicenseIco() => Spustit(LicenseIcoChecks.Run);
+
+    [Fact]
+    public void AuditConsistency() => Spustit(AuditConsistencyChecks.Run);
+
+    [Fact]
     public void StartupDiagnostics() => Spustit(StartupDiagnosticsChecks.Run);
 }

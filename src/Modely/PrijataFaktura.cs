@@ -30,25 +30,25 @@ namespace Účetní.Modely
             public string CisloDokladu { get; set; } = string.Empty;
             public string EvidencniCisloDokladu { get; set; } = string.Empty;
             public string VariabilniSymbol { get; set; } = string.Empty;
-            public string CisloObjednavky { get; set; }
+            public string? CisloObjednavky { get; set; }
             public int? VydanaObjednavkaId { get; set; }
-            public string KonstantniSymbol { get; set; }
+            public string? KonstantniSymbol { get; set; }
             public string FormaUhrady { get; set; } = "Převodem";
 
-            public string MoneyGuid { get; set; }
+            public string? MoneyGuid { get; set; }
 
             public DateTime DatumVystaveni { get; set; }
             public DateTime DatumPrijeti { get; set; }
             public DateTime DatumSplatnosti { get; set; }
             public DateTime? DatumZdanitelnehoPlneni { get; set; }
             public DateTime? DatumUhrady { get; set; }
-            public string CisloUhradovehoDokladu { get; set; }
+            public string? CisloUhradovehoDokladu { get; set; }
 
             // Dodavatel
             public int? KontaktId { get; set; }
             public string DodavatelNazev { get; set; } = string.Empty;
             public string DodavatelIco { get; set; } = string.Empty;
-            public string DodavatelDic { get; set; }
+            public string? DodavatelDic { get; set; }
             public string DodavatelUlice { get; set; } = string.Empty;
             public string DodavatelMesto { get; set; } = string.Empty;
             public string DodavatelPsc { get; set; } = string.Empty;
@@ -69,12 +69,12 @@ namespace Účetní.Modely
             public decimal UhrazenoCelkem { get; set; }
 
             // Popisy / poznámky
-            public string Popis { get; set; }
-            public string Poznamka { get; set; }
+            public string? Popis { get; set; }
+            public string? Poznamka { get; set; }
 
             // Příloha faktury (PDF / foto)
-            public string PrilohaNazev { get; set; }
-            public byte[] PrilohaData { get; set; }
+            public string? PrilohaNazev { get; set; }
+            public byte[]? PrilohaData { get; set; }
             public List<PolozkaPrijateFaktury> Polozky { get; set; } = new List<PolozkaPrijateFaktury>();
                     public PrijataFaktura()
             {

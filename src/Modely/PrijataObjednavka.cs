@@ -20,7 +20,7 @@ namespace Účetní.Modely
         /// </summary>
         public string CisloDokladu { get; set; } = string.Empty;
         public string VariabilniSymbol { get; set; } = string.Empty;
-        public string CisloObjednavkyZakaznika { get; set; }
+        public string? CisloObjednavkyZakaznika { get; set; }
 
         public DateTime DatumVystaveni { get; set; }
         public DateTime? DatumDodani { get; set; }
@@ -40,7 +40,7 @@ namespace Účetní.Modely
         // Odběratel
         public string OdberatelNazev { get; set; } = string.Empty;
         public string OdberatelIco { get; set; } = string.Empty;
-        public string OdberatelDic { get; set; }
+        public string? OdberatelDic { get; set; }
         public string OdberatelUlice { get; set; } = string.Empty;
         public string OdberatelMesto { get; set; } = string.Empty;
         public string OdberatelPsc { get; set; } = string.Empty;
@@ -48,12 +48,12 @@ namespace Účetní.Modely
         public decimal CelkemBezDph { get; set; }
         public decimal CelkemDph { get; set; }
         public decimal CelkemSDph { get; set; }
-        public string Poznamka { get; set; }
+        public string? Poznamka { get; set; }
 
         /// <summary>
         /// Not stored in the database, so it is null after loading unless other code sets it.
         /// </summary>
-        [NotMapped] public string CisloNavazujiciFaktury { get; set; }
+        [NotMapped] public string? CisloNavazujiciFaktury { get; set; }
 
         public List<PolozkaPrijateObjednavky> Polozky { get; set; } = new List<PolozkaPrijateObjednavky>();
     }

@@ -11,7 +11,7 @@ namespace Účetní.Modely
     {
         public int Id { get; set; }
         public string Nazev { get; set; } = string.Empty;
-        public string Popis { get; set; }
+        public string? Popis { get; set; }
         public string TypAkce { get; set; } = "Textova";
         public string Opakovani { get; set; } = "Mesicne";
         /// <summary>

@@ -31,19 +31,19 @@ namespace Účetní.Modely
             // Navázání na univerzální adresář odběratelů
             public int? KontaktId { get; set; }
             public string ZakaznikNazev { get; set; } = string.Empty;
-            public string ZakaznikTelefon { get; set; }
-            public string ZakaznikEmail { get; set; }
+            public string? ZakaznikTelefon { get; set; }
+            public string? ZakaznikEmail { get; set; }
 
             // Specifikace servisovaného kusu / zařízení
             public string ZarizeniNazev { get; set; } = string.Empty;
-            public string VyrobceModel { get; set; }
-            public string VyrobniCislo { get; set; }
-            public string Prislusenstvi { get; set; }
+            public string? VyrobceModel { get; set; }
+            public string? VyrobniCislo { get; set; }
+            public string? Prislusenstvi { get; set; }
             public string PopisZavadyZakaznikem { get; set; } = string.Empty;
 
             // Průběh servisní prohlídky a diagnostiky
-            public string ZjistenyStavDiagnostika { get; set; }
-            public string ProvedenePraceAVyjadreni { get; set; }
+            public string? ZjistenyStavDiagnostika { get; set; }
+            public string? ProvedenePraceAVyjadreni { get; set; }
             public string Stav { get; set; } = "Přijato";
 
             // Kalkulační stránka prací
@@ -56,7 +56,7 @@ namespace Účetní.Modely
             public int? VydanaFakturaId { get; set; }
 
             public string TypDokladu { get; set; } = "Servisní zakázka";
-            public string Poznamka { get; set; }
+            public string? Poznamka { get; set; }
 
             /// <summary>
             /// Uses an exact, case-sensitive string comparison against two Stav values. Any other

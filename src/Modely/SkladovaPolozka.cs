@@ -13,9 +13,9 @@ namespace Účetní.Modely
         public int Id { get; set; }
 
         public string Kod { get; set; } = string.Empty;
-        public string CarovyKod { get; set; }
+        public string? CarovyKod { get; set; }
         public string Nazev { get; set; } = string.Empty;
-            public string Kategorie { get; set; }
+            public string? Kategorie { get; set; }
             public string Jednotka { get; set; } = "ks";
             public bool SledovatSklad { get; set; } = true;
             public decimal MnozstviSkladem { get; set; }
@@ -23,8 +23,8 @@ namespace Účetní.Modely
             public decimal NakupniCenaBezDph { get; set; }
             public decimal ProdejniCenaBezDph { get; set; }
             public int SazbaDph { get; set; } = 21;
-            public string UmisteniVSkladu { get; set; }
-            public string Poznamka { get; set; }
+            public string? UmisteniVSkladu { get; set; }
+            public string? Poznamka { get; set; }
             public bool Aktivni { get; set; } = true;
 
             /// <summary>

@@ -34,12 +34,12 @@ namespace Účetní.Modely
 
         public int? KontaktId { get; set; }
 
-        public string PartnerNazev { get; set; }
+        public string? PartnerNazev { get; set; }
 
         /// <summary>
         /// Např. číslo objednávky, servisního spisu nebo interní vazby.
         /// </summary>
-        public string CisloNavaznehoDokladu { get; set; }
+        public string? CisloNavaznehoDokladu { get; set; }
 
         /// <summary>
         /// FK na vydanou fakturu.
@@ -58,7 +58,7 @@ namespace Účetní.Modely
         public decimal CelkemNakupniBezDph { get; set; }
         public decimal CelkemProdejniBezDph { get; set; }
 
-        public string Poznamka { get; set; }
+        public string? Poznamka { get; set; }
 
         public List<PolozkaSkladovehoDokladu> Polozky { get; set; } = new List<PolozkaSkladovehoDokladu>();
     }

@@ -35,7 +35,7 @@ namespace Účetní.Modely
             public bool ZobrazitPoznamku { get; set; } = true;
 
             public string NadpisDokladu { get; set; } = string.Empty;
-            public string UvodniText { get; set; }
+            public string? UvodniText { get; set; }
                 /// <summary>
                 /// Offsets for the logo, stamp, QR code and both address blocks. All default to 0,
                 /// meaning no shift from the layout's own position.
@@ -66,7 +66,7 @@ namespace Účetní.Modely
                     /// </summary>
                     public const string VychoziTextDodaciListADolozky = "Tento doklad slouží zároveň jako dodací list a kupní smlouva. Odběratel potvrzuje převzetí zboží / služeb v bezvadném stavu.";
             // 🏷️ PATIČKA DOKUMENTU
-            public string TextPaticky { get; set; }
+            public string? TextPaticky { get; set; }
             public bool PatickaTucne { get; set; }
             public int VelikostPismaPaticky { get; set; } = 9;
             public string BarvaTextuPaticky { get; set; } = "#374151";
@@ -86,7 +86,7 @@ namespace Účetní.Modely
         /// <summary>
         /// Unlike the other colours it has no default, so it is null unless set.
         /// </summary>
-        public string BarvaCelkemKUhrade { get; set; }
+        public string? BarvaCelkemKUhrade { get; set; }
         public bool ZobrazitKonecnehoPrijemce { get; set; } = false;
         public bool ZobrazitDolozku { get; set; } = false;
         public bool RozsireneUdajeFaktury { get; set; } = false;

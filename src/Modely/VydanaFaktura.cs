@@ -29,9 +29,9 @@ namespace Účetní.Modely
             public string TypDokladu { get; set; } = "Faktura";
             public string CisloDokladu { get; set; } = string.Empty;
             public string VariabilniSymbol { get; set; } = string.Empty;
-            public string SpecifickySymbol { get; set; }
+            public string? SpecifickySymbol { get; set; }
             public string KonstantniSymbol { get; set; } = "0308";
-            public string CisloObjednavky { get; set; }
+            public string? CisloObjednavky { get; set; }
             public int? PrijataObjednavkaId { get; set; }
             public bool JeVzor { get; set; }
             public string FormaUhrady { get; set; } = "Převodem";
@@ -45,7 +45,7 @@ namespace Účetní.Modely
             public int? KontaktId { get; set; }
             public string OdberatelNazev { get; set; } = string.Empty;
             public string OdberatelIco { get; set; } = string.Empty;
-            public string OdberatelDic { get; set; }
+            public string? OdberatelDic { get; set; }
             public string OdberatelUlice { get; set; } = string.Empty;
             public string OdberatelMesto { get; set; } = string.Empty;
             public string OdberatelPsc { get; set; } = string.Empty;
@@ -73,8 +73,8 @@ namespace Účetní.Modely
             public DateTime? DatumPosledniUpominky { get; set; }
 
             // Tiskové personalizace
-            public string TextNadPolozkami { get; set; }
-            public string Poznamka { get; set; }
+            public string? TextNadPolozkami { get; set; }
+            public string? Poznamka { get; set; }
 
             public List<PolozkaVydaneFaktury> Polozky { get; set; } = new List<PolozkaVydaneFaktury>();
                     public VydanaFaktura()

@@ -38,7 +38,7 @@ namespace Účetní.Modely
         // Dodavatel
         public string DodavatelNazev { get; set; } = string.Empty;
         public string DodavatelIco { get; set; } = string.Empty;
-        public string DodavatelDic { get; set; }
+        public string? DodavatelDic { get; set; }
         public string DodavatelUlice { get; set; } = string.Empty;
         public string DodavatelMesto { get; set; } = string.Empty;
         public string DodavatelPsc { get; set; } = string.Empty;
@@ -46,12 +46,12 @@ namespace Účetní.Modely
         public decimal CelkemBezDph { get; set; }
         public decimal CelkemDph { get; set; }
         public decimal CelkemSDph { get; set; }
-        public string Poznamka { get; set; }
+        public string? Poznamka { get; set; }
 
         /// <summary>
         /// Not stored, so it is null after loading unless other code assigns it.
         /// </summary>
-        [NotMapped] public string CisloNavazujiciFaktury { get; set; }
+        [NotMapped] public string? CisloNavazujiciFaktury { get; set; }
 
         public List<PolozkaVydaneObjednavky> Polozky { get; set; } = new List<PolozkaVydaneObjednavky>();
     }

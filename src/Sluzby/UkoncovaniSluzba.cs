@@ -48,8 +48,8 @@ namespace Účetní.Sluzby
                 }
             }
 
-            // Unlike the other steps, a false return from the backup gives only a warning state
-            // and adds no message. Only a thrown exception adds the text.
+            // Unlike the other steps, a false return from the backup (nothing changed) marks the
+            // step as skipped and adds no message. Only a thrown exception adds the text.
             async global::System.Threading.Tasks.Task SpustitZalohuAsync()
             {
                 ZmenitStav(2, Účetní.Okna.StavUkoncovani.Probiha);
@@ -60,7 +60,7 @@ namespace Účetní.Sluzby
                         2,
                         obsahujeSoubor
                             ? Účetní.Okna.StavUkoncovani.Hotovo
-                            : Účetní.Okna.StavUkoncovani.Varovani
+                            : Účetní.Okna.StavUkoncovani.Preskoceno
                     );
                 }
                 catch (global::System.Exception ex)
