@@ -32,8 +32,8 @@ internal static class PrvniSpusteniSluzba
         // file is touched.
         if (!string.Equals(Path.GetExtension(cil), ".dbs", StringComparison.OrdinalIgnoreCase)) throw new ArgumentException("Cílový soubor musí mít příponu .dbs.", nameof(cil));
         OveritVolnyCil(cil);
-        // Opening an in-memory database with the key shows whether encryption works before any
-        // temporary file is created.
+        // Opening an in-memory database shows whether the encryption provider is loaded before any
+        // temporary file is created (the provider sets no key on an in-memory database).
         OveritPodporuSifrovani(klic);
 
         string pracovniAdresar = Directory.CreateTempSubdirectory("u").FullName; string pracovni = Path.Combine(pracovniAdresar, "u.dbs");
@@ -56,7 +56,7 @@ internal static class PrvniSpusteniSluzba
         finally { if (Directory.Exists(pracovniAdresar)) Directory.Delete(pracovniAdresar, true); }
     }
 
-    private static void OveritPodporuSifrovani(string klic) { using SqliteConnection spojeni = new(new SqliteConnectionStringBuilder { DataSource = ":memory:", Password = klic, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString()); spojeni.Open(); SifrovaniDatabazeSluzba.OveritDostupnostSifrovani(spojeni); }
+    private static void OveritPodporuSifrovani(string klic) { using SqliteConnection spojeni = new(new SqliteConnectionStringBuilder { DataSource = ":memory:", Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString()); spojeni.Open(); SifrovaniDatabazeSluzba.OveritDostupnostSifrovani(spojeni); }
     private static void VytvoritSifrovanouDatabazi(string cesta, string klic)
     {
         SqliteConnectionStringBuilder builder = new() { DataSource = cesta, Password = klic, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false };

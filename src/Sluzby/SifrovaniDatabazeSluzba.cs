@@ -128,6 +128,12 @@ internal static class SifrovaniDatabazeSluzba
         using var prikaz = spojeni.CreateCommand();
         prikaz.CommandText = "PRAGMA cipher_version";
         var verze = prikaz.ExecuteScalar() as string;
+        // SQLite3 Multiple Ciphers, the provider this build loads, names its cipher by PRAGMA cipher.
+        if (string.IsNullOrWhiteSpace(verze))
+        {
+            prikaz.CommandText = "PRAGMA cipher";
+            verze = prikaz.ExecuteScalar() as string;
+        }
         if (verze == null || string.IsNullOrWhiteSpace(verze))
             throw new NotSupportedException("Načtený poskytovatel SQLite nepodporuje SQLCipher.");
     }
