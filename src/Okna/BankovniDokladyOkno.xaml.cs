@@ -54,12 +54,11 @@ namespace Účetní.Okna
             // Filtrování se řeší čistě v paměti okna nad `_vsechnyDoklady` (filtryVLinqDotazu je false),
             // hledací pole ani rychlé filtry nezasahují do načítání z databáze.
             _filtry = new FiltryDokladu<Účetní.Modely.BankovniDoklad>(
-                cmbRoky: OuskaRoku,
-                spRychleFiltry: RychleFiltry,
-                vyberUcetnihoRoku: d => d.UcetniRok,
-                sablona: FiltryPohybu.Banka(),
-                onFilterChanged: FiltrovatTabulku,
-                filtryVLinqDotazu: false);
+                roky: OuskaRoku,
+                filtry: RychleFiltry,
+                rok: d => d.UcetniRok,
+                definice: FiltryPohybu.Banka(),
+                zmeneno: FiltrovatTabulku);
 
             // Restores the saved column layout under the key "BankovniDoklady"; the Closing
             // handler saves under the same key, so the two must change together.
@@ -125,10 +124,10 @@ namespace Účetní.Okna
             bool smerVTextu = !NastaveniProgramu.JeSmerVTextu;
             bool stavoveIkony = NastaveniProgramu.ZobrazovatStavoveIkony;
 
-            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColSmer, displayMinWidth: 46, displayWidth: 78, isMaxWidth: smerVTextu);
-            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColVDeniku, displayMinWidth: 46, displayWidth: 82, isMaxWidth: stavoveIkony);
-            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColRozdil, displayMinWidth: 46, displayWidth: 105, isMaxWidth: stavoveIkony);
-            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColStav, displayMinWidth: 48, displayWidth: 105, isMaxWidth: stavoveIkony);
+            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColSmer, 46, 78, smerVTextu);
+            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColVDeniku, 46, 82, stavoveIkony);
+            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColRozdil, 46, 105, stavoveIkony);
+            NastaveniZobrazeniBinding.NastavitSirkuSloupce(ColStav, 48, 105, stavoveIkony);
         }
 
         // Doplní všem načteným dokladům číslo spárované faktury (vydané, jinak přijaté) dvěma projekcemi
@@ -1313,7 +1312,7 @@ namespace Účetní.Okna
         {
             // The booking dialog is opened for the first row in bulk mode; the predkontace chosen
             // there is applied to all rows.
-            var okno = new ZauctovaniBankyOkno(doklady[0], hromadne: true) { Owner = this };
+            var okno = new ZauctovaniBankyOkno(doklady[0], jenVybratPredkontaci: true) { Owner = this };
             if (okno.ShowDialog() == true && okno.VybranaPredkontaceId.HasValue)
             {
                 ZauctovatHromadne(doklady, okno.VybranaPredkontaceId.Value, true);

@@ -89,7 +89,7 @@ public partial class DrobnyMajetekOkno : Window
         var nacteno = await NacitaciOkno.NacistAsync(this, "Načítám evidenci drobného majetku…", () =>
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(aktualizovatSchema: false);
+            db.Inicializovat(vynutit: false);
             // SqlQueryRaw<int> maps a scalar result from a column named Value, hence the alias;
             // the count is 1 exactly when the table exists.
             var tabulkaJeDostupna = db.Database.SqlQueryRaw<int>(
@@ -128,7 +128,7 @@ public partial class DrobnyMajetekOkno : Window
     private void NacistData()
     {
         using var db = new UcetniDatabaze();
-        db.Inicializovat(aktualizovatSchema: false);
+        db.Inicializovat(vynutit: false);
         _tabulkaDostupna = db.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS Value FROM sqlite_master WHERE type = 'table' AND name = 'DrobnyMajetek'").Single() == 1;
         if (!_tabulkaDostupna)
         {
@@ -184,7 +184,7 @@ public partial class DrobnyMajetekOkno : Window
         try
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(aktualizovatSchema: false);
+            db.Inicializovat(vynutit: false);
             // With the table missing, reloading rechecks it and keeps the buttons disabled.
             if (!_tabulkaDostupna) { NacistData(); return; }
             var aktivniRok = NastaveniProgramu.AktivniUcetniRok;
@@ -198,7 +198,7 @@ public partial class DrobnyMajetekOkno : Window
             // The inventory number is generated from the active year and the default Kategorie of
             // the new object, before the user can change the category in the dialog.
             polozka.InventarniCislo = MajetekSluzba.GenerovatDalsiInventarniCislo(db, aktivniRok, polozka.Kategorie);
-            var okno = new DrobnyMajetekEditOkno(db, polozka, novyZaznam: true) { Owner = this };
+            var okno = new DrobnyMajetekEditOkno(db, polozka, novy: true) { Owner = this };
             if (okno.ShowDialog() != true) return;
             using var transakce = db.Database.BeginTransaction();
             db.DrobnyMajetek.Add(polozka);
@@ -229,9 +229,9 @@ public partial class DrobnyMajetekOkno : Window
         try
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(aktualizovatSchema: false);
+            db.Inicializovat(vynutit: false);
             var polozka = db.DrobnyMajetek.Find(vybrany.Id) ?? throw new InvalidOperationException("Karta majetku již neexistuje.");
-            var okno = new DrobnyMajetekEditOkno(db, polozka, novyZaznam: false) { Owner = this };
+            var okno = new DrobnyMajetekEditOkno(db, polozka, novy: false) { Owner = this };
             if (okno.ShowDialog() != true) return;
             db.SaveChanges();
             NacistData();
@@ -259,7 +259,7 @@ public partial class DrobnyMajetekOkno : Window
         try
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(aktualizovatSchema: false);
+            db.Inicializovat(vynutit: false);
             var majetek = db.DrobnyMajetek.Find(vybrany.Id) ?? throw new InvalidOperationException("Karta majetku již neexistuje.");
             if (AgendaSluzba.JeRokUzamceny(db, majetek.UcetniRok) || AgendaSluzba.JeRokUzamceny(db, dialog.Datum.Year)) throw new InvalidOperationException("Majetek z uzamčeného účetního roku nelze vyřadit.");
             // Retirement is recorded as the literal state "Vyřazeno" together with the dialog's
@@ -285,7 +285,7 @@ public partial class DrobnyMajetekOkno : Window
         try
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(aktualizovatSchema: false);
+            db.Inicializovat(vynutit: false);
             var majetek = db.DrobnyMajetek.Find(vybrany.Id) ?? throw new InvalidOperationException("Karta majetku již neexistuje.");
             if (AgendaSluzba.JeRokUzamceny(db, majetek.UcetniRok)) throw new InvalidOperationException("Majetek z uzamčeného účetního roku nelze smazat.");
             if (majetek.ZapsanoDoDeniku || db.PenezniDenikZaznamy.Any(z => z.DrobnyMajetekId == majetek.Id))
@@ -309,7 +309,7 @@ public partial class DrobnyMajetekOkno : Window
         try
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(aktualizovatSchema: false);
+            db.Inicializovat(vynutit: false);
             var majetek = db.DrobnyMajetek.Find(vybrany.Id) ?? throw new InvalidOperationException("Karta majetku již neexistuje.");
             if (majetek.ZapsanoDoDeniku) throw new InvalidOperationException("Toto pořízení je již zapsáno v peněžním deníku.");
             var riziko = MajetekSluzba.NajitMoznouDuplicituVDeniku(db, majetek) != null;

@@ -65,7 +65,7 @@ namespace Účetní.Okna
                 using var db = new UcetniDatabaze();
                 // vytvorReferencniUdaje is false because the window only reads categories and
                 // should not seed reference data.
-                db.Inicializovat(vytvorReferencniUdaje: false);
+                db.Inicializovat(vynutit: false);
 
                 CmbSkupina.Items.Clear();
                 foreach (var kat in KategorieKontaktuSluzba.NacistVsechnyKategorie(db))

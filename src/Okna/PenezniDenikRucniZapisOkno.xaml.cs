@@ -57,7 +57,7 @@ public partial class PenezniDenikRucniZapisOkno : Window
 
 		using (var db = new UcetniDatabaze())
 		{
-			db.Inicializovat(aktualizovat: false);
+			db.Inicializovat(vynutit: false);
 			// The context is disposed before the record is built, so nothing is written here.
 			if (AgendaSluzba.JeRokUzamceny(db, datum.Year) || AgendaSluzba.NacistAgenduProRok(db, datum.Year) is null)
 			{

@@ -212,7 +212,7 @@ namespace Účetní.Okna
                 };
 
                 // The result is read only after ShowDialog returns true with an id.
-                RucniVyberFakturyOkno vyberOkno = new(filtrDoklad, ukazatFiltrPodleSmeru: true)
+                RucniVyberFakturyOkno vyberOkno = new(filtrDoklad, jenVyber: true)
                 {
                     Owner = this
                 };

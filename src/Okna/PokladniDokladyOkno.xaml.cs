@@ -167,7 +167,7 @@ namespace Účetní.Okna
                     // tracking because they are only displayed and later re-read by Id for any
                     // change.
                     using var db = new UcetniDatabaze();
-                    db.Inicializovat(zalohovat: false);
+                    db.Inicializovat(vynutit: false);
                     var doklady = db.PokladniDoklady.AsNoTracking()
                         .OrderByDescending(p => p.Id).ToList();
                     DoplnitCislaSparovanychFaktur(db, doklady);
@@ -199,7 +199,7 @@ namespace Účetní.Okna
         private void NacistDoklady()
         {
             using var db = new UcetniDatabaze();
-            db.Inicializovat(zalohovat: false);
+            db.Inicializovat(vynutit: false);
             _vsechnyDoklady = db.PokladniDoklady.OrderByDescending(p => p.Id).ToList();
             DoplnitCislaSparovanychFaktur(db, _vsechnyDoklady);
 
@@ -279,7 +279,7 @@ namespace Účetní.Okna
             try
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 // A voucher removed since the last load throws here, and the catch turns that into
                 // a message.
@@ -306,7 +306,7 @@ namespace Účetní.Okna
             try
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 // A new voucher goes into the active accounting year and carries the working date
                 // as its payment date.
@@ -405,7 +405,7 @@ namespace Účetní.Okna
             try
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 // The voucher is re-read because the grid row can be stale. If the voucher has
                 // disappeared, the user is told and the list is reloaded.
@@ -481,7 +481,7 @@ namespace Účetní.Okna
                     // works on the voucher as stored after the dialog closes, not on the entity
                     // read before it.
                     using var db2 = new UcetniDatabaze();
-                    db2.Inicializovat(zalohovat: false);
+                    db2.Inicializovat(vynutit: false);
                     using var transaction = db2.Database.BeginTransaction();
                     
                     // Musíme original znovu načíst v novém kontextu
@@ -624,7 +624,7 @@ namespace Účetní.Okna
             try
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 var doklad = db.PokladniDoklady.Find(vybranyZaznam.Id);
                 if (doklad == null)
@@ -745,7 +745,7 @@ namespace Účetní.Okna
             try
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 var zaznam = db.PokladniDoklady.Find(vybranyZaznam.Id)
                     ?? throw new InvalidOperationException("Pokladní doklad už v databázi neexistuje.");
@@ -821,7 +821,7 @@ namespace Účetní.Okna
                     // in the dialog is overwritten.
                     zaznam.Castka = predchoziStavDokladu;
                     var (uspech, chyba) = ParovaniDokladuSluzba
-                        .ZrusitParovaniPokladnihoDokladu(db, zaznam, zachovatDoklad: false);
+                        .ZrusitParovaniPokladnihoDokladu(db, zaznam, vymazatPredkontaci: true);
                     if (!uspech)
                     {
                         throw new InvalidOperationException(chyba ?? "Fakturu nelze odpárovat.");
@@ -891,7 +891,7 @@ namespace Účetní.Okna
             try
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 PokladniDoklad original = db.PokladniDoklady.Find(smazanyZaznam.Id)
                     ?? throw new InvalidOperationException("Pokladní doklad už v databázi neexistuje.");
@@ -1140,7 +1140,7 @@ namespace Účetní.Okna
             if (odpoved == MessageBoxResult.Yes)
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
 
                 var vsechny = db.PokladniDoklady.ToList();
                 // For example, with 5 vouchers of which 2 came from bank transfers, 3 are

@@ -563,8 +563,9 @@ namespace Účetní.Okna
                 });
             }
 
-            // For a copy there is nothing to update, so saving inserts a new record.
-            _existujici = novaZeVoru ? null : faktura;
+            // For a copy or an unsaved invoice (an imported one has Id 0) there is nothing to
+            // update, so saving inserts a new record.
+            _existujici = novaZeVoru || faktura is not { Id: > 0 } ? null : faktura;
             _vzor = vzor;
 
             // V režimu vzoru se vždy načte aktuální uložená verze vzoru.

@@ -272,7 +272,7 @@ namespace Účetní.Okna
                 }
                 // Nothing has been stored at this point. The list is reloaded only if the editor
                 // returns true.
-                var okno = new PrijataFakturaEditOkno(faktura, importovana: true) { Owner = this };
+                var okno = new PrijataFakturaEditOkno(faktura) { Owner = this };
                 if (okno.ShowDialog() == true) NacistFaktury();
             }
             catch (Exception ex)

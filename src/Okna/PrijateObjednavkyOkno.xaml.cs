@@ -41,7 +41,7 @@ namespace Účetní.Okna
                 () => UpravitVybranou(),
                 () => BtnVystavitFakturu_Click(this, new RoutedEventArgs()),
                 () => BtnSmazat_Click(this, new RoutedEventArgs()),
-                popisPolozky: "objednávku");
+                nazev: "objednávku");
 
             // The clear-all button and its separator show only in developer mode. Otherwise they
             // are collapsed, so they take no toolbar space.

@@ -57,7 +57,7 @@ namespace Účetní.Okna
                 "Načítám přehled a statistiky podnikání…", () =>
             {
                 using var db = new UcetniDatabaze();
-                db.Inicializovat(zalohovat: false);
+                db.Inicializovat(vynutit: false);
                 int rok = NastaveniProgramu.AktivniUcetniRok;
                 // Gathers years from agenda settings, cash journal entries, issued invoices
                 // without templates, and received invoices. The first Distinct and ToList run on
@@ -141,7 +141,7 @@ namespace Účetní.Okna
             if (CmbRok.SelectedItem is not int rok)
                 return;
             using var db = new UcetniDatabaze();
-            db.Inicializovat(zalohovat: false);
+            db.Inicializovat(vynutit: false);
             // The active year is evaluated to the working date, and any other year to its 31
             // December. For example, choosing 2023 uses 31.12.2023.
             var prehled = StatistikySluzba.Nacist(db, rok,

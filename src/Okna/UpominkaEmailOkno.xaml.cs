@@ -65,7 +65,7 @@ namespace Účetní.Okna
                     // A separate context is opened just for recording the reminder, dated with the
                     // program's working date.
                     using var db = new UcetniDatabaze();
-                    db.Inicializovat(zalohovat: false);
+                    db.Inicializovat(vynutit: false);
                     EmailOdeslaniSluzba.ZaznamenatOdeslanouUpominku(db, _podklady.FakturaId,
                         NastaveniProgramu.PracovniDatum);
                     UpominkaPotvrzena = true;

@@ -55,7 +55,7 @@ public partial class VzorPrijateFakturyEditOkno
         InitializeComponent();
         using (var db = new UcetniDatabaze())
         {
-            db.Inicializovat(vytvorVychoziData: false);
+            db.Inicializovat(vynutit: false);
             if (vzor != null && vzor.Id > 0)
             {
                 // The template is reloaded by Id rather than taken from the argument, and editing
@@ -301,7 +301,7 @@ public partial class VzorPrijateFakturyEditOkno
         }
         // The default rate is the agenda's base rate rounded to a whole number, or 21 without an
         // agenda.
-        var okno = new PolozkaPrijateFakturyEditOkno(null, _agenda?.JePlatceDph == true, souhrn, (int)Math.Round(_agenda?.ZakladniSazbaDph ?? 21), pouzivatKatalog: true) { Owner = this };
+        var okno = new PolozkaPrijateFakturyEditOkno(null, _agenda?.JePlatceDph == true, souhrn, (int)Math.Round(_agenda?.ZakladniSazbaDph ?? 21), jeVzor: true) { Owner = this };
         if (okno.ShowDialog() != true) return;
         // Appends at the end: with three items the new one gets `Poradi` 4.
         okno.Polozka.Poradi = _polozky.Count + 1;
@@ -320,7 +320,7 @@ public partial class VzorPrijateFakturyEditOkno
             MessageBox.Show(this, "Vyberte položku.", "Položky vzoru", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var okno = new PolozkaPrijateFakturyEditOkno(puvodni, _agenda?.JePlatceDph == true, false, 21, pouzivatKatalog: true) { Owner = this };
+        var okno = new PolozkaPrijateFakturyEditOkno(puvodni, _agenda?.JePlatceDph == true, false, 21, jeVzor: true) { Owner = this };
         if (okno.ShowDialog() != true) return;
         var upravena = okno.Polozka;
         // A copy goes to the end with the next number; an edit takes the original's place and
@@ -430,7 +430,7 @@ public partial class VzorPrijateFakturyEditOkno
             using (PracujiOkno.Zobrazit(this, "Program pracuje…", "Ukládám vzor přijaté faktury…"))
             using (var db = new UcetniDatabaze())
             {
-                db.Inicializovat(vytvorVychoziData: false);
+                db.Inicializovat(vynutit: false);
                 // Insert or update and commit happen as one step; an exception before `Commit`
                 // leaves the transaction uncommitted.
                 using var transakce = db.Database.BeginTransaction();

@@ -321,7 +321,7 @@ public partial class VzorVydaneFakturyEditOkno : Window
     private void BtnPridatPolozku_Click(object sender, RoutedEventArgs e)
     {
         // New items are appended, and Poradi continues the sequence as count + 1.
-        var okno = new PolozkaEditOkno(null, _data.VystavenoPlatcemDph, _agenda, _agenda?.VychoziJednotka ?? "hod.", sablona: true) { Owner = this };
+        var okno = new PolozkaEditOkno(null, _data.VystavenoPlatcemDph, _agenda, _agenda?.VychoziJednotka ?? "hod.", jeVzor: true) { Owner = this };
         if (okno.ShowDialog() == true)
         {
             var polozka = okno.Polozka;
@@ -346,7 +346,7 @@ public partial class VzorVydaneFakturyEditOkno : Window
             MessageBox.Show(this, "Vyberte prosím položku, kterou chcete upravit.", "Položky vzoru", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        var okno = new PolozkaEditOkno(polozka, _data.VystavenoPlatcemDph, _agenda, _agenda?.VychoziJednotka ?? "hod.", sablona: true) { Owner = this };
+        var okno = new PolozkaEditOkno(polozka, _data.VystavenoPlatcemDph, _agenda, _agenda?.VychoziJednotka ?? "hod.", jeVzor: true) { Owner = this };
         // The dialog edits the item in place, so only a refresh and recalculation are needed.
         if (okno.ShowDialog() == true) ObnovitTabulkuPolozek();
     }
@@ -371,7 +371,7 @@ public partial class VzorVydaneFakturyEditOkno : Window
             SerioveCislo = string.Empty,
             SkladovaPolozkaId = puvodni.SkladovaPolozkaId
         };
-        var okno = new PolozkaEditOkno(kopie, _data.VystavenoPlatcemDph, _agenda, _agenda?.VychoziJednotka ?? "hod.", sablona: true) { Owner = this };
+        var okno = new PolozkaEditOkno(kopie, _data.VystavenoPlatcemDph, _agenda, _agenda?.VychoziJednotka ?? "hod.", jeVzor: true) { Owner = this };
         if (okno.ShowDialog() == true)
         {
             var polozka = okno.Polozka;
