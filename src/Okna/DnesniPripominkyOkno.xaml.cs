@@ -242,7 +242,7 @@ public partial class DnesniPripominkyOkno : Window
             // Plain reminders are completed. Every other kind is postponed through OdlozitFakturu
             // with no day count and no next-start flag. The second argument is true for issued
             // invoices and false for received ones.
-            if (polozka.Druh == DruhPolozkyPripominkovace.VydanaPripominka)
+            if (polozka.Druh == DruhPolozkyPripominkovace.Pravidlo)
                 PripominkySluzba.OznacitJakoSplnene(db, polozka.ZdrojId, NastaveniProgramu.PracovniDatum);
             else
                 PripominkySluzba.OdlozitFakturu(db,
@@ -270,7 +270,7 @@ public partial class DnesniPripominkyOkno : Window
         try
         {
             using var db = new UcetniDatabaze();
-            if (polozka.Druh == DruhPolozkyPripominkovace.VydanaPripominka)
+            if (polozka.Druh == DruhPolozkyPripominkovace.Pravidlo)
                 PripominkySluzba.Odlozit(db, polozka.ZdrojId, dny, naPristiSpusteni, NastaveniProgramu.PracovniDatum);
             else
                 PripominkySluzba.OdlozitFakturu(db,

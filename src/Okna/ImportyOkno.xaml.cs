@@ -173,7 +173,7 @@ namespace Účetní.Okna
                 DataImportovana = true;
                 MessageBox.Show(
                     $"Import bankovních pohybů z ČSOB byl dokončen:\n\n" +
-                    $"• Naimportováno nových pohybů: {vysl.ImportovanoPohybU}\n" +
+                    $"• Naimportováno nových pohybů: {vysl.ImportovanoPohybu}\n" +
                     $"• Automaticky spárováno s fakturami: {vysl.SparovanoSFakturami}\n" +
                     $"• Přeskočeno duplicit: {vysl.PreskocenoDuplicit}",
                     "Import dokončen", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -1227,7 +1227,7 @@ namespace Účetní.Okna
                 if (vybranaPredkontaceId is null ||
                     !db.Predkontace.Any(p => p.Id == vybranaPredkontaceId &&
                         p.TypPohybu == typPohybuPredkontace &&
-                        (p.Aktivni || (puvodniPredkontaceId is not null && p.Id == puvodniPredkontaceId))))
+                        (p.Aktivni || (puvodniPredkontaceId != null && p.Id == puvodniPredkontaceId))))
                 {
                     // A template may be saved without pre-accounting, but a stale or mismatching
                     // choice is rejected in both modes.

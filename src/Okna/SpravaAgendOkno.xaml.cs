@@ -244,14 +244,14 @@ namespace Účetní.Okna
         {
             if (ChkNovaCvicna.IsChecked == true)
             {
-                TxtNoveIco.Text = SifrovaniDatabazeSluzba.IcoCvicny;
+                TxtNoveIco.Text = SpravaAgendSluzba.CvicneIco;
                 TxtNoveIco.IsReadOnly = true;
             }
             else
             {
                 // Clears only the fixed practice value, so leaving the box empty is what the user
                 // sees after unchecking.
-                if (TxtNoveIco.Text == SifrovaniDatabazeSluzba.IcoCvicny) TxtNoveIco.Text = string.Empty;
+                if (TxtNoveIco.Text == SpravaAgendSluzba.CvicneIco) TxtNoveIco.Text = string.Empty;
                 TxtNoveIco.IsReadOnly = false;
             }
         }
@@ -270,7 +270,7 @@ namespace Účetní.Okna
             bool isCvicna = ChkNovaCvicna.IsChecked == true;
             string nazev = TxtNovyNazev.Text.Trim();
             // For a practice database the fixed IČO is used whatever the text box holds.
-            string icoVstup = isCvicna ? SifrovaniDatabazeSluzba.IcoCvicny : TxtNoveIco.Text.Trim();
+            string icoVstup = isCvicna ? SpravaAgendSluzba.CvicneIco : TxtNoveIco.Text.Trim();
 
             string ico;
             try
@@ -431,7 +431,7 @@ namespace Účetní.Okna
 
                 var odpoved = MessageBox.Show(this,
                     $"Cvičná agenda „{klon.Nazev}“ byla vytvořena.\n\n" +
-                    $"• IČO je trvale nastaveno na {SifrovaniDatabazeSluzba.IcoCvicny} (nelze změnit).\n" +
+                    $"• IČO je trvale nastaveno na {SpravaAgendSluzba.CvicneIco} (nelze změnit).\n" +
                     $"• Databáze je samostatně zašifrovaná a neovlivní ostrá data.\n" +
                     $"• Soubor: {klon.CestaKDatabazi}\n\nChcete se do cvičné agendy ihned přepnout?",
                     "Cvičná agenda vytvořena", MessageBoxButton.YesNo, MessageBoxImage.Information);

@@ -255,7 +255,7 @@ namespace Účetní.Okna
 
             // Rychlé filtry (rok, částečně uhrazené, po splatnosti) – nad existujícím hledáním.
             _filtry = new FiltryDokladu<VydanaFaktura>(OuskaRoku, RychleFiltry,
-                f => f.UcetniRok, FiltryFaktur.Vytvorit(f => f.UhrazenoCelkem, f => f.CelkemSDph, f => f.DatumSplatnosti),
+                f => f.UcetniRok, FiltryFaktur.Vytvorit<VydanaFaktura>(f => f.UhrazenoCelkem, f => f.CelkemSDph, f => f.DatumSplatnosti),
                 FiltrovatTabulku);
 
             // Načtení a ukládání rozložení tabulky.

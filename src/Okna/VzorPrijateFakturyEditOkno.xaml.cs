@@ -16,6 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using Microsoft.EntityFrameworkCore;
 using Účetní.Databaze;
 using Účetní.Modely;
 using Účetní.OvladaciPrvky;
