@@ -8,6 +8,7 @@
  * inserts or updates the row inside a transaction.
  */
 using System.Globalization;
+using System.Net.Http;
 using Microsoft.EntityFrameworkCore;
 using Účetní.Databaze;
 using System.Windows;
