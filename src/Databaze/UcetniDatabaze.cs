@@ -925,6 +925,10 @@ public class UcetniDatabaze : DbContext
         DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.PosunAdresyProtistranyX), "INTEGER NOT NULL DEFAULT 0");
         DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.PosunAdresyProtistranyY), "INTEGER NOT NULL DEFAULT 0");
         DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.MezeraPredTabulkou), "INTEGER NOT NULL DEFAULT 0");
+        DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.ZobrazitMnozstvi), "INTEGER NOT NULL DEFAULT 1");
+        DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.ZobrazitJednotkovouCenu), "INTEGER NOT NULL DEFAULT 1");
+        DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.ZobrazitDPH), "INTEGER NOT NULL DEFAULT 1");
+        DoplnitSloupecPokudChybi("TiskoveSablony", nameof(TiskovaSablona.ZobrazitBezDPH), "INTEGER NOT NULL DEFAULT 1");
 
         // Kategorie kontaktů (slovník).
         Database.ExecuteSqlRaw(@"CREATE TABLE IF NOT EXISTS ""KategorieKontaktu"" (""Id"" INTEGER NOT NULL CONSTRAINT ""PK_KategorieKontaktu"" PRIMARY KEY AUTOINCREMENT, ""Nazev"" TEXT NOT NULL);");
@@ -956,6 +960,8 @@ public class UcetniDatabaze : DbContext
         // looks for.
         DoplnitSloupecPokudChybi("VydaneFaktury", "PocetUpominek", "INTEGER NOT NULL DEFAULT 0");
         DoplnitSloupecPokudChybi("VydaneFaktury", "DatumPosledniUpominky", "TEXT NULL");
+        DoplnitSloupecPokudChybi("VydaneFaktury", nameof(VydanaFaktura.RegistracniCisloVozidla), "TEXT NULL");
+        DoplnitSloupecPokudChybi("VydaneFaktury", nameof(VydanaFaktura.DatumNoveKontroly), "TEXT NULL");
         DoplnitSloupecPokudChybi("MojeFirma", "JeCvicnaAgenda", "INTEGER NOT NULL DEFAULT 0");
 
         // Připomínky

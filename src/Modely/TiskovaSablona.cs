@@ -33,6 +33,10 @@ namespace Účetní.Modely
             /// </summary>
             public bool JeVychozi { get; set; }
             public bool ZobrazitPoznamku { get; set; } = true;
+            public bool ZobrazitMnozstvi { get; set; } = true;
+            public bool ZobrazitJednotkovouCenu { get; set; } = true;
+            public bool ZobrazitDPH { get; set; } = true;
+            public bool ZobrazitBezDPH { get; set; } = true;
 
             public string NadpisDokladu { get; set; } = string.Empty;
             public string? UvodniText { get; set; }

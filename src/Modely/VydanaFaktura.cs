@@ -75,6 +75,8 @@ namespace Účetní.Modely
             // Tiskové personalizace
             public string? TextNadPolozkami { get; set; }
             public string? Poznamka { get; set; }
+            public string? RegistracniCisloVozidla { get; set; }
+            public DateTime? DatumNoveKontroly { get; set; }
 
             public List<PolozkaVydaneFaktury> Polozky { get; set; } = new List<PolozkaVydaneFaktury>();
                     public VydanaFaktura()

@@ -53,7 +53,7 @@ public static partial class PdfTiskSluzba
             throw new ArgumentException("Barva celkové částky musí být ve formátu #RRGGBB.");
     }
     // ==================== JEDNOTNÝ SPOLEČNÝ TEMPLATE ====================
-    private static IDocument Sestava(MojeFirma firma, TiskovaSablona s, string cislo, string protistranaNazev, Strana protistrana, List<string> udaje, List<Radek> radky, bool ceny, bool dph, decimal zaklad, decimal dan, decimal celkem, string poznamka, string textFaktury, byte[]? qr, bool podpisy, string? nadpis = null, string? podnadpis = null, VydanaFaktura? faktura = null)
+    private static IDocument Sestava(MojeFirma firma, TiskovaSablona s, string cislo, string protistranaNazev, Strana protistrana, List<string> udaje, List<Radek> radky, bool ceny, bool dph, decimal zaklad, decimal dan, decimal celkem, string poznamka, string? textFaktury = null, byte[]? qr = null, bool podpisy = true, string? nadpis = null, string? podnadpis = null, VydanaFaktura? faktura = null)
     {
         // Validation runs before anything is built, so later code can compare template strings
         // against the known values without a default branch.
@@ -99,7 +99,7 @@ public static partial class PdfTiskSluzba
                         // The own company gets a fixed 185 pt column. Passing the firm object
                         // makes VykreslitStranuSablony use the company address offsets, not the
                         // counterparty ones.
-                        r.ConstantColumn(185).Element(cell => VykreslitStranuSablony(cell, vlastniStrana, firma.VMD(), firma, s));
+                        r.ConstantColumn(185).Element(cell => VykreslitStranuSablony(cell, vlastniStrana, VlastniFirma(firma), firma, s));
                         r.ConstantColumn(12);
                         // Passing null as the firm selects the counterparty address offsets. The
                         // counterparty block is centred only in the centred header layout.
@@ -114,11 +114,10 @@ public static partial class PdfTiskSluzba
                     VykreslitTabulku(c.Item(), s, radky, ceny, dph, zaklad, dan, celkem, barvaCelkem);
                     var poznamkaTexty = new List<string>();
                     if (!string.IsNullOrWhiteSpace(poznamka)) poznamkaTexty.Add($"Poznámka: {poznamka}");
-                    // Sums Celkem over the rows whose Dph check passes for the combined
-                    // prices-and-VAT flag. The sum is only printed when the text mode asks for it
+                    // Sums Celkem over the rows with VAT when prices and VAT are both shown. The sum is only printed when the text mode asks for it
                     // and it is positive.
-                    var celkovyDobropis = radky.Where(x => x.Dph(ceny && dph)).Sum(x => x.Celkem);
-                    if (textFaktury == "SCelkovymDobropisem" && celkovyDobropis > 0) poznamkaTexty.Add($"Celkem vyfakturováno: {KcBezZaokrouhleni(celkovyDobropis)}");
+                    var celkovyDobropis = radky.Where(x => ceny && dph && x.Dph != 0).Sum(x => x.Celkem);
+                    if (textFaktury == "SCelkovymDobropisem" && celkovyDobropis > 0) poznamkaTexty.Add($"Celkem vyfakturováno: {Penize(celkovyDobropis)}");
                     if (faktura != null && !string.IsNullOrWhiteSpace(faktura.RegistracniCisloVozidla))
                         poznamkaTexty.Add($"Registrační značka: {faktura.RegistracniCisloVozidla.ToUpperInvariant()}");
                     if (faktura != null && faktura.DatumNoveKontroly.HasValue)

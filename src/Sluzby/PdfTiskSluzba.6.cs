@@ -16,14 +16,12 @@ namespace Účetní.Sluzby
     public static partial class PdfTiskSluzba
     {
         /// <summary>
-        /// Carries the customer's name and tax identifiers; the customer's street, postcode and
-        /// city are read from `f.Odberatel` instead.
+        /// Carries a party's name, address and tax identifiers.
         /// </summary>
         private sealed record Strana(string Nazev, string Adresa, string Ico, string Dic);
 
         /// <summary>
-        /// `platceDph` goes only to the supplier box, while `dph` goes to the customer box and also
-        /// decides whether the VAT breakdown is printed.
+        /// `dph` decides whether the VAT breakdown is printed.
         /// </summary>
         private static IDocument KlasickaFaktura(
             TiskovaSablona s,
@@ -72,17 +70,15 @@ namespace Účetní.Sluzby
                             });
                         }
 
-                        // For a supplier with country code "CZ" the two identifier slots get `Ico`
-                        // and `Dic`; for any other country the first slot gets `DicNeboIc` and the
-                        // second stays empty.
+                        // The supplier box shows the company's own `Ico` and `Dic`, the customer
+                        // box the `odberatel` prepared by the caller.
                         col.Item().Row(row =>
                         {
                             // Dodavatel
-                            row.RelativeItem().Element(Ramecek).Column(c => VykreslitStranu(c.Item(), firma.NazevKratky, firma.UliceCislo, firma.Psc, firma.Mesto,
-                                firma.StatKod == "CZ" ? firma.Ico : firma.DicNeboIc, firma.StatKod == "CZ" ? firma.Dic : "", platceDph, "Dodavatel", s));
+                            row.RelativeItem().Element(Ramecek).Column(c => VykreslitStranuSablony(c.Item(), "Dodavatel", VlastniFirma(firma), firma, s));
 
                             // Odběratel
-                            row.RelativeItem().Element(Ramecek).Column(c => VykreslitStranu(c.Item(), odberatel.Nazev, f.Odberatel?.UliceCislo, f.Odberatel?.Psc, f.Odberatel?.Mesto, odberatel.Ico, odberatel.Dic, dph, "Odběratel", s));
+                            row.RelativeItem().Element(Ramecek).Column(c => VykreslitStranuSablony(c.Item(), "Odběratel", odberatel, null, s));
 
                             // When present, the QR slot becomes a third column in this row and
                             // narrows both party boxes, which share the remaining width equally.
@@ -180,16 +176,14 @@ namespace Účetní.Sluzby
                             });
                         }
 
-                        // The total comes from the invoice's stored amount and currency code, not
-                        // from summing `radky`, and the box is at least 220 points wide.
+                        // The total comes from the invoice's stored amount, not from summing
+                        // `radky`, and the box is at least 220 points wide.
                         col.Item().AlignRight().MinWidth(220).Element(Ramecek).Column(c =>
                         {
-                            // A "#" is prefixed to this colour setting, whereas `HlavniBarvaHex`
-                            // is passed to QuestPDF as stored.
-                            c.Item().Background("#" + s.BarvaZvyrazneni).Row(r =>
+                            c.Item().Background(barvaCelkem).Row(r =>
                             {
                                 r.RelativeItem().Padding(8).Text("K úhradě:").FontColor(Colors.White).Bold().FontSize(s.VelikostPisma + 2);
-                                r.RelativeItem().Padding(8).AlignRight().Text($"{f.MnozstviSDaniSDPH:N2} {f.KodMeny}").FontColor(Colors.White).Bold().FontSize(s.VelikostPisma + 2);
+                                r.RelativeItem().Padding(8).AlignRight().Text(Penize(f.CelkemSDph)).FontColor(Colors.White).Bold().FontSize(s.VelikostPisma + 2);
                             });
                         });
 

@@ -82,7 +82,7 @@ public static partial class PdfTiskSluzba
                 p.Mnozstvi,
                 p.Jednotka,
                 p.CenaZaJednotkuBezDph,
-                0m,
+                0,
                 p.CelkemBezDph,
                 0m,
                 p.CelkemBezDph))

@@ -179,6 +179,70 @@ public static partial class PdfTiskSluzba
     static Strana Adresa(string nazev, string ulice, string psc, string mesto, string ico, string dic) =>
         new(nazev, $"{ulice}\n{psc} {mesto}", ico, dic);
 
+    /// <summary>
+    /// The item table of the shared layout (prices and the VAT rate column only when asked for)
+    /// with the totals below it; the total due is drawn in `barvaCelkem`.
+    /// </summary>
+    static void VykreslitTabulku(IContainer container, TiskovaSablona s, List<Radek> radky, bool ceny, bool dph,
+        decimal zaklad, decimal dan, decimal celkem, string barvaCelkem)
+    {
+        var barva = s.HlavniBarvaHex;
+        container.Column(c =>
+        {
+            c.Item().Table(t =>
+            {
+                t.ColumnsDefinition(cols =>
+                {
+                    cols.RelativeColumn(4);
+                    cols.RelativeColumn(1);
+                    cols.RelativeColumn(1);
+                    if (ceny) { cols.RelativeColumn(1.5f); if (dph) cols.RelativeColumn(1); cols.RelativeColumn(1.5f); }
+                });
+                IContainer Hlavicka(IContainer e) => InverzniHlavicka(s)
+                    ? e.Background(barva).Padding(4).DefaultTextStyle(x => x.FontColor(Colors.White).SemiBold())
+                    : e.BorderBottom(0.5f).BorderColor(barva).Padding(4).DefaultTextStyle(x => x.FontColor(barva).SemiBold());
+                t.Header(h =>
+                {
+                    h.Cell().Element(Hlavicka).Text("Položka");
+                    h.Cell().Element(Hlavicka).Text("Množství");
+                    h.Cell().Element(Hlavicka).Text("MJ");
+                    if (ceny) { h.Cell().Element(Hlavicka).Text("Cena/MJ"); if (dph) h.Cell().Element(Hlavicka).Text("DPH %"); h.Cell().Element(Hlavicka).Text("Celkem"); }
+                });
+                for (int i = 0; i < radky.Count; i++)
+                {
+                    var r = radky[i];
+                    bool zebra = s.ZebraRadkyTabulky && i % 2 == 1;
+                    IContainer Bunka(IContainer e)
+                    {
+                        if (s.StylOhraniceniTabulky == "PlnaMrizka") e = e.Border(0.5f).BorderColor(Colors.Grey.Lighten1);
+                        else if (s.StylOhraniceniTabulky == "PouzeVodorovne") e = e.BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten2);
+                        if (zebra) e = e.Background("#F8FAFC");
+                        return e.Padding(s.StylRozvrzeni == "Kompaktni" ? 2 : 4);
+                    }
+                    t.Cell().Element(Bunka).Text(r.Popis);
+                    t.Cell().Element(Bunka).Text(r.Mnozstvi.ToString("0.##", Cz));
+                    t.Cell().Element(Bunka).Text(r.Jednotka);
+                    if (ceny) { t.Cell().Element(Bunka).Text(Penize(r.Cena)); if (dph) t.Cell().Element(Bunka).Text($"{r.Sazba} %"); t.Cell().Element(Bunka).Text(Penize(r.Celkem)); }
+                }
+            });
+            if (!ceny) return;
+            c.Item().AlignRight().PaddingTop(8).Column(souhrn =>
+            {
+                if (dph)
+                {
+                    souhrn.Item().Element(e => VykreslitUdaj(e, $"Základ: {Penize(zaklad)}", s));
+                    souhrn.Item().Element(e => VykreslitUdaj(e, $"DPH: {Penize(dan)}", s));
+                }
+                var polozkaCelkem = souhrn.Item();
+                if (s.ZvyraznitCelkovouCastku)
+                    polozkaCelkem = polozkaCelkem.Background(barvaCelkem).Padding(7).DefaultTextStyle(x => x.FontColor(Colors.White));
+                polozkaCelkem.Text("Celkem k úhradě: " + Penize(celkem)).Bold().FontSize(s.VelikostPisma + 2);
+            });
+        });
+    }
+
+    static IContainer Ramecek(IContainer e) => e.Border(0.5f).BorderColor("#CBD5E1").Padding(6);
+
     static Strana VlastniFirma(MojeFirma f) =>
         Adresa(f.Nazev, f.Ulice, f.Psc, f.Mesto, f.Ico, f.Dic);
 
@@ -186,6 +250,15 @@ public static partial class PdfTiskSluzba
     /// Always two-digit day and month with a four-digit year, joined by dots.
     /// </summary>
     static string Datum(DateTime datum) => datum.ToString("dd.MM.yyyy", Cz);
+
+    /// <summary>
+    /// Sums the row totals; no rows gives 0.
+    /// </summary>
+    public static decimal Soucet(IEnumerable<Radek> radky) => radky.Sum(r => r.Celkem);
+    /// <summary>
+    /// Two decimals in Czech format, so 1234.5 becomes "1 234,50 Kč".
+    /// </summary>
+    public static string Penize(decimal value) => value.ToString("N2", Cz) + " Kč";
 
     static IDocument Faktura(UcetniDatabaze db, VydanaFaktura f, TiskovaSablona s,
         MojeFirma? firmaNahledu = null)
@@ -252,9 +325,9 @@ public static partial class PdfTiskSluzba
             Adresa(f.OdberatelNazev, f.OdberatelUlice, f.OdberatelPsc, f.OdberatelMesto, f.OdberatelIco, f.OdberatelDic),
             platebni, radky, true, danovyDoklad,
             f.CelkemBezDph, f.CelkemDph, f.CelkemSDph, f.Poznamka,
-            textNadPolozkami: f.TextNadPolozkami, qrPlatba: qrPlatba,
-            hlavniNadpisDokladu: nadpisDokladu,
-            doklad: f);
+            textFaktury: f.TextNadPolozkami, qr: qrPlatba,
+            nadpis: nadpisDokladu,
+            faktura: f);
     }
 
     /// <summary>
@@ -274,7 +347,7 @@ public static partial class PdfTiskSluzba
             dodani,
             VydanePolozky(db, o).ToList(), true, true,
             o.CelkemBezDph, o.CelkemDph, o.CelkemSDph, o.Poznamka,
-            hlavniNadpisDokladu: string.IsNullOrWhiteSpace(s.NadpisDokladu) ? "OBJEDNÁVKA" : s.NadpisDokladu);
+            nadpis: string.IsNullOrWhiteSpace(s.NadpisDokladu) ? "OBJEDNÁVKA" : s.NadpisDokladu);
     }
 
     /// <summary>
@@ -289,8 +362,7 @@ public static partial class PdfTiskSluzba
             null, null, true, string.IsNullOrWhiteSpace(s.NadpisDokladu) ? "DODACÍ LIST" : s.NadpisDokladu);
 
     /// <summary>
-    /// Composes a single-column invoice page from separate block helpers, with the footer drawn in
-    /// the page footer area.
+    /// Prepares the colour, customer and print time for the one-page invoice layout.
     /// </summary>
     private static IDocument KlasickaFaktura(MojeFirma firma, TiskovaSablona s, VydanaFaktura f,
         List<Radek> radky, bool dph, bool platceDph, string nadpis, byte[]? qr)
@@ -302,28 +374,7 @@ public static partial class PdfTiskSluzba
         var odberatel = Adresa(f.OdberatelNazev, f.OdberatelUlice, f.OdberatelPsc, f.OdberatelMesto, f.OdberatelIco, f.OdberatelDic);
         // The print time is captured once, so every footer shows the same value.
         var tisk = DateTime.Now;
-        return Document.Create(_ =>
-        {
-            _.Page(page =>
-            {
-                page.Margin(s.OkrajMm, Unit.Millimetre);
-                // ContinuousSize fixes the width and lets the page height grow with the content,
-                // so the invoice comes out as one long page.
-                page.ContinuousSize(s.SirkaStrankyMm, Unit.Millimetre);
-                page.DefaultTextStyle(t => t.FontSize(s.VelikostPismaTextu));
-                page.Content().Column(col =>
-                {
-                    col.Spacing(8);
-                    col.Item().Element(c => IdentifikacniBlok(c, s, firma));
-                    col.Item().Element(c => OdberatelBlok(c, s, odberatel));
-                    col.Item().Element(c => UdajeFaktury(c, s, f, platceDph));
-                    col.Item().PaddingTop(10).Element(c => PolozkyKlasickeFaktury(c, s, f, radky, dph));
-                    col.Item().Element(c => RekapitulaceKlasickeFaktury(c, s, f, radky, dph, barvaCelkem, qr, platceDph));
-                    col.Item().Element(c => VykreslitPodpisyFaktury(c, s, firma));
-                });
-                page.Footer().Element(c => VykreslitPatickuKlasickeFaktury(c, s, firma, tisk));
-            });
-        });
+        return KlasickaFaktura(s, qr, nadpis, f, firma, platceDph, odberatel, dph, radky, barvaCelkem, tisk);
     }
 
     /// <summary>

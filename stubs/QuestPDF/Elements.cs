@@ -326,9 +326,11 @@ namespace QuestPDF.Elements
     internal sealed class TextElement : Element
     {
         public readonly List<TextSpan> Spans = new();
+        public Func<TextStyle, TextStyle>? Style;
 
         public override Block Layout(TextStyle style, double width, double? height)
         {
+            if (Style != null) style = Style(style);
             var radky = new List<List<(TextSpan Span, TextStyle Style, string Text, double X)>> { new() };
             var vysky = new List<double> { 0 };
             var sirky = new List<double> { 0 };

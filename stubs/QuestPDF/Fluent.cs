@@ -175,6 +175,7 @@ namespace QuestPDF.Fluent
         public TextSpanDescriptor Span(string? text) => Add(text ?? "", SpanKind.Text);
         public TextSpanDescriptor CurrentPageNumber() => Add("", SpanKind.PageNumber);
         public TextSpanDescriptor TotalPages() => Add("", SpanKind.TotalPages);
+        public void DefaultTextStyle(Func<TextStyle, TextStyle> style) => Text.Style = style;
 
         private TextSpanDescriptor Add(string text, SpanKind kind)
         {
