@@ -14,13 +14,12 @@ public partial class OProgramuOkno : Window
     {
         InitializeComponent();
         TxtVerze.Text = verze;
-        ZobrazitLicenci();
+        using var db = new UcetniDatabaze();
+        ZobrazitLicenci(new SpravaLicenceSluzba(db));
     }
 
-    private void ZobrazitLicenci()
+    private void ZobrazitLicenci(SpravaLicenceSluzba licence)
     {
-        using var db = new UcetniDatabaze();
-        var licence = new SpravaLicenceSluzba(db);
         var (faktury, denik, majetek) = licence.PocetZkusebnichZaznamu();
         TxtLicence.Text = licence.JeZkusebniRezim
             ? "Zkušební verze\n" + SpravaLicenceSluzba.PopisZkusebnichLimitu(faktury, denik, majetek)
@@ -31,9 +30,10 @@ public partial class OProgramuOkno : Window
     {
         try
         {
-            using (var db = new UcetniDatabaze())
-                new SpravaLicenceSluzba(db).Aktivovat(TxtKlic.Text);
-            ZobrazitLicenci();
+            using var db = new UcetniDatabaze();
+            var licence = new SpravaLicenceSluzba(db);
+            licence.Aktivovat(TxtKlic.Text);
+            ZobrazitLicenci(licence);
             MessageBox.Show(this, "Licence byla aktivována.", "O programu", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (ArgumentException ex)

@@ -114,8 +114,8 @@ public static partial class PdfTiskSluzba
                     VykreslitTabulku(c.Item(), s, radky, ceny, dph, zaklad, dan, celkem, barvaCelkem);
                     var poznamkaTexty = new List<string>();
                     if (!string.IsNullOrWhiteSpace(poznamka)) poznamkaTexty.Add($"Poznámka: {poznamka}");
-                    // Sums Celkem over the rows with VAT when prices and VAT are both shown. The sum is only printed when the text mode asks for it
-                    // and it is positive.
+                    // Sums Celkem over the rows with VAT when prices and VAT are both shown. The
+                    // sum is only printed when the text mode asks for it and it is positive.
                     var celkovyDobropis = radky.Where(x => ceny && dph && x.Dph != 0).Sum(x => x.Celkem);
                     if (textFaktury == "SCelkovymDobropisem" && celkovyDobropis > 0) poznamkaTexty.Add($"Celkem vyfakturováno: {Penize(celkovyDobropis)}");
                     if (faktura != null && !string.IsNullOrWhiteSpace(faktura.RegistracniCisloVozidla))
@@ -275,7 +275,7 @@ public static partial class PdfTiskSluzba
         // The optional frame is applied after the offsets, so the offsets move the whole framed
         // box. The 6 pt padding sits inside the border.
         if (s.OddelitDodavateleAOdberateleRameckem)
-            container = container.Border(0.5f).BorderColor("#CBD5E1").Padding(6);
+            container = Ramecek(container);
         container.Column(column =>
         {
             // The heading and name are centred per item. Centring the column container would not

@@ -271,4 +271,9 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
             });
         });
     }
+
+    /// <summary>
+    /// Sums the row totals; no rows gives 0.
+    /// </summary>
+    public static decimal Soucet(IEnumerable<Radek> radky) => radky.Sum(r => r.Celkem);
 }

@@ -252,10 +252,6 @@ public static partial class PdfTiskSluzba
     static string Datum(DateTime datum) => datum.ToString("dd.MM.yyyy", Cz);
 
     /// <summary>
-    /// Sums the row totals; no rows gives 0.
-    /// </summary>
-    public static decimal Soucet(IEnumerable<Radek> radky) => radky.Sum(r => r.Celkem);
-    /// <summary>
     /// Two decimals in Czech format, so 1234.5 becomes "1 234,50 Kč".
     /// </summary>
     public static string Penize(decimal value) => value.ToString("N2", Cz) + " Kč";
