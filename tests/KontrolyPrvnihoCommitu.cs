@@ -28,5 +28,8 @@ public class KontrolyPrvnihoCommitu
     public void AuditConsistency() => Spustit(AuditConsistencyChecks.Run);
 
     [Fact]
+    public void AssetTransferIntegration() => Spustit(AssetTransferIntegrationChecks.Run);
+
+    [Fact]
     public void StartupDiagnostics() => Spustit(StartupDiagnosticsChecks.Run);
 }
