@@ -1,0 +1,91 @@
+using UglyToad.PdfPig;
+using Účetní.Modely;
+using Účetní.Sluzby;
+using Xunit;
+
+namespace Účetní.Tests;
+
+public class TiskTesty
+{
+    private static string TextPdf(byte[] pdf)
+    {
+        using var dokument = PdfDocument.Open(pdf);
+        // Czech number groups are separated by a no-break space, which the text layer gives back as
+        // a plain space.
+        return string.Join("\n", dokument.GetPages().Select(s => s.Text)).Replace('\u00A0', ' ');
+    }
+
+    /// <summary>An issued invoice printed as the invoice list prints it: default template, two items.</summary>
+    [Fact]
+    public void VydanaFakturaSeDvemaPolozkamiSeVytiskne()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        db.MojeFirma.Add(new MojeFirma { Nazev = "Dodavatel s.r.o.", Ico = "12345678", CisloUctu = "123456789", KodBanky = "0800" });
+        db.SaveChanges();
+        var faktura = new VydanaFaktura
+        {
+            CisloDokladu = "20260042",
+            VariabilniSymbol = "20260042",
+            DatumVystaveni = new DateTime(2026, 3, 2),
+            DatumSplatnosti = new DateTime(2026, 3, 16),
+            OdberatelNazev = "Odběratel Žluťoučký",
+            OdberatelIco = "27074358",
+            Polozky =
+            [
+                new PolozkaVydaneFaktury { Poradi = 1, Popis = "Oprava čerpadla", Mnozstvi = 2, CenaZaJednotkuBezDph = 1500m },
+                new PolozkaVydaneFaktury { Poradi = 2, Popis = "Těsnění", Mnozstvi = 3, CenaZaJednotkuBezDph = 120.5m }
+            ]
+        };
+        foreach (var p in faktura.Polozky) { p.SazbaDph = 0; p.Prepocitat(false); }
+        faktura.CelkemBezDph = faktura.CelkemSDph = faktura.Polozky.Sum(p => p.CelkemSDph);
+        db.VydaneFaktury.Add(faktura);
+        db.SaveChanges();
+
+        var text = TextPdf(PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, PdfTiskSluzba.VychoziSablona(db, "Faktura")));
+
+        Assert.Contains("20260042", text);
+        Assert.Contains("Odběratel Žluťoučký", text);
+        Assert.Contains("Oprava čerpadla", text);
+        Assert.Contains("Těsnění", text);
+        Assert.Contains(PdfTiskSluzba.Penize(3361.50m).Replace('\u00A0', ' '), text);
+    }
+
+    /// <summary>The template window's preview renders PNG pages.</summary>
+    [Fact]
+    public void NahledSablonyVykresliPng()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        var stranky = PdfTiskSluzba.GenerovatNahledSablonyStrankyPng(db, PdfTiskSluzba.VychoziSablona(db, "Faktura"), true);
+        Assert.NotEmpty(stranky);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, stranky[0].Take(4));
+    }
+
+    /// <summary>
+    /// The cash book printed for a year: a taxable cash income posted into the journal appears with
+    /// its number and counts in the tax base.
+    /// </summary>
+    [Fact]
+    public void PenezniDenikSeVytiskneSeSouctem()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        PredkontaceSluzba.ZajistitVychoziPredkontace(db);
+        var prijem = db.Predkontace.First(p => p.TypPohybu == "Prijem" && p.JeDanovy && p.Aktivni);
+        var doklad = new PokladniDoklad
+        {
+            UcetniRok = 2026, CisloDokladu = "PP20260001", Smer = "Příjem", DatumUhrady = new DateTime(2026, 5, 4),
+            Castka = 1250m, Popis = "Tržba", PredkontaceId = prijem.Id
+        };
+        db.PokladniDoklady.Add(doklad);
+        db.SaveChanges();
+        PenezniDenikSluzba.SynchronizovatPokladniDoklad(db, doklad);
+        db.SaveChanges();
+
+        var text = TextPdf(PdfTiskSluzba.GenerovatPenezniDenikPdf(db, 2026));
+
+        Assert.Contains("PP20260001", text);
+        Assert.Contains("Daňový základ: " + PdfTiskSluzba.Penize(1250m).Replace('\u00A0', ' '), text);
+    }
+}
