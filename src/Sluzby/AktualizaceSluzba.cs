@@ -265,7 +265,7 @@ public static class AktualizaceSluzba
     public static async Task<VysledekKontrolyAktualizaci> ZkontrolovatAktualizaceAsync(CancellationToken ct = default, string? urlOverride = null)
     {
         var aktualniVerze = ZiskatAktualniVerziAplikace();
-        var url = string.IsNullOrWhiteSpace(urlOverride) ? UrlManifestuAktualizaci : urlOverride;
+        var url = string.IsNullOrWhiteSpace(urlOverride) ? NastaveniProgramu.UrlManifestuAktualizaci : urlOverride;
 
         // Vypnutí cacheování na serveru — přidání unikátního URL parametru.
         var urlSNoCache = $"{url}{(url.Contains('?') ? "&" : "?")}t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";

@@ -53,7 +53,7 @@ public static class AresSluzba
 
         cisteIco = cisteIco.PadLeft(8, '0');
 
-        var url = $"https://ares.gov.cz/ekonomicke-subjekty-v-be/rest/ekonomicke-subjekty/{cisteIco}";
+        var url = NastaveniProgramu.AdresaRegistruAres.TrimEnd('/') + "/" + cisteIco;
         // No cancellation token is passed, so only the 10-second client timeout ends a slow
         // request.
         using var odpoved = await _http.GetAsync(url);

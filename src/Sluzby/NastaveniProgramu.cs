@@ -156,6 +156,24 @@ namespace Účetní.Sluzby
             PracovniDatumZmeneno?.Invoke();
         }
 
+        /// <summary>
+        /// Address of the ARES register's subject endpoint, to which the company ID is appended.
+        /// The environment variable UCETNI_ARES_URL points it elsewhere, such as a local stand-in.
+        /// </summary>
+        public static string AdresaRegistruAres =>
+            Environment.GetEnvironmentVariable("UCETNI_ARES_URL") is { Length: > 0 } adresa
+                ? adresa
+                : "https://ares.gov.cz/ekonomicke-subjekty-v-be/rest/ekonomicke-subjekty/";
+
+        /// <summary>
+        /// Address of the update manifest; the environment variable UCETNI_AKTUALIZACE_URL points it
+        /// elsewhere, such as a local stand-in feed.
+        /// </summary>
+        public static string UrlManifestuAktualizaci =>
+            Environment.GetEnvironmentVariable("UCETNI_AKTUALIZACE_URL") is { Length: > 0 } adresa
+                ? adresa
+                : AktualizaceSluzba.UrlManifestuAktualizaci;
+
         public static string VychoziCestaKDatabazi =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Účetní", "ucetni.dbs");
 
