@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Účetní.Databaze;
+using Účetní.Sluzby;
 
 namespace Účetní.Tests;
 
@@ -17,8 +18,22 @@ internal sealed class TestovaciDatabaze : IDisposable
         return db;
     }
 
+    /// <summary>
+    /// An encrypted agenda made as the first run makes it and opened as the program opens it: its
+    /// path and company ID saved in the program's settings and its key made active, so
+    /// new UcetniDatabaze() reaches it.
+    /// </summary>
+    public void ZalozitAgendu(string ico = "12345678")
+    {
+        var cesta = Path.Combine(Slozka, "agenda.dbs");
+        PrvniSpusteniSluzba.PripravitSifrovanouDatabazi(Okna.VolbaPrvnihoSpusteni.Nova, "", "", ico, cesta);
+        NastaveniProgramu.UlozitCestuAIcoDatabaze(cesta, ico);
+        SifrovaniDatabazeSluzba.NastavitAktivniUdaje(ico);
+    }
+
     public void Dispose()
     {
+        SifrovaniDatabazeSluzba.ZrusitAktivniUdaje();
         SqliteConnection.ClearAllPools();
         try { Directory.Delete(Slozka, true); } catch (IOException) { }
     }
