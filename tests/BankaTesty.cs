@@ -1,0 +1,67 @@
+using System.Text;
+using Microsoft.EntityFrameworkCore;
+using Účetní.Modely;
+using Účetní.Sluzby;
+using Xunit;
+
+namespace Účetní.Tests;
+
+public class BankaTesty
+{
+    private const string Hlavicka =
+        "číslo účtu;datum zaúčtování;částka;měna;zůstatek;číslo protiúčtu;kód banky protiúčtu;jméno protistrany;s1;s2;variabilní symbol;s3;s4;s5;s6;zpráva";
+
+    /// <summary>
+    /// A bank CSV statement imported from the import window: an income whose variable symbol and
+    /// amount match an issued invoice pays it; importing the same file again skips both rows.
+    /// </summary>
+    [Fact]
+    public void CsvVypisSparujeFakturuADuplicityPreskoci()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
+        {
+            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
+            db.SaveChanges();
+        }
+        PredkontaceSluzba.ZajistitVychoziPredkontace(db);
+        db.VydaneFaktury.Add(new VydanaFaktura
+        {
+            PredkontaceId = db.Predkontace.First(p => p.TypPohybu == "Prijem").Id,
+            UcetniRok = 2026, CisloDokladu = "20260003", VariabilniSymbol = "20260003", CelkemSDph = 1210m, CelkemBezDph = 1210m,
+            DatumVystaveni = new DateTime(2026, 4, 1), DatumSplatnosti = new DateTime(2026, 4, 15)
+        });
+        db.SaveChanges();
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var soubor = Path.Combine(agenda.Slozka, "vypis.csv");
+        File.WriteAllLines(soubor,
+        [
+            "Výpis z účtu",
+            Hlavicka,
+            "123456789/0300;10.04.2026;1 210,00;CZK;5 210,00;987654321;0100;Odběratel s.r.o.;;;20260003;;;;;Úhrada faktury",
+            "123456789/0300;11.04.2026;-300,00;CZK;4 910,00;555;0800;Dodavatel;;;;;;;;Poplatek"
+        ], Encoding.GetEncoding("windows-1250"));
+
+        var prvni = ImportCsobCsvSluzba.ImportovatCsv(soubor, db);
+        Assert.Equal(2, prvni.ImportovanoPohybu);
+        Assert.Equal(1, prvni.SparovanoSFakturami);
+        Assert.Equal(1210m, db.VydaneFaktury.AsNoTracking().Single(f => f.CisloDokladu == "20260003").UhrazenoCelkem);
+
+        var druhy = ImportCsobCsvSluzba.ImportovatCsv(soubor, db);
+        Assert.Equal(0, druhy.ImportovanoPohybu);
+        Assert.Equal(2, druhy.PreskocenoDuplicit);
+    }
+
+    /// <summary>A statement with the wrong columns is refused before anything is written.</summary>
+    [Fact]
+    public void CsvSJinouHlavickouSeOdmitne()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        var soubor = Path.Combine(agenda.Slozka, "jiny.csv");
+        File.WriteAllLines(soubor, ["x", "datum;částka;měna"]);
+        Assert.Throws<InvalidDataException>(() => ImportCsobCsvSluzba.ImportovatCsv(soubor, db));
+        Assert.Empty(db.BankovniDoklady);
+    }
+}
