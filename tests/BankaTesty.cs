@@ -64,4 +64,39 @@ public class BankaTesty
         Assert.Throws<InvalidDataException>(() => ImportCsobCsvSluzba.ImportovatCsv(soubor, db));
         Assert.Empty(db.BankovniDoklady);
     }
+
+    private static string Camt(string konecnyZustatek) => $"""
+        <Document xmlns="urn:iso:std:iso:20022:tech:xsd:camt.053.001.02"><BkToCstmrStmt><Stmt>
+          <Acct><Id><IBAN>CZ6508000000192000145399</IBAN></Id><Ccy>CZK</Ccy></Acct>
+          <Bal><Tp><CdOrPrtry><Cd>OPBD</Cd></CdOrPrtry></Tp><Amt Ccy="CZK">1000.00</Amt><CdtDbtInd>CRDT</CdtDbtInd></Bal>
+          <Bal><Tp><CdOrPrtry><Cd>CLBD</Cd></CdOrPrtry></Tp><Amt Ccy="CZK">{konecnyZustatek}</Amt><CdtDbtInd>CRDT</CdtDbtInd></Bal>
+          <Ntry><Amt Ccy="CZK">500.00</Amt><CdtDbtInd>CRDT</CdtDbtInd><Sts>BOOK</Sts><BookgDt><Dt>2026-04-10</Dt></BookgDt></Ntry>
+        </Stmt></BkToCstmrStmt></Document>
+        """;
+
+    /// <summary>
+    /// A CAMT.053 statement is recognised and imported when its entries lead from the opening to the
+    /// closing balance, and refused when they do not.
+    /// </summary>
+    [Fact]
+    public void CamtVypisSeImportujeJenSeSouhlasnymZustatkem()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
+        {
+            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
+            db.SaveChanges();
+        }
+        var spatny = Path.Combine(agenda.Slozka, "spatny.xml");
+        File.WriteAllText(spatny, Camt("1550.00"));
+        Assert.Throws<InvalidDataException>(() => ImportBankovniXmlSluzba.ImportovatXml(spatny, db));
+
+        var dobry = Path.Combine(agenda.Slozka, "dobry.xml");
+        File.WriteAllText(dobry, Camt("1500.00"));
+        var vysledek = ImportBankovniXmlSluzba.ImportovatXml(dobry, db);
+        Assert.Equal("ISO 20022 CAMT.053 (XML)", vysledek.RozpoznanyFormat);
+        Assert.Equal(1, vysledek.ImportovanoPohybu);
+        Assert.Equal(500m, db.BankovniDoklady.Single().Castka);
+    }
 }
