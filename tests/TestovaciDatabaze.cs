@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Účetní.Databaze;
+using Účetní.Modely;
 using Účetní.Sluzby;
 
 namespace Účetní.Tests;
@@ -16,6 +17,37 @@ internal sealed class TestovaciDatabaze : IDisposable
             new SqliteConnectionStringBuilder { DataSource = Path.Combine(Slozka, "agenda.db"), Pooling = false }.ToString()).Options);
         db.Inicializovat(false);
         return db;
+    }
+
+    /// <summary>Own company as the supplier, saved once.</summary>
+    public static void PridatFirmu(UcetniDatabaze db)
+    {
+        db.MojeFirma.Add(new MojeFirma { Nazev = "Dodavatel s.r.o.", Ico = "27074358", CisloUctu = "123456789", KodBanky = "0800", Ulice = "Dlouhá 1", Mesto = "Brno", Psc = "60200" });
+        db.SaveChanges();
+    }
+
+    /// <summary>A saved issued invoice of a non-VAT payer with two items: 2 × 1 500 and 3 × 120,50.</summary>
+    public static VydanaFaktura PridatFakturu(UcetniDatabaze db, string cislo, decimal prvniCena = 1500m)
+    {
+        var faktura = new VydanaFaktura
+        {
+            CisloDokladu = cislo,
+            VariabilniSymbol = cislo,
+            DatumVystaveni = new DateTime(2026, 3, 2),
+            DatumSplatnosti = new DateTime(2026, 3, 16),
+            OdberatelNazev = "Odběratel Žluťoučký",
+            OdberatelIco = "25596641",
+            Polozky =
+            [
+                new PolozkaVydaneFaktury { Poradi = 1, Popis = "Oprava čerpadla", Mnozstvi = 2, CenaZaJednotkuBezDph = prvniCena },
+                new PolozkaVydaneFaktury { Poradi = 2, Popis = "Těsnění", Mnozstvi = 3, CenaZaJednotkuBezDph = 120.5m }
+            ]
+        };
+        foreach (var p in faktura.Polozky) { p.SazbaDph = 0; p.Prepocitat(false); }
+        faktura.CelkemBezDph = faktura.CelkemSDph = faktura.Polozky.Sum(p => p.CelkemSDph);
+        db.VydaneFaktury.Add(faktura);
+        db.SaveChanges();
+        return faktura;
     }
 
     /// <summary>

@@ -7,7 +7,7 @@ namespace Účetní.Tests;
 
 public class TiskTesty
 {
-    private static string TextPdf(byte[] pdf)
+    internal static string TextPdf(byte[] pdf)
     {
         using var dokument = PdfDocument.Open(pdf);
         // Czech number groups are separated by a no-break space, which the text layer gives back as
@@ -21,26 +21,8 @@ public class TiskTesty
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
-        db.MojeFirma.Add(new MojeFirma { Nazev = "Dodavatel s.r.o.", Ico = "12345678", CisloUctu = "123456789", KodBanky = "0800" });
-        db.SaveChanges();
-        var faktura = new VydanaFaktura
-        {
-            CisloDokladu = "20260042",
-            VariabilniSymbol = "20260042",
-            DatumVystaveni = new DateTime(2026, 3, 2),
-            DatumSplatnosti = new DateTime(2026, 3, 16),
-            OdberatelNazev = "Odběratel Žluťoučký",
-            OdberatelIco = "27074358",
-            Polozky =
-            [
-                new PolozkaVydaneFaktury { Poradi = 1, Popis = "Oprava čerpadla", Mnozstvi = 2, CenaZaJednotkuBezDph = 1500m },
-                new PolozkaVydaneFaktury { Poradi = 2, Popis = "Těsnění", Mnozstvi = 3, CenaZaJednotkuBezDph = 120.5m }
-            ]
-        };
-        foreach (var p in faktura.Polozky) { p.SazbaDph = 0; p.Prepocitat(false); }
-        faktura.CelkemBezDph = faktura.CelkemSDph = faktura.Polozky.Sum(p => p.CelkemSDph);
-        db.VydaneFaktury.Add(faktura);
-        db.SaveChanges();
+        TestovaciDatabaze.PridatFirmu(db);
+        var faktura = TestovaciDatabaze.PridatFakturu(db, "20260042");
 
         var text = TextPdf(PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, PdfTiskSluzba.VychoziSablona(db, "Faktura")));
 
