@@ -1,0 +1,75 @@
+using Účetní.Modely;
+using Účetní.Sluzby;
+using Xunit;
+
+namespace Účetní.Tests;
+
+public class ZaznamyTesty
+{
+    /// <summary>
+    /// An issued invoice prepared from a saved template, as the templates window and the reminders
+    /// do: the placeholders in the note and the items take the working date.
+    /// </summary>
+    [Fact]
+    public void FakturaZeVzoruDosadiZastupneSymboly()
+    {
+        var vzor = new VzorFaktury
+        {
+            Nazev = "Měsíční paušál",
+            DataJson = VzorFakturySluzba.Serializovat(new VydanaFaktura
+            {
+                OdberatelNazev = "Stálý zákazník",
+                Poznamka = "Servis za {MINULY_MESIC}",
+                Polozky = [new PolozkaVydaneFaktury { Popis = "Paušál {aktualni_ctvrtleti}", Mnozstvi = 1, CenaZaJednotkuBezDph = 900m }]
+            })
+        };
+
+        var faktura = PripominkySluzba.PripravitVydanouFakturuZeVzoru(vzor, new DateTime(2026, 1, 15));
+
+        Assert.Equal("Stálý zákazník", faktura.OdberatelNazev);
+        Assert.Equal("Servis za 12/2025", faktura.Poznamka);
+        Assert.Equal("Paušál Q1/2026", Assert.Single(faktura.Polozky).Popis);
+    }
+
+    /// <summary>
+    /// Number series hand out consecutive numbers and the preview does not use one up; the next
+    /// year starts its own series, takes the closing cash balance as its opening one and locks the
+    /// year before when asked.
+    /// </summary>
+    [Fact]
+    public void CiselneRadyANovyUcetniRok()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
+        {
+            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
+            db.SaveChanges();
+        }
+        Assert.Equal("20260001", CiselneRadySluzba.PridelitDalsiCislo(db, "VydanaFaktura", 2026));
+        Assert.Equal("20260002", CiselneRadySluzba.NahledDalsihoCisla(db, "VydanaFaktura", 2026));
+        Assert.Equal("20260002", CiselneRadySluzba.PridelitDalsiCislo(db, "VydanaFaktura", 2026));
+        db.PokladniDoklady.AddRange(
+            new PokladniDoklad { UcetniRok = 2026, CisloDokladu = "PP1", Smer = "Příjem", Castka = 800m, DatumUhrady = new DateTime(2026, 6, 1) },
+            new PokladniDoklad { UcetniRok = 2026, CisloDokladu = "PV1", Smer = "Výdej", Castka = 300m, DatumUhrady = new DateTime(2026, 6, 2) });
+        db.SaveChanges();
+
+        AgendaSluzba.ZalozitNovyUcetniRok(db, 2026, 2027, uzamknoutZdrojovyRok: true);
+
+        Assert.Equal(500m, AgendaSluzba.NacistAgenduProRok(db, 2027)!.PocatecniStavPokladna);
+        Assert.True(AgendaSluzba.JeRokUzamceny(db, 2026));
+        Assert.False(AgendaSluzba.JeRokUzamceny(db, 2027));
+        Assert.Equal("20270001", CiselneRadySluzba.PridelitDalsiCislo(db, "VydanaFaktura", 2027));
+        Assert.Throws<InvalidOperationException>(() => AgendaSluzba.ZalozitNovyUcetniRok(db, 2026, 2027, false));
+    }
+
+    /// <summary>A monthly reminder done on 31 January comes back at the end of February.</summary>
+    [Fact]
+    public void MesicniPripominkaSePosunePoSplneni()
+    {
+        var pripominka = new Pripominka { Opakovani = "Mesicne", DatumDalsihoPripomenuti = new DateTime(2026, 1, 31), Aktivni = true };
+        PripominkySluzba.PosunoutPoSplneni(pripominka, new DateTime(2026, 2, 2));
+        Assert.Equal(new DateTime(2026, 2, 28), pripominka.DatumDalsihoPripomenuti);
+        Assert.True(pripominka.Aktivni);
+    }
+}
