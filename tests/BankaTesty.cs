@@ -99,4 +99,33 @@ public class BankaTesty
         Assert.Equal(1, vysledek.ImportovanoPohybu);
         Assert.Equal(500m, db.BankovniDoklady.Single().Castka);
     }
+
+    /// <summary>
+    /// Received invoice saved after its payments, as its editor does: the outgoing bank payments
+    /// with its symbol are linked oldest first while they fit the amount due (600 and 400 of 1 000,
+    /// not the 500 between them), and the invoice counts as paid on the last date.
+    /// </summary>
+    [Fact]
+    public void PrijataFakturaSeSparujeSUhradamiKtereSeVejdou()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        PredkontaceSluzba.ZajistitVychoziPredkontace(db);
+        var vydaj = db.Predkontace.First(p => p.TypPohybu == "Vydej");
+        var den = new DateTime(2026, 5, 1);
+        db.BankovniDoklady.AddRange(
+            new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B1", Smer = "Výdaj", Castka = 600m, VariabilniSymbol = "0777", DatumUhrady = den },
+            new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B2", Smer = "Výdaj", Castka = 500m, VariabilniSymbol = "777", DatumUhrady = den.AddDays(1) },
+            new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B3", Smer = "Výdaj", Castka = 400m, VariabilniSymbol = "777", DatumUhrady = den.AddDays(2) });
+        var faktura = new PrijataFaktura { UcetniRok = 2026, CisloDokladu = "PF1", VariabilniSymbol = "777", CelkemSDph = 1000m, PredkontaceId = vydaj.Id };
+        db.PrijateFaktury.Add(faktura);
+        db.SaveChanges();
+
+        Assert.Equal(2, SparovaniUhradPrijateFakturySluzba.AutomatickySparovatPrijateFaktury(db, faktura));
+        db.SaveChanges();
+
+        Assert.Equal(1000m, faktura.UhrazenoCelkem);
+        Assert.Equal(den.AddDays(2), faktura.DatumUhrady);
+        Assert.Null(db.BankovniDoklady.Single(b => b.CisloDokladu == "B2").PrijataFakturaId);
+    }
 }
