@@ -72,4 +72,38 @@ public class ZaznamyTesty
         Assert.Equal(new DateTime(2026, 2, 28), pripominka.DatumDalsihoPripomenuti);
         Assert.True(pripominka.Aktivni);
     }
+
+    /// <summary>
+    /// Stock received on a new card, then a line of an issued invoice issued from it as the invoice
+    /// editor does on save: the card drops by the quantity, the line remembers its issue document
+    /// and cannot be issued twice, and more than is in stock is refused.
+    /// </summary>
+    [Fact]
+    public void VyskladneniPolozkyVydaneFaktury()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
+        {
+            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
+            db.SaveChanges();
+        }
+        var datum = new DateTime(2026, 3, 2);
+        SkladSluzba.NaskladnitPolozky(db, datum, null, "Dodavatel", "PF1", null,
+            [new SkladSluzba.PolozkaKNaskladneni(null, "CERP", "Čerpadlo", "ks", 5m, 1000m, 0)]);
+        var karta = db.SkladovePolozky.Single(k => k.Kod == "CERP");
+        var faktura = TestovaciDatabaze.PridatFakturu(db, "20260070");
+        var radek = faktura.Polozky[0];
+
+        SkladSluzba.VyskladnitPolozkuVydaneFaktury(db, datum, null, faktura.OdberatelNazev, faktura.CisloDokladu, faktura.Id, radek.Id, karta.Id, radek.Mnozstvi, radek.CenaZaJednotkuBezDph);
+
+        db.ChangeTracker.Clear();
+        Assert.Equal(3m, db.SkladovePolozky.Single(k => k.Id == karta.Id).MnozstviSkladem);
+        Assert.NotNull(db.PolozkyVydaneFaktury.Single(p => p.Id == radek.Id).VydejkaDokladId);
+        Assert.Throws<InvalidOperationException>(() => SkladSluzba.VyskladnitPolozkuVydaneFaktury(
+            db, datum, null, null, faktura.CisloDokladu, faktura.Id, radek.Id, karta.Id, radek.Mnozstvi, 1500m));
+        db.ChangeTracker.Clear();
+        Assert.Throws<InvalidOperationException>(() => SkladSluzba.VyskladnitPolozkuVydaneFaktury(
+            db, datum, null, null, faktura.CisloDokladu, faktura.Id, faktura.Polozky[1].Id, karta.Id, 10m, 100m));
+    }
 }
