@@ -70,4 +70,50 @@ public class TiskTesty
         Assert.Contains("PP20260001", text);
         Assert.Contains("Daňový základ: " + PdfTiskSluzba.Penize(1250m).Replace('\u00A0', ' '), text);
     }
+
+    /// <summary>An issued order printed with its default template shows the supplier and its items.</summary>
+    [Fact]
+    public void VydanaObjednavkaSeVytiskne()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        TestovaciDatabaze.PridatFirmu(db);
+        var objednavka = new VydanaObjednavka
+        {
+            UcetniRok = 2026, CisloDokladu = "VO2026-0004", DatumVystaveni = new DateTime(2026, 4, 1), DodavatelNazev = "Velkoobchod Šťastný",
+            Polozky = [new PolozkaVydaneObjednavky { Poradi = 1, Popis = "Kabel CYKY", Mnozstvi = 50, Jednotka = "m", CenaZaJednotkuBezDph = 35m }]
+        };
+        db.VydaneObjednavky.Add(objednavka);
+        db.SaveChanges();
+
+        var text = TextPdf(PdfTiskSluzba.GenerovatVydanouObjednavkuPdf(db, objednavka, PdfTiskSluzba.VychoziSablona(db, "VydanaObjednavka")));
+
+        Assert.Contains("VO2026-0004", text);
+        Assert.Contains("Velkoobchod Šťastný", text);
+        Assert.Contains("Kabel CYKY", text);
+    }
+
+    /// <summary>The tax papers for a year print the taxable income posted in the cash book.</summary>
+    [Fact]
+    public void DanovePodkladySeVytisknou()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        TestovaciDatabaze.PridatFirmu(db);
+        PredkontaceSluzba.ZajistitVychoziPredkontace(db);
+        var doklad = new PokladniDoklad
+        {
+            UcetniRok = 2026, CisloDokladu = "PP20260002", Smer = "Příjem", DatumUhrady = new DateTime(2026, 7, 1), Castka = 4321m,
+            Popis = "Tržba", PredkontaceId = db.Predkontace.First(p => p.TypPohybu == "Prijem" && p.JeDanovy).Id
+        };
+        db.PokladniDoklady.Add(doklad);
+        db.SaveChanges();
+        PenezniDenikSluzba.SynchronizovatPokladniDoklad(db, doklad);
+        db.SaveChanges();
+
+        var text = TextPdf(PdfTiskSluzba.GenerovatDanovePodkladyPdf(db, 2026));
+
+        Assert.Contains("2026", text);
+        Assert.Contains(PdfTiskSluzba.Penize(4321m).Replace('\u00A0', ' '), text);
+    }
 }
