@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore;
+using Účetní.Databaze;
 using Účetní.Modely;
 using Účetní.Sluzby;
 using Xunit;
@@ -105,5 +107,40 @@ public class ZaznamyTesty
         db.ChangeTracker.Clear();
         Assert.Throws<InvalidOperationException>(() => SkladSluzba.VyskladnitPolozkuVydaneFaktury(
             db, datum, null, null, faktura.CisloDokladu, faktura.Id, faktura.Polozky[1].Id, karta.Id, 10m, 100m));
+    }
+
+    /// <summary>
+    /// Contacts sharing an ID are found as one group (a contact already grouped is not reported
+    /// again for its phone); merging fills the main contact's blanks, moves the issued invoice over
+    /// and removes the duplicate.
+    /// </summary>
+    [Fact]
+    public void DuplicitniKontaktySeNajdouASlouci()
+    {
+        using var agenda = new TestovaciDatabaze();
+        agenda.ZalozitAgendu();
+        int hlavniId, duplicitaId;
+        using (var db = new UcetniDatabaze())
+        {
+            db.Inicializovat(false);
+            var hlavni = new Kontakt { Nazev = "Firma a.s.", Ico = "25596641" };
+            var duplicita = new Kontakt { Nazev = "FIRMA, a.s.", Ico = " 25596641 ", Telefon = "777 123 456" };
+            var jiny = new Kontakt { Nazev = "Jiná", Ico = "27074358", Telefon = "777-123-456" };
+            db.Adresar.AddRange(hlavni, duplicita, jiny);
+            db.SaveChanges();
+            db.VydaneFaktury.Add(new VydanaFaktura { CisloDokladu = "20260099", KontaktId = duplicita.Id });
+            db.SaveChanges();
+            var skupiny = DuplicitySpravce.NajitDuplicity(db.Adresar.ToList());
+            var skupina = Assert.Single(skupiny);
+            Assert.Equal("Shodné IČO", skupina.KriteriumShody);
+            (hlavniId, duplicitaId) = (hlavni.Id, duplicita.Id);
+        }
+
+        DuplicitySpravce.SloucitKontakty(hlavniId, duplicitaId);
+
+        using var kontrola = new UcetniDatabaze();
+        Assert.Null(kontrola.Adresar.AsNoTracking().SingleOrDefault(k => k.Id == duplicitaId));
+        Assert.Equal("777 123 456", kontrola.Adresar.AsNoTracking().Single(k => k.Id == hlavniId).Telefon);
+        Assert.Equal(hlavniId, kontrola.VydaneFaktury.AsNoTracking().Single().KontaktId);
     }
 }
