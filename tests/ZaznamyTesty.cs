@@ -143,4 +143,38 @@ public class ZaznamyTesty
         Assert.Equal("777 123 456", kontrola.Adresar.AsNoTracking().Single(k => k.Id == hlavniId).Telefon);
         Assert.Equal(hlavniId, kontrola.VydaneFaktury.AsNoTracking().Single().KontaktId);
     }
+
+    /// <summary>
+    /// The statistics window's overview of a year: taxable income from the cash book by month, and
+    /// what is still unpaid and overdue on the issued invoices at the given day.
+    /// </summary>
+    [Fact]
+    public void PrehledAgendyZaRok()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        PredkontaceSluzba.ZajistitVychoziPredkontace(db);
+        var doklad = new PokladniDoklad
+        {
+            UcetniRok = 2026, CisloDokladu = "PP9", Smer = "Příjem", DatumUhrady = new DateTime(2026, 5, 20), Castka = 800m,
+            PredkontaceId = db.Predkontace.First(p => p.TypPohybu == "Prijem" && p.JeDanovy).Id
+        };
+        db.PokladniDoklady.Add(doklad);
+        db.VydaneFaktury.AddRange(
+            new VydanaFaktura { UcetniRok = 2026, CisloDokladu = "V1", CelkemSDph = 1000m, DatumSplatnosti = new DateTime(2026, 3, 1) },
+            new VydanaFaktura { UcetniRok = 2026, CisloDokladu = "V2", CelkemSDph = 700m, UhrazenoCelkem = 700m, DatumSplatnosti = new DateTime(2026, 3, 1) },
+            new VydanaFaktura { UcetniRok = 2026, CisloDokladu = "V3", CelkemSDph = 300m, DatumSplatnosti = new DateTime(2026, 8, 1) });
+        db.SaveChanges();
+        PenezniDenikSluzba.SynchronizovatPokladniDoklad(db, doklad);
+        db.SaveChanges();
+
+        var prehled = StatistikySluzba.Nacist(db, 2026, new DateTime(2026, 6, 30));
+
+        Assert.Equal(800m, prehled.DanovePrijmy);
+        Assert.Equal(800m, prehled.Mesice[4].DanovePrijmy);
+        Assert.Equal(800m, prehled.ZustatekPokladna);
+        Assert.Equal(1300m, prehled.VydaneZbyvaUhradit);
+        Assert.Equal(1, prehled.VydanePoSplatnostiPocet);
+        Assert.Equal(1000m, prehled.VydanePoSplatnostiCastka);
+    }
 }
