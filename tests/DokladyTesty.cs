@@ -83,4 +83,23 @@ public class DokladyTesty
         Assert.Contains("X-VS:20260003", spayd);
         Assert.Throws<ArgumentException>(() => SpaydQrSluzba.SestavitSpaydRetezec("CZ6508000000192000145398", 1210m, "1"));
     }
+
+    /// <summary>
+    /// A password-protected backup archive opens with the same password and company key, and a
+    /// wrong password or a changed byte fails the check instead of giving data.
+    /// </summary>
+    [Fact]
+    public void SifrovanyArchivZalohy()
+    {
+        var obsah = new byte[] { 0x50, 0x4B, 3, 4, 10, 20, 30, 40, 50 };
+        using var archiv = new MemoryStream();
+        SifrovanyArchiv.Zapsat(new MemoryStream(obsah), archiv, "Heslo-2026", false, "klic-z-ico");
+        var bajty = archiv.ToArray();
+
+        using (var otevreny = SifrovanyArchiv.Otevrit(new MemoryStream(bajty), "Heslo-2026", "klic-z-ico"))
+            Assert.Equal(obsah, otevreny.ToArray());
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => SifrovanyArchiv.Otevrit(new MemoryStream(bajty), "Jine-heslo", "klic-z-ico"));
+        bajty[^1] ^= 1;
+        Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => SifrovanyArchiv.Otevrit(new MemoryStream(bajty), "Heslo-2026", "klic-z-ico"));
+    }
 }
