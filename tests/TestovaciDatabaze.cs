@@ -22,7 +22,7 @@ internal sealed class TestovaciDatabaze : IDisposable
     /// <summary>Own company as the supplier, saved once.</summary>
     public static void PridatFirmu(UcetniDatabaze db)
     {
-        db.MojeFirma.Add(new MojeFirma { Nazev = "Dodavatel s.r.o.", Ico = "27074358", CisloUctu = "123456789", KodBanky = "0800", Ulice = "Dlouhá 1", Mesto = "Brno", Psc = "60200" });
+        db.MojeFirma.Add(new MojeFirma { Nazev = "Dodavatel s.r.o.", Ico = "27074358", CisloUctu = "123456789", KodBanky = "0800", Iban = "CZ6508000000192000145399", Ulice = "Dlouhá 1", Mesto = "Brno", Psc = "60200" });
         db.SaveChanges();
     }
 

@@ -15,7 +15,10 @@ public class TiskTesty
         return string.Join("\n", dokument.GetPages().Select(s => s.Text)).Replace('\u00A0', ' ');
     }
 
-    /// <summary>An issued invoice printed as the invoice list prints it: default template, two items.</summary>
+    /// <summary>
+    /// An issued invoice printed as the invoice list prints it: default template, two items and the
+    /// QR payment image for the company's IBAN.
+    /// </summary>
     [Fact]
     public void VydanaFakturaSeDvemaPolozkamiSeVytiskne()
     {
@@ -24,7 +27,10 @@ public class TiskTesty
         TestovaciDatabaze.PridatFirmu(db);
         var faktura = TestovaciDatabaze.PridatFakturu(db, "20260042");
 
-        var text = TextPdf(PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, PdfTiskSluzba.VychoziSablona(db, "Faktura")));
+        var pdf = PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, PdfTiskSluzba.VychoziSablona(db, "Faktura"));
+        var text = TextPdf(pdf);
+        using (var dokument = PdfDocument.Open(pdf))
+            Assert.NotEmpty(dokument.GetPage(1).GetImages());
 
         Assert.Contains("20260042", text);
         Assert.Contains("Odběratel Žluťoučký", text);

@@ -127,7 +127,7 @@ public static partial class PdfTiskSluzba
                     if (poznamkaTexty.Count > 0) c.Item().PaddingTop(12).Text(string.Join("\n", poznamkaTexty)).FontColor("#475569");
                     // This covers both the under-customer case and the two under-table positions.
                     // The QR is right-aligned only for "PodTabulkouVpravo".
-                    if (qrPodOdberatelem || (qr != null && s.PoziceQrKodu.StartsWith("PodTabulku")))
+                    if (qrPodOdberatelem || (qr != null && s.PoziceQrKodu.StartsWith("PodTabulkou")))
                         c.Item().PaddingTop(10).AlignLeft().Width(s.VelikostQrKodu).Element(cell => VykreslitQr(cell, qr!, s, s.PoziceQrKodu == "PodTabulkouVpravo"));
                     // The signature row splits into two equal columns, with the supplier's
                     // stamp-and-signature line left and the customer's line right.

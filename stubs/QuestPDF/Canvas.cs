@@ -50,8 +50,25 @@ namespace QuestPDF.Elements
 
         public static (double Width, double Height) ImageSize(byte[] data)
         {
-            using var image = XImage.FromStream(new MemoryStream(data));
+            using var image = OpenImage(data);
             return (Math.Max(1, image.PointWidth), Math.Max(1, image.PointHeight));
+        }
+
+        /// <summary>
+        /// PDFsharp's own decoder reads only some PNG forms (not, for example, the palette PNG of a
+        /// QR code); anything it refuses is re-encoded as 32-bit PNG through SkiaSharp, which the
+        /// page-image renderer brings along.
+        /// </summary>
+        private static XImage OpenImage(byte[] data)
+        {
+            try { return XImage.FromStream(new MemoryStream(data)); }
+            catch (InvalidOperationException)
+            {
+                using var bitmap = SkiaSharp.SKBitmap.Decode(data) ?? throw new InvalidOperationException("Unsupported image format.");
+                using var rgba = bitmap.Copy(SkiaSharp.SKColorType.Rgba8888);
+                using var encoded = SkiaSharp.SKImage.FromBitmap(rgba).Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+                return XImage.FromStream(new MemoryStream(encoded.ToArray()));
+            }
         }
 
         public static XColor Color(string? hex)
@@ -73,7 +90,7 @@ namespace QuestPDF.Elements
 
         public void Image(byte[] data, double x, double y, double w, double h)
         {
-            using var image = XImage.FromStream(new MemoryStream(data));
+            using var image = OpenImage(data);
             _g.DrawImage(image, x, y, w, h);
         }
     }
