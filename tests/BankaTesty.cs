@@ -128,4 +128,42 @@ public class BankaTesty
         Assert.Equal(den.AddDays(2), faktura.DatumUhrady);
         Assert.Null(db.BankovniDoklady.Single(b => b.CisloDokladu == "B2").PrijataFakturaId);
     }
+
+    /// <summary>
+    /// A bank fee posted with the system posting type gets the fee pre-posting and a cash-book
+    /// expense; a type for the other direction is refused, and a batch with one unsuitable movement
+    /// changes none of them.
+    /// </summary>
+    [Fact]
+    public void ZauctovaniBankovnihoPohybu()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
+        {
+            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
+            db.SaveChanges();
+        }
+        PredkontaceSluzba.ZajistitVychoziPredkontace(db);
+        var poplatek = new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B1", Smer = "Výdaj", Castka = 45m, DatumUhrady = new DateTime(2026, 3, 31) };
+        var prijem = new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B2", Smer = "Příjem", Castka = 100m, DatumUhrady = new DateTime(2026, 3, 31) };
+        db.BankovniDoklady.AddRange(poplatek, prijem);
+        db.SaveChanges();
+        var typPoplatku = db.TypyZauctovaniBanky.Single(t => t.Nazev == "Bankovní poplatek");
+
+        ZauctovaniBankovnihoPohybuSluzba.Zauctovat(db, poplatek.Id, typPoplatku.Id);
+
+        Assert.Equal(db.Predkontace.Single(p => p.Zkratka == "BANK-POPL").Id, poplatek.PredkontaceId);
+        var zaznam = db.PenezniDenikZaznamy.Single(z => z.BankovniDokladId == poplatek.Id);
+        Assert.Equal("Vydej", zaznam.Smer);
+        Assert.Equal(45m, zaznam.Castka);
+        Assert.Throws<InvalidOperationException>(() => ZauctovaniBankovnihoPohybuSluzba.Zauctovat(db, prijem.Id, typPoplatku.Id));
+
+        var vydaj = db.Predkontace.First(p => p.TypPohybu == "Vydej" && p.Aktivni && p.Zkratka != "BANK-POPL");
+        Assert.Throws<InvalidOperationException>(() =>
+            ZauctovaniBankovnihoPohybuSluzba.ZauctovatHromadneSPredkontaci(db, [poplatek.Id, prijem.Id], vydaj.Id));
+        db.ChangeTracker.Clear();
+        Assert.Null(db.BankovniDoklady.Single(b => b.Id == prijem.Id).PredkontaceId);
+        Assert.NotEqual(vydaj.Id, db.BankovniDoklady.Single(b => b.Id == poplatek.Id).PredkontaceId);
+    }
 }
