@@ -20,11 +20,7 @@ public class BankaTesty
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
-        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
-        {
-            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
-            db.SaveChanges();
-        }
+        TestovaciDatabaze.ZalozitRok2026(db);
         PredkontaceSluzba.ZajistitVychoziPredkontace(db);
         db.VydaneFaktury.Add(new VydanaFaktura
         {
@@ -83,11 +79,7 @@ public class BankaTesty
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
-        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
-        {
-            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
-            db.SaveChanges();
-        }
+        TestovaciDatabaze.ZalozitRok2026(db);
         var spatny = Path.Combine(agenda.Slozka, "spatny.xml");
         File.WriteAllText(spatny, Camt("1550.00"));
         Assert.Throws<InvalidDataException>(() => ImportBankovniXmlSluzba.ImportovatXml(spatny, db));
@@ -139,11 +131,7 @@ public class BankaTesty
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
-        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
-        {
-            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
-            db.SaveChanges();
-        }
+        TestovaciDatabaze.ZalozitRok2026(db);
         PredkontaceSluzba.ZajistitVychoziPredkontace(db);
         var poplatek = new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B1", Smer = "Výdaj", Castka = 45m, DatumUhrady = new DateTime(2026, 3, 31) };
         var prijem = new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B2", Smer = "Příjem", Castka = 100m, DatumUhrady = new DateTime(2026, 3, 31) };

@@ -19,6 +19,14 @@ internal sealed class TestovaciDatabaze : IDisposable
         return db;
     }
 
+    /// <summary>The accounting year 2026 with default settings, unless initialisation already made it.</summary>
+    public static void ZalozitRok2026(UcetniDatabaze db)
+    {
+        if (db.NastaveniAgendy.Any(a => a.UcetniRok == 2026)) return;
+        db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
+        db.SaveChanges();
+    }
+
     /// <summary>Own company as the supplier, saved once.</summary>
     public static void PridatFirmu(UcetniDatabaze db)
     {

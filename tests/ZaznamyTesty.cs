@@ -43,11 +43,7 @@ public class ZaznamyTesty
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
-        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
-        {
-            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
-            db.SaveChanges();
-        }
+        TestovaciDatabaze.ZalozitRok2026(db);
         Assert.Equal("20260001", CiselneRadySluzba.PridelitDalsiCislo(db, "VydanaFaktura", 2026));
         Assert.Equal("20260002", CiselneRadySluzba.NahledDalsihoCisla(db, "VydanaFaktura", 2026));
         Assert.Equal("20260002", CiselneRadySluzba.PridelitDalsiCislo(db, "VydanaFaktura", 2026));
@@ -85,11 +81,7 @@ public class ZaznamyTesty
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
-        if (!db.NastaveniAgendy.Any(a => a.UcetniRok == 2026))
-        {
-            db.NastaveniAgendy.Add(new NastaveniAgendy { UcetniRok = 2026 });
-            db.SaveChanges();
-        }
+        TestovaciDatabaze.ZalozitRok2026(db);
         var datum = new DateTime(2026, 3, 2);
         SkladSluzba.NaskladnitPolozky(db, datum, null, "Dodavatel", "PF1", null,
             [new SkladSluzba.PolozkaKNaskladneni(null, "CERP", "Čerpadlo", "ks", 5m, 1000m, 0)]);

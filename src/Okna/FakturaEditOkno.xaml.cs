@@ -9,7 +9,6 @@
  * as done, writes the invoice, re-posts linked journal rows when the pre-posting rule changed, and
  * issues stock for item lines tied to a stock card and not issued yet.
  */
-using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Účetní.Databaze;
 using System.Windows;
@@ -286,33 +285,11 @@ public partial class FakturaEditOkno : Window
 
     private void TxtCelkovaSleva_TextChanged(object sender, TextChangedEventArgs e) { if (_pripraveno) PreroctetSouhrn(); }
 
-    /// <summary>
-    /// Recalculates every item, applies the overall discount (above 0 up to 100 %) to the sums and
-    /// stores the rounded totals in _data.
-    /// </summary>
+    /// <summary>Recomputes the totals kept in _data the way the template editor does, and shows them.</summary>
     private void PreroctetSouhrn()
     {
         if (TxtCelkovaSleva == null || TxtCelkemBezDph == null) return;
-        decimal celkemBezDph = 0, celkemDph = 0, celkemSDph = 0;
-        foreach (var p in _data.Polozky)
-        {
-            if (!_data.VystavenoPlatcemDph) p.SazbaDph = 0;
-            p.Prepocitat(_data.VystavenoPlatcemDph);
-            celkemBezDph += p.CelkemBezDph;
-            celkemDph += p.CastkaDph;
-            celkemSDph += p.CelkemSDph;
-        }
-        if (decimal.TryParse(TxtCelkovaSleva.Text.Replace(".", ","), NumberStyles.Number, CultureInfo.GetCultureInfo("cs-CZ"), out var slevaProcenta)
-            && slevaProcenta > 0 && slevaProcenta <= 100)
-        {
-            var pomer = (100m - slevaProcenta) / 100m;
-            celkemBezDph *= pomer;
-            celkemDph *= pomer;
-            celkemSDph *= pomer;
-        }
-        _data.CelkemBezDph = Math.Round(celkemBezDph, 2, MidpointRounding.AwayFromZero);
-        _data.CelkemDph = Math.Round(celkemDph, 2, MidpointRounding.AwayFromZero);
-        _data.CelkemSDph = Math.Round(celkemSDph, 2, MidpointRounding.AwayFromZero);
+        VzorVydaneFakturyEditOkno.SpocitatSouhrn(_data, TxtCelkovaSleva.Text);
         TxtCelkemBezDph.Text = _data.CelkemBezDph.ToString("N2");
         TxtCelkemDph.Text = _data.CelkemDph.ToString("N2");
         TxtCelkemSDph.Text = _data.CelkemSDph.ToString("N2");

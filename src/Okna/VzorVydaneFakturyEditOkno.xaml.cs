@@ -410,12 +410,24 @@ public partial class VzorVydaneFakturyEditOkno : Window
     {
         // Guards against calls made before the named controls exist.
         if (TxtCelkovaSleva == null || TxtCelkemBezDph == null) return;
+        SpocitatSouhrn(_data, TxtCelkovaSleva.Text);
+        TxtCelkemBezDph.Text = _data.CelkemBezDph.ToString("N2");
+        TxtCelkemDph.Text = _data.CelkemDph.ToString("N2");
+        TxtCelkemSDph.Text = _data.CelkemSDph.ToString("N2");
+    }
+
+    /// <summary>
+    /// Shared with the invoice editor: recalculates the items of the document and stores its
+    /// rounded totals after the overall discount given as text.
+    /// </summary>
+    internal static void SpocitatSouhrn(VydanaFaktura data, string sleva)
+    {
         decimal celkemBezDph = 0, celkemDph = 0, celkemSDph = 0;
-        foreach (var p in _data.Polozky)
+        foreach (var p in data.Polozky)
         {
             // Without the VAT-payer flag, every item's rate is reset to 0 before recalculation.
-            if (!_data.VystavenoPlatcemDph) p.SazbaDph = 0;
-            p.Prepocitat(_data.VystavenoPlatcemDph);
+            if (!data.VystavenoPlatcemDph) p.SazbaDph = 0;
+            p.Prepocitat(data.VystavenoPlatcemDph);
             celkemBezDph += p.CelkemBezDph;
             celkemDph += p.CastkaDph;
             celkemSDph += p.CelkemSDph;
@@ -423,7 +435,7 @@ public partial class VzorVydaneFakturyEditOkno : Window
         // Dots become commas so that "12.5" is accepted as "12,5" when the current culture uses a
         // decimal comma. Values outside the range above 0 up to 100, or text that fails to parse,
         // apply no discount.
-        if (decimal.TryParse(TxtCelkovaSleva.Text.Replace(".", ","), out var slevaProcenta)
+        if (decimal.TryParse(sleva.Replace(".", ","), out var slevaProcenta)
             && slevaProcenta > 0 && slevaProcenta <= 100)
         {
             // The discount scales all three totals before rounding. For example, totals of 1000
@@ -433,12 +445,9 @@ public partial class VzorVydaneFakturyEditOkno : Window
             celkemDph *= pomer;
             celkemSDph *= pomer;
         }
-        _data.CelkemBezDph = Math.Round(celkemBezDph, 2, MidpointRounding.AwayFromZero);
-        _data.CelkemDph = Math.Round(celkemDph, 2, MidpointRounding.AwayFromZero);
-        _data.CelkemSDph = Math.Round(celkemSDph, 2, MidpointRounding.AwayFromZero);
-        TxtCelkemBezDph.Text = _data.CelkemBezDph.ToString("N2");
-        TxtCelkemDph.Text = _data.CelkemDph.ToString("N2");
-        TxtCelkemSDph.Text = _data.CelkemSDph.ToString("N2");
+        data.CelkemBezDph = Math.Round(celkemBezDph, 2, MidpointRounding.AwayFromZero);
+        data.CelkemDph = Math.Round(celkemDph, 2, MidpointRounding.AwayFromZero);
+        data.CelkemSDph = Math.Round(celkemSDph, 2, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>
