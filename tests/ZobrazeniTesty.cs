@@ -16,4 +16,13 @@ public class ZobrazeniTesty
         var klice = ctenar.Cast<DictionaryEntry>().Select(z => (string)z.Key).ToList();
         Assert.Contains("ovladaciprvky/stylfiltrudokladu.baml", klice);
     }
+
+    /// <summary>MainWindow's help opens the file NapovedaSluzba finds beside the program.</summary>
+    [Fact]
+    public void NapovedaJeVedleProgramu()
+    {
+        var cesta = Sluzby.NapovedaSluzba.NajitSouborNapovedy();
+        Assert.Equal(Sluzby.NapovedaSluzba.OcekavanaCestaNapovedy, cesta);
+        Assert.Contains("Vydané faktury", File.ReadAllText(cesta!));
+    }
 }

@@ -82,8 +82,10 @@ internal static class PrvniSpusteniSluzba
         if (!string.IsNullOrWhiteSpace(hodnota)) { string existujici; try { existujici = SifrovaniDatabazeSluzba.NormalizovatIco(hodnota); } catch (ArgumentException ex) { throw new InvalidDataException("Databáze obsahuje neplatné IČO firmy; obsah nebyl změněn.", ex); } if (!string.Equals(existujici, ico, StringComparison.Ordinal)) throw new InvalidDataException("IČO neodpovídá údajům firmy v obnovené databázi; obsah nebyl změněn."); return; }
         overeni = SifrovaniDatabazeSluzba.VytvoritSpojeni(cesta, klic, false); using UcetniDatabaze ukladani = new(new DbContextOptionsBuilder<UcetniDatabaze>().UseSqlite(overeni.ToString()).Options);
         Modely.MojeFirma? firma = ukladani.MojeFirma.OrderBy(f => f.Id).FirstOrDefault();
-        if (firma is null) { ukladani.MojeFirma.Add(new Modely.MojeFirma { Ico = ico }); ukladani.SaveChanges(); return; }
         ukladani.Database.OpenConnection();
+        // The new file's first row goes in through plain SQL: SaveChanges would compare it with the
+        // IČO of the agenda that is open now and refuse it.
+        if (firma is null) { try { using var vlozeni = ukladani.Database.GetDbConnection().CreateCommand(); vlozeni.CommandText = "INSERT INTO MojeFirma (Nazev, Ico, JeCvicnaAgenda, JePlatceDph, Ulice, Mesto, Psc, VychoziSplatnostDny, VychoziSazbaDph) VALUES ('', $ico, 0, 0, '', '', '', 14, 21)"; vlozeni.Parameters.Add(new SqliteParameter("$ico", ico)); vlozeni.ExecuteNonQuery(); } finally { ukladani.Database.CloseConnection(); } return; }
         // The WHERE clause writes only into an empty or whitespace-only value, so a number that
         // appears in the meantime is never overwritten; anything other than exactly one affected
         // row is treated as failure.

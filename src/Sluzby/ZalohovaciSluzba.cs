@@ -590,10 +590,10 @@ namespace Účetní.Sluzby
         }
 
         /// <summary>
-        /// Builds a new encrypted database at cil from a complete backup. The key must be non-empty
-        /// and is tried on an in-memory connection before any file is touched. Work happens in a
-        /// private temporary folder, the result is published only after integrity checks, and the
-        /// method returns an empty string because no safety copy is made.
+        /// Builds a new encrypted database at cil from a complete backup. The key must be non-empty;
+        /// an in-memory connection checks the encryption provider before any file is touched. Work
+        /// happens in a private temporary folder, the result is published only after integrity
+        /// checks, and the method returns an empty string because no safety copy is made.
         /// </summary>
         internal static string ObnovitKompletniZalohuDoNoveDatabaze(string cestaZalohy, string heslo, string cil, string klicDatabaze)
         {
@@ -602,11 +602,10 @@ namespace Účetní.Sluzby
             var overeni = new SqliteConnectionStringBuilder
             {
                 DataSource = ":memory:",
-                Password = klicDatabaze,
                 Pooling = false
             };
-            // A keyed in-memory connection with pooling off lets encryption support be checked
-            // without creating any file.
+            // An in-memory connection with pooling off lets encryption support be checked without
+            // creating any file (the provider sets no key on an in-memory database).
             using (var kontroler = new SqliteConnection(overeni.ToString()))
             {
                 kontroler.Open();
@@ -836,13 +835,6 @@ namespace Účetní.Sluzby
         }
 
         /// <summary>
-        /// Copies the database through the backup API into the zálohy folder beside it, under a
-        /// name made of the current time and a GUID, e.g.
-        /// ucetni_pred_obnovou_&lt;time&gt;_&lt;guid&gt;.dbs when a key is given. The copy goes to
-        /// a .tmp file moved into place without overwrite, so only a complete copy ever carries the
-        /// final name.
-        /// </summary>
-        /// <summary>
         /// Moves a finished database file to its final path. The target and its side files must not
         /// exist yet, so an existing agenda is never replaced.
         /// </summary>
@@ -858,6 +850,13 @@ namespace Účetní.Sluzby
             File.Move(zdroj, cil, false);
         }
 
+        /// <summary>
+        /// Copies the database through the backup API into the zálohy folder beside it, under a
+        /// name made of the current time and a GUID, e.g.
+        /// ucetni_pred_obnovou_&lt;time&gt;_&lt;guid&gt;.dbs when a key is given. The copy goes to
+        /// a .tmp file moved into place without overwrite, so only a complete copy ever carries the
+        /// final name.
+        /// </summary>
         private static string VytvoritPojistnouZalohuPredObnovou(string zdroj, string? klicDatabaze)
         {
             // Původní databáze bezprostředně před zápisem hotové obnovy. Pokud by po ní další krok selhal,
