@@ -28,47 +28,41 @@ public class DokladyTesty
         Assert.Equal(2, prijata.Polozky.Count);
     }
 
-    /// <summary>A received invoice PDF with a text layer is read from that layer, without OCR.</summary>
+    /// <summary>
+    /// Received invoice PDFs printed by the program are read from their text layer, without OCR,
+    /// line by line: the supplier's ID is found, and a rule learnt from the first invoice reads the
+    /// next one's total and due date.
+    /// </summary>
     [Fact]
     public async Task PdfFakturySeCteZTextoveVrstvy()
     {
         using var agenda = new TestovaciDatabaze();
         using var db = agenda.Otevrit();
         TestovaciDatabaze.PridatFirmu(db);
-        var soubor = Path.Combine(agenda.Slozka, "faktura.pdf");
-        File.WriteAllBytes(soubor, PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, TestovaciDatabaze.PridatFakturu(db, "20260061"), PdfTiskSluzba.VychoziSablona(db, "Faktura")));
+        var sablona = PdfTiskSluzba.VychoziSablona(db, "Faktura");
+        async Task<string> Precist(Modely.VydanaFaktura faktura)
+        {
+            var soubor = Path.Combine(agenda.Slozka, faktura.CisloDokladu + ".pdf");
+            File.WriteAllBytes(soubor, PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, sablona));
+            var vysledek = await OcrPdfFakturySluzba.NacistText(soubor);
+            Assert.False(vysledek.PouzitoOcr);
+            return vysledek.Text;
+        }
+        var prvni = await Precist(TestovaciDatabaze.PridatFakturu(db, "20260061"));
+        var dalsi = TestovaciDatabaze.PridatFakturu(db, "20260062", 2000m);
+        dalsi.DatumSplatnosti = new DateTime(2026, 3, 30);
+        db.SaveChanges();
+        var druhy = await Precist(dalsi);
 
-        var vysledek = await OcrPdfFakturySluzba.NacistText(soubor);
-
-        Assert.False(vysledek.PouzitoOcr);
-        Assert.Contains("20260061", vysledek.Text);
-        Assert.Contains("Oprava čerpadla", vysledek.Text);
-    }
-
-    private static string TextFaktury(string cislo, string splatnost, string celkem) =>
-        $"Dodavatel s.r.o.\nIČO: 27074358\nFaktura číslo: {cislo}\nVariabilní symbol: {cislo.Replace("FV-", "")}\n" +
-        $"Datum vystavení: 02.03.2026\nDatum splatnosti: {splatnost}\nCelkem k úhradě: {celkem} Kč";
-
-    /// <summary>
-    /// The rule learnt from one confirmed invoice of a supplier finds number, symbol, due date and
-    /// total on the supplier's next invoice, and the supplier's ID is found beside the own one.
-    /// </summary>
-    [Fact]
-    public void PravidloNauceneZPrvniFakturyPrecteDalsi()
-    {
-        using var agenda = new TestovaciDatabaze();
-        using var db = agenda.Otevrit();
-        var prvni = TextFaktury("FV-2026015", "16.03.2026", "3 361,50") + "\nOdběratel IČO: 25596641";
+        Assert.Contains("Oprava čerpadla", prvni);
         Assert.Equal("27074358", IdentifikaceDodavateleSluzba.NajitIco(prvni, "25596641"));
         var pravidlo = UceniRozpoznaniFakturSluzba.NaucitPravidlo(db, null, "27074358", "Dodavatel s.r.o.", null, "Převodem", null,
-            "FV-2026015", "2026015", new DateTime(2026, 3, 2), new DateTime(2026, 3, 16), 3361.50m, 3361.50m, prvni);
-
-        var vysledek = UceniRozpoznaniFakturSluzba.AplikovatPravidlo(pravidlo, TextFaktury("FV-2026016", "20.03.2026", "12 000,00"));
-
-        Assert.Equal("FV-2026016", vysledek.CisloDokladu);
-        Assert.Equal("2026016", vysledek.VariabilniSymbol);
-        Assert.Equal(new DateTime(2026, 3, 20), vysledek.DatumSplatnosti);
-        Assert.Equal(12000m, vysledek.CelkemSDph);
+            "20260061", "20260061", new DateTime(2026, 3, 2), new DateTime(2026, 3, 16), 3361.50m, 3361.50m, prvni);
+        var precteno = UceniRozpoznaniFakturSluzba.AplikovatPravidlo(pravidlo, druhy);
+        Assert.Equal("20260062", precteno.CisloDokladu);
+        Assert.Equal("20260062", precteno.VariabilniSymbol);
+        Assert.Equal(4361.50m, precteno.CelkemSDph);
+        Assert.Equal(new DateTime(2026, 3, 30), precteno.DatumSplatnosti);
     }
 
     /// <summary>The QR payment string carries account, amount, currency and symbol; a bad IBAN is refused.</summary>

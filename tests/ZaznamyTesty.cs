@@ -34,6 +34,69 @@ public class ZaznamyTesty
     }
 
     /// <summary>
+    /// The invoice editor reads the overall discount back from the stored totals when it opens an
+    /// invoice, so the recalculation on opening and saving keeps the discounted total.
+    /// </summary>
+    [Fact]
+    public void UpravaFakturySeSlevouZachovaCelkem()
+    {
+        var faktura = new VydanaFaktura
+        {
+            Polozky =
+            [
+                new PolozkaVydaneFaktury { Popis = "Oprava", Mnozstvi = 2, CenaZaJednotkuBezDph = 1500m },
+                new PolozkaVydaneFaktury { Popis = "Díly", Mnozstvi = 4, CenaZaJednotkuBezDph = 215m }
+            ]
+        };
+        VzorFakturySluzba.SpocitatSouhrn(faktura, "10");
+        Assert.Equal(3474m, faktura.CelkemSDph);
+
+        var sleva = VzorFakturySluzba.SlevaZUlozenychSouctu(faktura);
+        VzorFakturySluzba.SpocitatSouhrn(faktura, sleva ?? string.Empty);
+
+        Assert.Equal("10", sleva);
+        Assert.Equal(3474m, faktura.CelkemSDph);
+    }
+
+    /// <summary>
+    /// "Uložit fakturu jako vzor" stores the whole invoice; a new invoice from that template keeps
+    /// the discount but gets no number, variable symbol or reminders of the old one.
+    /// </summary>
+    [Fact]
+    public void FakturaZeVzoruUlozenehoZFakturyMaVlastniUdaje()
+    {
+        var puvodni = new VydanaFaktura
+        {
+            Id = 7,
+            CisloDokladu = "20260001",
+            VariabilniSymbol = "20260001",
+            PocetUpominek = 2,
+            DatumPosledniUpominky = new DateTime(2026, 4, 1),
+            UhrazenoCelkem = 100m,
+            Polozky =
+            [
+                new PolozkaVydaneFaktury { Id = 3, Popis = "Práce", Mnozstvi = 2, CenaZaJednotkuBezDph = 1000m },
+                new PolozkaVydaneFaktury { Id = 4, Popis = "Doprava", Mnozstvi = 1, CenaZaJednotkuBezDph = 500m }
+            ]
+        };
+        VzorFakturySluzba.SpocitatSouhrn(puvodni, "5");
+        var vzor = new VzorFaktury { Nazev = "Faktura – Stálý zákazník", DataJson = VzorFakturySluzba.Serializovat(puvodni) };
+
+        var nova = PripominkySluzba.PripravitVydanouFakturuZeVzoru(vzor, new DateTime(2026, 5, 4));
+        VzorFakturySluzba.PripravitNovouFakturu(nova, new DateTime(2026, 5, 4), null);
+        VzorFakturySluzba.SpocitatSouhrn(nova, VzorFakturySluzba.SlevaZUlozenychSouctu(nova) ?? string.Empty);
+
+        Assert.Equal(2375m, nova.CelkemSDph);
+        Assert.Equal(string.Empty, nova.CisloDokladu);
+        Assert.Equal(string.Empty, nova.VariabilniSymbol);
+        Assert.Equal(0, nova.PocetUpominek);
+        Assert.Null(nova.DatumPosledniUpominky);
+        Assert.Equal(0m, nova.UhrazenoCelkem);
+        Assert.Equal(new DateTime(2026, 5, 18), nova.DatumSplatnosti);
+        Assert.All(nova.Polozky, p => Assert.Equal(0, p.Id));
+    }
+
+    /// <summary>
     /// Number series hand out consecutive numbers and the preview does not use one up; the next
     /// year starts its own series, takes the closing cash balance as its opening one and locks the
     /// year before when asked.

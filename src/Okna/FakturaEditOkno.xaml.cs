@@ -1,8 +1,9 @@
 /*
  * Edits one issued invoice. The constructor either takes a saved invoice to edit, or builds a new
  * one: blank with the active year's agenda defaults, or from a prepared draft (a template or a
- * received order), whose number, dates and item ids are reset. Event handlers stay idle until
- * _pripraveno is set, so filling the form does not write back into _data. Item dialogs and discount
+ * received order), whose number, variable symbol, dates, payment, reminders and item ids are
+ * reset. Event handlers stay idle until _pripraveno is set, so filling the form does not write back
+ * into _data; the overall discount is read back from the stored totals. Item dialogs and discount
  * edits end in PreroctetSouhrn, which recomputes the totals kept in _data. Saving copies the
  * controls into _data and, inside one transaction, numbers a new invoice from the VydanaFaktura
  * series (the variable symbol defaults to the digits of that number), marks a linked received order
@@ -89,23 +90,7 @@ public partial class FakturaEditOkno : Window
                     FormaUhrady = agendaNova?.VychoziFormaUhrady ?? "Převodem",
                     TextNadPolozkami = agendaNova?.VychoziTextPredPolozkami
                 };
-                _data.Id = 0;
-                _data.JeVzor = false;
-                _data.CisloDokladu = string.Empty;
-                _data.UcetniRok = datum.Year;
-                _data.DatumVystaveni = datum;
-                _data.DatumZdanitelnehoPlneni = datum;
-                _data.DatumSplatnosti = datum.AddDays(agendaNova?.VychoziSplatnostDny ?? 14);
-                _data.DatumUhrady = null;
-                _data.UhrazenoCelkem = 0;
-                _data.PredkontaceId ??= agendaNova?.VychoziPredkontaceVydaneId;
-                for (var i = 0; i < _data.Polozky.Count; i++)
-                {
-                    _data.Polozky[i].Id = 0;
-                    _data.Polozky[i].VydanaFakturaId = 0;
-                    _data.Polozky[i].VydejkaDokladId = null;
-                    _data.Polozky[i].Poradi = i + 1;
-                }
+                VzorFakturySluzba.PripravitNovouFakturu(_data, datum, agendaNova);
             }
             _agenda = AgendaSluzba.NacistAgenduProRok(db, _data.UcetniRok)
                 ?? AgendaSluzba.NacistAgenduProRok(db, NastaveniProgramu.AktivniUcetniRok);
@@ -155,6 +140,7 @@ public partial class FakturaEditOkno : Window
         if (_data.KontaktId.HasValue)
             CmbAdresar.SelectedItem = (CmbAdresar.ItemsSource as IEnumerable<Kontakt> ?? Array.Empty<Kontakt>()).FirstOrDefault(k => k.Id == _data.KontaktId.Value);
         AktualizovatNabidkuPredkontaci(_data.PredkontaceId);
+        TxtCelkovaSleva.Text = VzorFakturySluzba.SlevaZUlozenychSouctu(_data) ?? string.Empty;
         GridPolozky.ItemsSource = _data.Polozky;
     }
 
@@ -289,7 +275,7 @@ public partial class FakturaEditOkno : Window
     private void PreroctetSouhrn()
     {
         if (TxtCelkovaSleva == null || TxtCelkemBezDph == null) return;
-        VzorVydaneFakturyEditOkno.SpocitatSouhrn(_data, TxtCelkovaSleva.Text);
+        VzorFakturySluzba.SpocitatSouhrn(_data, TxtCelkovaSleva.Text);
         TxtCelkemBezDph.Text = _data.CelkemBezDph.ToString("N2");
         TxtCelkemDph.Text = _data.CelkemDph.ToString("N2");
         TxtCelkemSDph.Text = _data.CelkemSDph.ToString("N2");

@@ -156,16 +156,8 @@ public partial class VzorVydaneFakturyEditOkno : Window
         if (_data.KontaktId.HasValue)
             CmbAdresar.SelectedItem = (CmbAdresar.ItemsSource as IEnumerable<Kontakt> ?? Array.Empty<Kontakt>()).FirstOrDefault(k => k.Id == _data.KontaktId.Value);
         AktualizovatNabidkuPredkontaci(_data.PredkontaceId);
-        // The discount percentage is not stored. It is reconstructed from the saved net total
-        // against the undiscounted item sum. For example, items summing to 1000 with a saved total
-        // of 900 give 1 - 0.9 = 0.1, shown as "10". A saved total at or above the sum leaves the
-        // box unchanged.
-        var hrubyZaklad = _data.Polozky.Sum(p => Math.Round(p.Mnozstvi * p.CenaZaJednotkuBezDph, 2, MidpointRounding.AwayFromZero));
-        if (hrubyZaklad > 0 && _data.CelkemBezDph > 0 && _data.CelkemBezDph < hrubyZaklad)
-        {
-            var sleva = Math.Round((1 - (_data.CelkemBezDph / hrubyZaklad)) * 100m, 2, MidpointRounding.AwayFromZero);
-            if (sleva > 0 && sleva <= 100) TxtCelkovaSleva.Text = sleva.ToString("0.##", CultureInfo.GetCultureInfo("cs-CZ"));
-        }
+        // A saved total at or above the item sum leaves the box unchanged.
+        if (VzorFakturySluzba.SlevaZUlozenychSouctu(_data) is { } sleva) TxtCelkovaSleva.Text = sleva;
         GridPolozky.ItemsSource = _data.Polozky;
     }
 
@@ -410,44 +402,10 @@ public partial class VzorVydaneFakturyEditOkno : Window
     {
         // Guards against calls made before the named controls exist.
         if (TxtCelkovaSleva == null || TxtCelkemBezDph == null) return;
-        SpocitatSouhrn(_data, TxtCelkovaSleva.Text);
+        VzorFakturySluzba.SpocitatSouhrn(_data, TxtCelkovaSleva.Text);
         TxtCelkemBezDph.Text = _data.CelkemBezDph.ToString("N2");
         TxtCelkemDph.Text = _data.CelkemDph.ToString("N2");
         TxtCelkemSDph.Text = _data.CelkemSDph.ToString("N2");
-    }
-
-    /// <summary>
-    /// Shared with the invoice editor: recalculates the items of the document and stores its
-    /// rounded totals after the overall discount given as text.
-    /// </summary>
-    internal static void SpocitatSouhrn(VydanaFaktura data, string sleva)
-    {
-        decimal celkemBezDph = 0, celkemDph = 0, celkemSDph = 0;
-        foreach (var p in data.Polozky)
-        {
-            // Without the VAT-payer flag, every item's rate is reset to 0 before recalculation.
-            if (!data.VystavenoPlatcemDph) p.SazbaDph = 0;
-            p.Prepocitat(data.VystavenoPlatcemDph);
-            celkemBezDph += p.CelkemBezDph;
-            celkemDph += p.CastkaDph;
-            celkemSDph += p.CelkemSDph;
-        }
-        // Dots become commas so that "12.5" is accepted as "12,5" when the current culture uses a
-        // decimal comma. Values outside the range above 0 up to 100, or text that fails to parse,
-        // apply no discount.
-        if (decimal.TryParse(sleva.Replace(".", ","), out var slevaProcenta)
-            && slevaProcenta > 0 && slevaProcenta <= 100)
-        {
-            // The discount scales all three totals before rounding. For example, totals of 1000
-            // with "10" give a ratio of 0.9 and 900.00.
-            var pomer = (100m - slevaProcenta) / 100m;
-            celkemBezDph *= pomer;
-            celkemDph *= pomer;
-            celkemSDph *= pomer;
-        }
-        data.CelkemBezDph = Math.Round(celkemBezDph, 2, MidpointRounding.AwayFromZero);
-        data.CelkemDph = Math.Round(celkemDph, 2, MidpointRounding.AwayFromZero);
-        data.CelkemSDph = Math.Round(celkemSDph, 2, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>

@@ -5,6 +5,7 @@
  * OCR renders every page, recognizes it, and writes its lines under a per-page header.
  */
 using PdfPigPdfDocument = UglyToad.PdfPig.PdfDocument;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using WindowsPdfDocument = Windows.Data.Pdf.PdfDocument;
 using Windows.Data.Pdf;
 using Windows.Graphics.Imaging;
@@ -43,7 +44,7 @@ public static class OcrPdfFakturySluzba
             using var dokument = PdfPigPdfDocument.Open(cesta);
             return string.Join(
                 Environment.NewLine,
-                dokument.GetPages().Select(strana => strana.Text));
+                dokument.GetPages().Select(strana => ContentOrderTextExtractor.GetText(strana)));
         }
         catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
         {
