@@ -1,4 +1,5 @@
 using System.Text;
+using System.Xml.Linq;
 using Microsoft.EntityFrameworkCore;
 using Účetní.Modely;
 using Účetní.Sluzby;
@@ -153,5 +154,31 @@ public class BankaTesty
         db.ChangeTracker.Clear();
         Assert.Null(db.BankovniDoklady.Single(b => b.Id == prijem.Id).PredkontaceId);
         Assert.NotEqual(vydaj.Id, db.BankovniDoklady.Single(b => b.Id == poplatek.Id).PredkontaceId);
+    }
+
+    /// <summary>
+    /// A user pre-posting saved as "Výdaj" in the pre-posting window (the Tag of that item, which
+    /// the window stores as TypPohybu) is listed as an expense and posts a bank expense.
+    /// </summary>
+    [Fact]
+    public void VydajovaPredkontaceUzivateleZauctujeVydaj()
+    {
+        var nabidka = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Data", "PredkontaceOkno.xaml")).Descendants()
+            .Single(e => e.Name.LocalName == "ComboBox" && (string?)e.Attribute(XName.Get("Name", "http://schemas.microsoft.com/winfx/2006/xaml")) == "CmbTypPohybu")
+            .Elements().ToDictionary(e => (string)e.Attribute("Content")!, e => (string)e.Attribute("Tag")!);
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        TestovaciDatabaze.ZalozitRok2026(db);
+        var hosting = new Predkontace { Zkratka = "HOSTING", Nazev = "Hosting", TypPohybu = nabidka["Výdaj"], JeDanovy = true, Aktivni = true, SloupecDeniku = "Služby" };
+        var platba = new BankovniDoklad { UcetniRok = 2026, CisloDokladu = "B3", Smer = "Výdaj", Castka = 300m, DatumUhrady = new DateTime(2026, 4, 2) };
+        db.Predkontace.Add(hosting);
+        db.BankovniDoklady.Add(platba);
+        db.SaveChanges();
+
+        ZauctovaniBankovnihoPohybuSluzba.ZauctovatHromadneSPredkontaci(db, [platba.Id], hosting.Id);
+
+        Assert.Equal("Výdaj", hosting.TypPohybuPopis);
+        Assert.Equal(hosting.Id, platba.PredkontaceId);
+        Assert.Equal("Vydej", db.PenezniDenikZaznamy.Single(z => z.BankovniDokladId == platba.Id).Smer);
     }
 }

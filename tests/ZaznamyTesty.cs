@@ -166,8 +166,8 @@ public class ZaznamyTesty
 
     /// <summary>
     /// Contacts sharing an ID are found as one group (a contact already grouped is not reported
-    /// again for its phone); merging fills the main contact's blanks, moves the issued invoice over
-    /// and removes the duplicate.
+    /// again for its phone); merging fills the main contact's blanks, moves every document of the
+    /// duplicate over and removes the duplicate.
     /// </summary>
     [Fact]
     public void DuplicitniKontaktySeNajdouASlouci()
@@ -184,6 +184,11 @@ public class ZaznamyTesty
             db.Adresar.AddRange(hlavni, duplicita, jiny);
             db.SaveChanges();
             db.VydaneFaktury.Add(new VydanaFaktura { CisloDokladu = "20260099", KontaktId = duplicita.Id });
+            db.PrijateFaktury.Add(new PrijataFaktura { CisloDokladu = "PF-1", KontaktId = duplicita.Id });
+            db.VydaneObjednavky.Add(new VydanaObjednavka { CisloDokladu = "OV-1", KontaktId = duplicita.Id });
+            db.SkladoveDoklady.Add(new SkladovyDoklad { CisloDokladu = "PR-1", KontaktId = duplicita.Id });
+            db.ServisniZakazky.Add(new ServisniZakazka { CisloZakazky = "SZ-1", KontaktId = duplicita.Id });
+            db.DrobnyMajetek.Add(new DrobnyMajetek { Nazev = "Vrtačka", KontaktId = duplicita.Id });
             db.SaveChanges();
             var skupiny = DuplicitySpravce.NajitDuplicity(db.Adresar.ToList());
             var skupina = Assert.Single(skupiny);
@@ -197,6 +202,11 @@ public class ZaznamyTesty
         Assert.Null(kontrola.Adresar.AsNoTracking().SingleOrDefault(k => k.Id == duplicitaId));
         Assert.Equal("777 123 456", kontrola.Adresar.AsNoTracking().Single(k => k.Id == hlavniId).Telefon);
         Assert.Equal(hlavniId, kontrola.VydaneFaktury.AsNoTracking().Single().KontaktId);
+        Assert.Equal(hlavniId, kontrola.PrijateFaktury.AsNoTracking().Single().KontaktId);
+        Assert.Equal(hlavniId, kontrola.VydaneObjednavky.AsNoTracking().Single().KontaktId);
+        Assert.Equal(hlavniId, kontrola.SkladoveDoklady.AsNoTracking().Single().KontaktId);
+        Assert.Equal(hlavniId, kontrola.ServisniZakazky.AsNoTracking().Single().KontaktId);
+        Assert.Equal(hlavniId, kontrola.DrobnyMajetek.AsNoTracking().Single().KontaktId);
     }
 
     /// <summary>

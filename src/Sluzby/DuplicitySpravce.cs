@@ -148,8 +148,26 @@ public static class DuplicitySpravce
         foreach (var zaznam in db.PenezniDenikZaznamy.Where(x => x.KontaktId == duplicitniId))
             zaznam.KontaktId = hlavniId;
 
-        // The duplicate is removed only after its records in the five tables point to the main
-        // contact, and one SaveChanges writes the moves and the removal together.
+        foreach (var faktura in db.PrijateFaktury.Where(x => x.KontaktId == duplicitniId))
+            faktura.KontaktId = hlavniId;
+
+        foreach (var obj in db.VydaneObjednavky.Where(x => x.KontaktId == duplicitniId))
+            obj.KontaktId = hlavniId;
+
+        foreach (var doklad in db.SkladoveDoklady.Where(x => x.KontaktId == duplicitniId))
+            doklad.KontaktId = hlavniId;
+
+        foreach (var zakazka in db.ServisniZakazky.Where(x => x.KontaktId == duplicitniId))
+            zakazka.KontaktId = hlavniId;
+
+        foreach (var majetek in db.DrobnyMajetek.Where(x => x.KontaktId == duplicitniId))
+            majetek.KontaktId = hlavniId;
+
+        foreach (var pravidlo in db.PravidlaRozpoznaniDodavatelu.Where(x => x.KontaktId == duplicitniId))
+            pravidlo.KontaktId = hlavniId;
+
+        // The duplicate is removed only after its records in every table with a KontaktId point
+        // to the main contact, and one SaveChanges writes the moves and the removal together.
         db.Adresar.Remove(duplicita);
         db.SaveChanges();
     }
