@@ -77,8 +77,8 @@ public static class VzorFakturySluzba
     }
 
     /// <summary>
-    /// Shared by the invoice and template editors: recalculates the items of the document and stores its
-    /// rounded totals after the overall discount given as text.
+    /// Shared by the invoice and template editors: recalculates the items of the document and
+    /// stores its rounded totals after the overall discount given as text.
     /// </summary>
     internal static void SpocitatSouhrn(VydanaFaktura data, string sleva)
     {
