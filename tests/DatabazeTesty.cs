@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Účetní.Databaze;
 using Účetní.Sluzby;
 using Xunit;
@@ -18,8 +17,7 @@ public class DatabazeTesty
         {
             PrvniSpusteniSluzba.PripravitSifrovanouDatabazi(Okna.VolbaPrvnihoSpusteni.Nova, "", "", "12345678", cesta);
             PrvniSpusteniSluzba.OveritSifrovanouDatabazi(cesta, "12345678");
-            using (var db = new UcetniDatabaze(new DbContextOptionsBuilder<UcetniDatabaze>().UseSqlite(
-                SifrovaniDatabazeSluzba.VytvoritSpojeni(cesta, SifrovaniDatabazeSluzba.VytvoritHeslo("12345678")).ToString()).Options))
+            using (var db = TestovaciDatabaze.OtevritSifrovanou(cesta, "12345678"))
                 Assert.Equal("12345678", db.MojeFirma.Single().Ico);
             Assert.Throws<SqliteException>(() => PrvniSpusteniSluzba.OveritSifrovanouDatabazi(cesta, "87654321"));
         }
@@ -66,8 +64,7 @@ public class DatabazeTesty
         Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => ZachranaDatabazeSluzba.Obnovit(zaloha, "Jine-heslo", cil, "27074358"));
         Assert.False(File.Exists(cil));
         ZachranaDatabazeSluzba.Obnovit(zaloha, "Heslo-2026", cil, "27074358");
-        using var obnovena = new UcetniDatabaze(new DbContextOptionsBuilder<UcetniDatabaze>().UseSqlite(
-            SifrovaniDatabazeSluzba.VytvoritSpojeni(cil, SifrovaniDatabazeSluzba.VytvoritHeslo("27074358")).ToString()).Options);
+        using var obnovena = TestovaciDatabaze.OtevritSifrovanou(cil, "27074358");
         Assert.Equal("Odběratel Žluťoučký", obnovena.Adresar.Single().Nazev);
         Assert.Equal(3361.5m, obnovena.VydaneFaktury.Single(f => f.CisloDokladu == "20260001").CelkemSDph);
     }

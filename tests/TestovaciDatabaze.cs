@@ -19,6 +19,11 @@ internal sealed class TestovaciDatabaze : IDisposable
         return db;
     }
 
+    /// <summary>An encrypted agenda file opened with the key made from its company ID.</summary>
+    public static UcetniDatabaze OtevritSifrovanou(string cesta, string ico) =>
+        new(new DbContextOptionsBuilder<UcetniDatabaze>().UseSqlite(
+            SifrovaniDatabazeSluzba.VytvoritSpojeni(cesta, SifrovaniDatabazeSluzba.VytvoritHeslo(ico)).ToString()).Options);
+
     /// <summary>The accounting year 2026 with default settings, unless initialisation already made it.</summary>
     public static void ZalozitRok2026(UcetniDatabaze db)
     {
