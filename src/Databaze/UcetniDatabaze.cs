@@ -1780,6 +1780,8 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_PenezniDenikZaznamy_PokladniDokladId""
 
         // Peněžní deník je při otevření databáze znovu synchronizován z
         // existujících agendových dokladů.
+        SoubezneZmenySluzba.ZaznamenatRazitkoSouboru(ZiskatCestuSouboruDatabaze());
+        _razitkoSouboruPriNacteniUtc = SoubezneZmenySluzba.ZiskatRazitkoSouboruUtc(ZiskatCestuSouboruDatabaze());
         _inicializuji = false;
         // _inicializuji is cleared so the journal synchronization's saves take the full
         // SaveChanges path: OveritZapis with its trial limits, the external-change check and
@@ -1900,8 +1902,8 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_PenezniDenikZaznamy_PokladniDokladId""
     /// Copies each invoice flagged JeVzor into VzoryFaktur as a serialized template named after the
     /// invoice number. The old invoice and its items are removed unless it shows use as a real
     /// document: a positive paid total, a payment date, or a linked bank or stock document. A used
-    /// invoice stays in place alongside its copied template. One SaveChanges at the end commits
-    /// everything.
+    /// invoice stays in place alongside its copied template, and a later run adds no second copy
+    /// of it. One SaveChanges at the end commits everything.
     /// </summary>
     private void PrevestStareVzoryFaktur()
     {
@@ -1912,11 +1914,16 @@ CREATE UNIQUE INDEX IF NOT EXISTS ""IX_PenezniDenikZaznamy_PokladniDokladId""
 
         foreach (var faktura in vzory)
         {
-            VzoryFaktur.Add(new VzorFaktury
+            var nazevVzoru = "Vzor faktury " + faktura.CisloDokladu;
+            var dataVzoru = VzorFakturySluzba.Serializovat(faktura);
+            if (!VzoryFaktur.Any(v => v.Nazev == nazevVzoru && v.DataJson == dataVzoru))
             {
-                Nazev = "Vzor faktury " + faktura.CisloDokladu,
-                DataJson = VzorFakturySluzba.Serializovat(faktura)
-            });
+                VzoryFaktur.Add(new VzorFaktury
+                {
+                    Nazev = nazevVzoru,
+                    DataJson = dataVzoru
+                });
+            }
 
             var primeBeznaFakturaPouzilaVzor = faktura.UhrazenoCelkem > 0m ||
                 faktura.DatumUhrady != null ||
