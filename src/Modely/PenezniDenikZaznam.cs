@@ -112,10 +112,9 @@ namespace Účetní.Modely
         {
             get
             {
-                // The flag is checked first, so an entry flagged as matched returns "Sparovano"
-                // even when StavZauctovani says "Nezařazeno"; the code and the text column can
-                // therefore differ.
-                if (!JeSparovanoSFakturou)
+                // An entry returns "Sparovano" only when it is flagged as matched and
+                // StavZauctovani is not "Nezařazeno", so the code follows the text column.
+                if (!JeSparovanoSFakturou || StavZauctovani == "Nezařazeno")
                 {
                     return StavZauctovani != "Nezařazeno" ? "BezFaktury" : "Nesparovano";
                 }
