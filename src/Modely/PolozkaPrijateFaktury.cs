@@ -47,10 +47,10 @@ namespace Účetní.Modely
         /// </summary>
         public void Prepocitat()
         {
-            // Uses the default to-even rounding and adds VAT with no payer check. Example: 3 ×
-            // 33.335 = 100.005 rounds to 100.00, VAT at 21 % is 21.00, and the total is 121.00.
-            CelkemBezDph = Math.Round(Mnozstvi * CenaZaJednotkuBezDph, 2);
-            CastkaDph = Math.Round(CelkemBezDph * SazbaDph / 100m, 2);
+            // Uses away-from-zero rounding and adds VAT with no payer check. Example: 3 ×
+            // 33.335 = 100.005 rounds to 100.01, VAT at 21 % is 21.00, and the total is 121.01.
+            CelkemBezDph = Math.Round(Mnozstvi * CenaZaJednotkuBezDph, 2, MidpointRounding.AwayFromZero);
+            CastkaDph = Math.Round(CelkemBezDph * SazbaDph / 100m, 2, MidpointRounding.AwayFromZero);
             CelkemSDph = CelkemBezDph + CastkaDph;
         }
     }
