@@ -152,8 +152,8 @@ public partial class MojeFirmaOkno : Window
     private void AktualizovatNahledyObrazku()
     {
         ImgLogo.Source = NacistObrazek(_logoBytes);
-        // The placeholder text shows exactly when no bitmap was produced, either because there are
-        // no bytes or the array is empty.
+        // The placeholder text shows exactly when no bitmap was produced, because there are no
+        // bytes, the array is empty or the bytes cannot be decoded.
         TxtLogoPrazdne.Visibility = ImgLogo.Source == null ? Visibility.Visible : Visibility.Collapsed;
         ImgRazitko.Source = NacistObrazek(_razitkoBytes);
         TxtRazitkoPrazdne.Visibility = ImgRazitko.Source == null ? Visibility.Visible : Visibility.Collapsed;
@@ -171,7 +171,14 @@ public partial class MojeFirmaOkno : Window
         // `MemoryStream` afterwards. `Freeze` makes the bitmap read-only.
         bmp.CacheOption = BitmapCacheOption.OnLoad;
         bmp.StreamSource = ms;
-        bmp.EndInit();
+        try
+        {
+            bmp.EndInit();
+        }
+        catch (Exception)
+        {
+            return null;
+        }
         bmp.Freeze();
         return bmp;
     }
@@ -183,7 +190,8 @@ public partial class MojeFirmaOkno : Window
             Title = titulek,
             Filter = "Obrázky (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp"
         };
-        // Returns null when the dialog is cancelled, and callers then keep the previous image.
+        // Returns null when the dialog is cancelled or the file is not a readable image, and
+        // callers then keep the previous image.
         if (dialog.ShowDialog() != true) return null;
 
         var velikost = new FileInfo(dialog.FileName).Length;
@@ -194,7 +202,13 @@ public partial class MojeFirmaOkno : Window
             MessageBox.Show("Vybraný obrázek je větší než 2 MB. Doporučujeme použít menší rozlišení, aby databáze a PDF faktury zůstaly malé a rychlé.",
                 "Velký soubor", MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        return File.ReadAllBytes(dialog.FileName);
+        var data = File.ReadAllBytes(dialog.FileName);
+        if (NacistObrazek(data) == null)
+        {
+            MessageBox.Show("Vybraný soubor nelze načíst jako obrázek.", "Neplatný obrázek", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return null;
+        }
+        return data;
     }
 
     private void BtnVybratLogo_Click(object sender, RoutedEventArgs e)
