@@ -79,8 +79,8 @@ public partial class PenezniDenikRucniZapisOkno : Window
 			JeDanovy = ChkJeDanovy.IsChecked == true,
 			SloupecDeniku = TxtSloupecDeniku.Text.Trim(),
 			ZdrojAgenda = "Rucni",
-			PrijemCelkem = smerDb == "Prijem" ? castka : 0,
-			VydajCelkem = smerDb == "Vydej" ? castka : 0
+			PrijemCelkem = smerDb == "Prijem" ? decimal.Round(castka, 2) : 0,
+			VydajCelkem = smerDb == "Vydej" ? decimal.Round(castka, 2) : 0
 		};
 		// Setting DialogResult closes a dialog shown with ShowDialog.
 		DialogResult = true;
