@@ -2473,7 +2473,7 @@ namespace Účetní.Okna
             // Hledá se jen výslovně označené číslo dokladu; variabilní symbol se eviduje zvlášť.
             foreach (string pattern in new[]
             {
-                @"(?:číslo\s+(?:daňového\s+|dodavatelského\s+)?(?:dokladu|faktury)|č\.?\s*(?:faktury|dokladu)?|faktura\s*[-–:]?\s*(?:č\.?|číslo)|invoice\s*(?:no\.?|number)|document\s*(?:no\.?|number))\s*[:#=\-]?\s*([A-Z0-9][A-Z0-9./_-]{2,31})"
+                @"(?:číslo\s+(?:daňového\s+|dodavatelského\s+)?(?:dokladu|faktury)|(?<![\p{L}\p{N}])č\.?\s*(?:faktury|dokladu)?|faktura\s*[-–:]?\s*(?:č\.?|číslo)|invoice\s*(?:no\.?|number)|document\s*(?:no\.?|number))\s*[:#=\-]?\s*([A-Z0-9][A-Z0-9./_-]{2,31})"
             })
             {
                 // The candidate must contain a digit and must not be just the label IČO, DIČ or
