@@ -876,9 +876,20 @@ namespace Účetní.Okna
         {
             TextBlock tt => tt.Text,
             TextBox tx => tx.Text,
-            ContentPresenter cp => cp.Content?.ToString(),
+            ContentPresenter cp => cp.Content is string s ? s : PrvniTextBlock(cp)?.Text,
             _ => null
         };
+
+        private static TextBlock? PrvniTextBlock(DependencyObject rodic)
+        {
+            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(rodic); i++)
+            {
+                var dite = System.Windows.Media.VisualTreeHelper.GetChild(rodic, i);
+                var nalezeny = dite as TextBlock ?? PrvniTextBlock(dite);
+                if (nalezeny != null) return nalezeny;
+            }
+            return null;
+        }
 
         /// <summary>
         /// A TextBlock header is read through its Text. Any other header goes through ToString, and
