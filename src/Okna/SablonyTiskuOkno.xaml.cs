@@ -97,8 +97,9 @@ public partial class SablonyTiskuOkno : Window
         {
             MessageBox.Show(this, ex.Message, "Chyba načtení šablon",
                 MessageBoxButton.OK, MessageBoxImage.Error);
-            // A window that cannot load its templates closes immediately after showing the error.
-            Close();
+            // A window that cannot load its templates closes as soon as it has loaded, after
+            // showing the error.
+            Loaded += (_, _) => Close();
         }
     }
 
