@@ -202,7 +202,7 @@ public partial class ServisOkno : Window
     private void UlozitRozlozeni(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         try { SpravceRozlozeniDataGridu.Ulozit(TabulkaServisniZakazky,"ServisniZakazky"); }
-        catch (Exception ex) { ZobrazitChybu("Rozložení tabulky se nepodařilo uložit", ex); e.Cancel = true; }
+        catch (Exception ex) { ZobrazitChybu("Rozložení tabulky se nepodařilo uložit", ex); }
     }
     /// <summary>
     /// Grid row: the order plus its resolved invoice text. Example: device "Pračka" with model "X1"
