@@ -79,7 +79,11 @@ public partial class SkladOkno : Window
         VytvoritFiltryKaret();
         // Data are loaded once the window has loaded, not in the constructor; Closing saves the
         // grid layout.
-        Loaded += async (_, _) => await NacistDataAsync();
+        Loaded += async (_, _) =>
+        {
+            try { await NacistDataAsync(); }
+            catch (Exception ex) { ZobrazitChybu("Sklad se nepodařilo načíst", ex); }
+        };
         Closing += UlozitRozlozeni;
     }
 
