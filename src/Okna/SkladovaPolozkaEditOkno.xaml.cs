@@ -121,7 +121,7 @@ namespace Účetní.Okna
                 TxtProdejniCena.Text = FormatovatCenu(Polozka.ProdejniCenaBezDph);
                 // The gross fields are derived from the stored net prices, e.g. net 100 at 21
                 // percent shows 121.00.
-                decimal postupniKoefDph = 1 + (vychoziSazba / 100m);
+                decimal postupniKoefDph = 1 + (AktualniSazba() / 100m);
                 TxtNakupniCenaSDph.Text = FormatovatCenu(Math.Round(Polozka.NakupniCenaBezDph * postupniKoefDph, 2, MidpointRounding.AwayFromZero));
                 TxtProdejniCenaSDph.Text = FormatovatCenu(Math.Round(Polozka.ProdejniCenaBezDph * postupniKoefDph, 2, MidpointRounding.AwayFromZero));
 
