@@ -278,8 +278,8 @@ public partial class VzorVydaneFakturyEditOkno : Window
     private async void BtnNacistAres_Click(object sender, RoutedEventArgs e)
     {
         var ico = TxtOdberatelIco.Text.Trim();
-        // An empty value or one shorter than 8 characters is rejected before any request is made.
-        if (string.IsNullOrWhiteSpace(ico) || ico.Length < 8)
+        // An empty value or one longer than 8 characters is rejected before any request is made.
+        if (string.IsNullOrWhiteSpace(ico) || ico.Length > 8)
         {
             MessageBox.Show(this, "Zadejte platné 8místné IČO.", "ARES", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
