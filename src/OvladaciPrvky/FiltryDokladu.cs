@@ -120,9 +120,9 @@ internal sealed class FiltryDokladu<T>
         var pouzeRok = dleTextu.Where(z => _vybranyRok is null || _rok(z) == _vybranyRok.Value).ToList();
         for (var i = 0; i < _definice.Count; i++)
         {
-            _tlacitka[i].Content = $"{_definice[i].Nazev} ({pouzeRok.Count(_definice[i].Podminka)})";
+            _tlacitka[i].Content = $"{_definice[i].Nazev} ({pouzeRok.Count(_definice[i].Podminka ?? (_ => true))})";
         }
-        return pouzeRok.Where(_definice[_vybranyFiltr].Podminka).ToList();
+        return pouzeRok.Where(_definice[_vybranyFiltr].Podminka ?? (_ => true)).ToList();
     }
 
     private void PridatRok(int? rok, string text)
