@@ -62,7 +62,11 @@ public static class NabidkaObjednavek
         tabulka.ContextMenuOpening += (_, e) =>
         {
             // A right-click on a column header skips building a row menu.
-            if (Predchudce<DataGridColumnHeader>(e.OriginalSource as DependencyObject) is not null) return;
+            if (Predchudce<DataGridColumnHeader>(e.OriginalSource as DependencyObject) is not null)
+            {
+                e.Handled = true;
+                return;
+            }
             var vybrano = tabulka.SelectedItems.Count;
             if (vybrano == 0)
             {
