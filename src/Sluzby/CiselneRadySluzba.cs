@@ -65,6 +65,13 @@ public static class CiselneRadySluzba
 
             if (!db.CiselneRady.Any(r => r.UcetniRok == rok && r.Agenda == "BankovniDoklad"))
                 chybejici.Add(new CiselnaRada { UcetniRok = rok, Agenda = "BankovniDoklad", Nazev = "Bankovní doklady", Prefix = $"B{rok}", PocetMist = 4, AktualniCislo = 0, Aktivni = true });
+
+            if (!db.CiselneRady.Any(r => r.UcetniRok == rok && r.Agenda == "PokladnaPrijem"))
+                chybejici.Add(new CiselnaRada { UcetniRok = rok, Agenda = "PokladnaPrijem", Nazev = "Příjmové pokladní doklady", Prefix = $"PP{rok}", PocetMist = 4, AktualniCislo = 0, Aktivni = true });
+
+            if (!db.CiselneRady.Any(r => r.UcetniRok == rok && r.Agenda == "PokladnaVydej"))
+                chybejici.Add(new CiselnaRada { UcetniRok = rok, Agenda = "PokladnaVydej", Nazev = "Výdajové pokladní doklady", Prefix = $"PV{rok}", PocetMist = 4, AktualniCislo = 0, Aktivni = true });
+
             if (!db.CiselneRady.Any(r => r.UcetniRok == rok && r.Agenda == "Prijemka"))
                 chybejici.Add(new CiselnaRada { UcetniRok = rok, Agenda = "Prijemka", Nazev = "Příjemky", Prefix = $"PR{rok}", PocetMist = 4, AktualniCislo = 0, Aktivni = true });
 
