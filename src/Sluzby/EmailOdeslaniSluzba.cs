@@ -567,8 +567,8 @@ public static class EmailOdeslaniSluzba
 
     /// <summary>
     /// Builds the single argument that follows -compose in Thunderbird's key='value' form, e.g.
-    /// to='A,B',subject='…',body='…',attachment='C:\…\Faktura_1.pdf'. The "to" key is left out when
-    /// there are no recipients.
+    /// to='A,B',subject='…',body='…',attachment='file:///C:/…/Faktura_1.pdf'. The "to" key is left
+    /// out when there are no recipients.
     /// </summary>
     internal static string SestavitThunderbirdParametry(
         IEnumerable<string> prijemci,
@@ -599,10 +599,10 @@ public static class EmailOdeslaniSluzba
         casti.Add("subject=" + BezpecnaHodnota(predmet));
         casti.Add("body=" + BezpecnaHodnota(telo));
         // Attachments are joined with commas inside one quoted value, with blank entries dropped
-        // and paths made absolute.
+        // and paths made absolute and passed as file URLs with apostrophes percent-encoded.
         var soubory2 = soubory.Where(s => !string.IsNullOrWhiteSpace(s)).Select(Path.GetFullPath).ToList();
         if (soubory2.Count > 0)
-            casti.Add("attachment=" + BezpecnaHodnota(string.Join(",", soubory2)));
+            casti.Add("attachment='" + string.Join(",", soubory2.Select(s => new Uri(s).AbsoluteUri.Replace("'", "%27"))) + "'");
 
         return string.Join(",", casti);
     }
