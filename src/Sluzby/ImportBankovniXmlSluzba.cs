@@ -712,9 +712,8 @@ public static partial class ImportBankovniXmlSluzba
 
     /// <summary>
     /// The exact formats are tried first, then a DateTimeOffset parse, then a general Czech parse,
-    /// and the time is dropped in every case. In the exact parse, a value with an offset is
-    /// converted to the machine's local time before .Date is taken, so it can land on a different
-    /// day from the one written.
+    /// and the time is dropped in every case. In the exact parse, a value with an offset keeps the
+    /// clock time as written, so .Date gives the day as written.
     /// </summary>
     private static bool ZkusitDatum(string? text, out DateTime datum)
     {
@@ -725,7 +724,7 @@ public static partial class ImportBankovniXmlSluzba
 
         string vycistena = text.Trim();
 
-        if (DateTime.TryParseExact(vycistena, FormatyDatumu, CultureInfo.InvariantCulture, DateTimeStyles.None, out var presne))
+        if (DateTimeOffset.TryParseExact(vycistena, FormatyDatumu, CultureInfo.InvariantCulture, DateTimeStyles.None, out var presne))
         {
             datum = presne.Date;
             return true;
