@@ -161,6 +161,7 @@ public static class ImportCsobCsvSluzba
         // rolled back if an exception leaves the method before Commit, because the transaction is
         // then disposed without being committed.
         using var transakce = db.Database.BeginTransaction();
+        var vytvoreneDoklady = new HashSet<BankovniDoklad>();
         foreach (var polozka in polozky)
         {
             var ucet = polozka.Ucet.Trim();
@@ -186,6 +187,8 @@ public static class ImportCsobCsvSluzba
             // uses the normalization helpers runs in memory on this list.
             var shodneSKandidaty = db.BankovniDoklady
                 .Where(b => b.DatumUhrady.Date == polozka.Datum.Date && b.Smer == smer)
+                .ToList()
+                .Where(b => !vytvoreneDoklady.Contains(b))
                 .ToList();
             // Candidates that point to a source through ZdrojovyDokladPreplatkuId are summed per
             // source id. A source whose own amount plus that sum equals the bank amount still
@@ -348,6 +351,7 @@ public static class ImportCsobCsvSluzba
             // Pairing runs before the first save. As a result, the database queries for
             // already-linked documents in SparovatVydanouFakturu do not yet include this document.
             db.BankovniDoklady.Add(doklad);
+            vytvoreneDoklady.Add(doklad);
 
             if (smer == "Příjem" ? SparovatVydanouFakturu(db, doklad) : SparovaniUhradPrijateFakturySluzba.AutomatickySparovatBankovniDoklad(db, doklad))
             {
