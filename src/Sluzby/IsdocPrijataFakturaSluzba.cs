@@ -121,19 +121,19 @@ public static class IsdocPrijataFakturaSluzba
         {
             faktura.CelkemBezDph = faktura.Polozky.Sum(p => p.CelkemBezDph);
             faktura.CelkemDph = faktura.Polozky.Sum(p => p.CastkaDph);
-            // The gross total prefers the document's PayableAmount, then TaxInclusiveAmount, so it
+            // The gross total prefers the document's TaxInclusiveAmount, then PayableAmount, so it
             // can differ from the items' summed net plus VAT.
-            faktura.CelkemSDph = Cislo(Potomek(root, "LegalMonetaryTotal"), "PayableAmount")
-                ?? Cislo(Potomek(root, "LegalMonetaryTotal"), "TaxInclusiveAmount")
+            faktura.CelkemSDph = Cislo(Potomek(root, "LegalMonetaryTotal"), "TaxInclusiveAmount")
+                ?? Cislo(Potomek(root, "LegalMonetaryTotal"), "PayableAmount")
                 ?? faktura.Polozky.Sum(p => p.CelkemSDph);
         }
         else
         {
-            // Without items, VAT is the difference of the totals, e.g. net 1000 and payable 1210
+            // Without items, VAT is the difference of the totals, e.g. net 1000 and gross 1210
             // give 210. When no gross amount is present, the gross equals the net and VAT is 0.
             XElement? souhrn = Potomek(root, "LegalMonetaryTotal");
             faktura.CelkemBezDph = Cislo(souhrn, "TaxExclusiveAmount") ?? 0m;
-            faktura.CelkemSDph = Cislo(souhrn, "PayableAmount") ?? Cislo(souhrn, "TaxInclusiveAmount") ?? faktura.CelkemBezDph;
+            faktura.CelkemSDph = Cislo(souhrn, "TaxInclusiveAmount") ?? Cislo(souhrn, "PayableAmount") ?? faktura.CelkemBezDph;
             faktura.CelkemDph = faktura.CelkemSDph - faktura.CelkemBezDph;
             // A zero gross total adds no item and is rejected by the check below.
             if (faktura.CelkemSDph != 0)
