@@ -444,9 +444,9 @@ namespace Účetní.Sluzby
             // The first 16 of the 32 SHA-256 bytes become the GUID bytes.
             byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(src));
             Span<byte> b = hash.AsSpan(0, 16);
-            // Sets the high four bits of byte 6 to 0101 and the top two bits of byte 8 to 10,
+            // Sets the high four bits of byte 7 to 0101 and the top two bits of byte 8 to 10,
             // leaving the other bits from the hash.
-            b[6] = (byte)((b[6] & 0x0F) | 0x50);
+            b[7] = (byte)((b[7] & 0x0F) | 0x50);
             b[8] = (byte)((b[8] & 0x3F) | 0x80);
             // The GUID is written in its hyphenated form in upper case.
             return new Guid(b).ToString().ToUpperInvariant();
