@@ -3,8 +3,8 @@
  * database read into a backup XML file. A read first checks the cache against the database's full
  * path, and on a miss queries the templates ordered by name, stores clones in the cache and
  * rewrites the XML. Callers always receive clones, so editing a returned template never changes
- * the cached list. The lock guards only the two cache fields, while database queries and file
- * writes run outside it.
+ * the cached list. The lock guards the cache fields and the XML writes, while database queries
+ * run outside it.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -32,6 +32,7 @@ public static class MezipametSablonSluzba
     /// </summary>
     private static string? _nactenaCestaDb;
     private static List<TiskovaSablona>? _sablony;
+    private static long _generace;
 
     /// <summary>
     /// The XML name depends only on the path text, not the database contents. Uppercasing first
@@ -65,6 +66,7 @@ public static class MezipametSablonSluzba
         {
             _nactenaCestaDb = null;
             _sablony = null;
+            _generace++;
         }
     }
 
@@ -80,6 +82,9 @@ public static class MezipametSablonSluzba
                 if (_sablony != null && string.Equals(_nactenaCestaDb, cestaDb, StringComparison.OrdinalIgnoreCase))
                     return _sablony.Select(Klonovat).ToList();
 
+        long generace;
+        lock (Zamek) generace = _generace;
+
         // On a miss the caller gets this queried list itself, while the cache holds separate
         // clones of it.
         var sablony = db.TiskoveSablony
@@ -91,10 +96,14 @@ public static class MezipametSablonSluzba
         {
             lock (Zamek)
             {
-                _nactenaCestaDb = cestaDb;
-                _sablony = sablony.Select(Klonovat).ToList();
+                if (_generace == generace)
+                {
+                    _nactenaCestaDb = cestaDb;
+                    _sablony = sablony.Select(Klonovat).ToList();
+                }
+                if (_generace == generace || !string.IsNullOrWhiteSpace(vlastniCestaXml))
+                    UlozitPojistneXml(cestaDb, sablony, vlastniCestaXml);
             }
-            UlozitPojistneXml(cestaDb, sablony, vlastniCestaXml);
         }
 
         return sablony;
@@ -153,10 +162,11 @@ public static class MezipametSablonSluzba
         {
             lock (Zamek)
             {
+                _generace++;
                 _nactenaCestaDb = cestaDb;
                 _sablony = sablony.Select(Klonovat).ToList();
+                UlozitPojistneXml(cestaDb, sablony);
             }
-            UlozitPojistneXml(cestaDb, sablony);
         }
     }
 
