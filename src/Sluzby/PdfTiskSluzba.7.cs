@@ -59,14 +59,26 @@ public static partial class PdfTiskSluzba
                         row.ConstantItem(12, Unit.Millimetre);
                         row.RelativeItem().Column(c =>
                         {
-                            // The title and number are hidden only when a QR code exists and the
-                            // position is "VpravoVHeaderu"; without a QR code they always print.
+                            // When a QR code exists and the position is "VpravoVHeaderu", the title
+                            // and number share a row with the QR code; otherwise they print alone.
                             if (qr == null || s.PoziceQrKodu != "VpravoVHeaderu")
                             {
                                 // Sizes are relative to the template's base font: a base of 9
                                 // gives a title of 14 and a document number of 12.
                                 c.Item().Text(nadpis).FontSize(s.VelikostPisma + 5).Bold().FontColor(s.HlavniBarvaHex);
                                 c.Item().PaddingBottom(6).Text(f.CisloDokladu).FontSize(s.VelikostPisma + 3).SemiBold();
+                            }
+                            else
+                            {
+                                c.Item().Row(r =>
+                                {
+                                    r.RelativeItem().Column(h =>
+                                    {
+                                        h.Item().Text(nadpis).FontSize(s.VelikostPisma + 5).Bold().FontColor(s.HlavniBarvaHex);
+                                        h.Item().PaddingBottom(6).Text(f.CisloDokladu).FontSize(s.VelikostPisma + 3).SemiBold();
+                                    });
+                                    r.ConstantItem(s.VelikostQrKodu + s.PosunQrX).Element(e => VykreslitQr(e, qr!, s, true));
+                                });
                             }
                             c.Item().Element(e => VykreslitStranuSablony(e, "Odběratel", odberatel, null, s));
                             if (s.ZobrazitKonecnehoPrijemce)
