@@ -127,8 +127,7 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
         bool dph = s.ZobrazitDphNaDokladu;
         string? poznamka = faktura?.Poznamka;
         bool podpisy = s.ZobrazitPodpisOdberatele || s.ZobrazitPodpisDodavatele;
-        // A null result means no QR code, and every QR placement below checks it except the one
-        // under the customer.
+        // A null result means no QR code, and every QR placement below checks it.
         var qr = PripravitQr(s, cislo, firma, obchodnik, faktura);
         var udaje = new List<string> { $"Firma: {firma.Nazev}" };
         if (!string.IsNullOrWhiteSpace(firma.Telefon)) udaje.Add("Telefon: " + firma.Telefon);
@@ -170,7 +169,7 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
                     if (qrPodOdberatelem) col.Item().Row(row =>
                     {
                         row.RelativeItem().PaddingRight(10).Column(c => { foreach (string u in udaje) c.Item().Element(e => VykreslitUdaj(e, u, s)); });
-                        row.ConstantItem(s.VelikostQrKodu + s.PosunQrX).Element(e => VykreslitQr(e, qr!, s, true));
+                        if (qr != null) row.ConstantItem(s.VelikostQrKodu + s.PosunQrX).Element(e => VykreslitQr(e, qr!, s, true));
                     });
                     else if (s.RozvrzeniHlavicky != "DodavatelVedleLoga") col.Item().Column(c => { foreach (string u in udaje) c.Item().Element(e => VykreslitUdaj(e, u, s)); });
 
