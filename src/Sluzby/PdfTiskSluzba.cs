@@ -56,7 +56,7 @@ public static partial class PdfTiskSluzba
         File.WriteAllBytes(cesta, pdfBytes);
         // UseShellExecute must be true so Windows opens the PDF with its associated application
         // instead of trying to run the file as a program.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(cesta) { UseShellExecute = true });
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(cesta) { UseShellExecute = true })?.Dispose();
     }
     /// <summary>
     /// Used where a saved default template is required, and throws with the document type in the
