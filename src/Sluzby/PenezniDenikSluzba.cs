@@ -252,8 +252,9 @@ namespace Účetní.Sluzby
                           && d.PrijataFakturaId.Value != fakturaId));
 
                         bool konfliktniPokladna = shodnePokladna.Any(d =>
-                            d.PrijataFakturaId.HasValue
-                         && d.PrijataFakturaId.Value != fakturaId);
+                            d.VydanaFakturaId.HasValue
+                         || (d.PrijataFakturaId.HasValue
+                          && d.PrijataFakturaId.Value != fakturaId));
 
                         if (pocetNalezu != 1
                             || konfliktniDo
