@@ -49,14 +49,12 @@ public static class ServisSluzba
 
             if (zakazka.Id == 0)
             {
-                var cislo = CiselneRadySluzba.PridelitDalsiCislo(
-                    db,
-                    AgendaCiselneRady,
-                    zakazka.UcetniRok);
-
                 if (string.IsNullOrWhiteSpace(zakazka.CisloZakazky))
                 {
-                    zakazka.CisloZakazky = cislo;
+                    zakazka.CisloZakazky = CiselneRadySluzba.PridelitDalsiCislo(
+                        db,
+                        AgendaCiselneRady,
+                        zakazka.UcetniRok);
                 }
                 else if (db.ServisniZakazky.Any(z =>
                              z.CisloZakazky == zakazka.CisloZakazky))
@@ -74,6 +72,18 @@ public static class ServisSluzba
                             z.Id == zakazka.Id)
                         ?? throw new InvalidOperationException(
                             "Servisní zakázka již neexistuje.");
+
+                if (AgendaSluzba.JeRokUzamceny(db, cilova.UcetniRok))
+                    throw new InvalidOperationException($"Účetní rok {cilova.UcetniRok} je uzamčen.");
+
+                if (cilova.CisloZakazky != zakazka.CisloZakazky
+                    && db.ServisniZakazky.Any(z =>
+                        z.Id != zakazka.Id
+                        && z.CisloZakazky == zakazka.CisloZakazky))
+                {
+                    throw new InvalidOperationException(
+                        "Servisní zakázka s číslem " + zakazka.CisloZakazky + " již existuje.");
+                }
 
                 if (cilova.VydanaFakturaId != null
                     && cilova.VydanaFakturaId != zakazka.VydanaFakturaId)
