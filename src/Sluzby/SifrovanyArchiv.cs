@@ -63,8 +63,8 @@ internal static class SifrovanyArchiv
 
     internal static MemoryStream Otevrit(Stream vstup, string heslo, string? automatickyKlic)
     {
-        // The 48-byte reserve lets an archive whose plaintext sits exactly at the cap still load.
-        using var sifrovane = NacistOmezene(vstup, 32 + DelkaTagu);
+        // The 53-byte reserve lets an archive whose plaintext sits exactly at the cap still load.
+        using var sifrovane = NacistOmezene(vstup, Hlavicka + DelkaTagu);
         var data = sifrovane.GetBuffer().AsSpan(0, (int)sifrovane.Length);
         // Input starting with the ZIP signature is treated as an unencrypted backup and returned
         // as a copy.
