@@ -593,13 +593,14 @@ public static class SkladSluzba
         SpravaLicenceSluzba.OveritOpravneniSkladu(db);
         OveritTypDokladu(doklad.TypDokladu);
 
-        // Only card id, order, quantity and unit price are taken from the input. Code, name, unit
-        // and totals are rebuilt from the card, and the caller's line objects are never added to
-        // the context.
+        // Only card id, order, quantity, unit price and the name used in error messages are taken
+        // from the input. Code, name, unit and totals are rebuilt from the card, and the caller's
+        // line objects are never added to the context.
         var cistaPolozky = (doklad.Polozky ?? [])
             .Select(p => new PolozkaSkladovehoDokladu
             {
                 SkladovaPolozkaId = p.SkladovaPolozkaId,
+                Nazev = p.Nazev,
                 Poradi = p.Poradi,
                 Mnozstvi = p.Mnozstvi,
                 CenaZaJednotkuBezDph = p.CenaZaJednotkuBezDph
