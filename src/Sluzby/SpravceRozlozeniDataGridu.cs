@@ -120,12 +120,12 @@ namespace Účetní.Sluzby
         {
             ZachytitVychozi(grid, nazevTabulky);
             // Widths are rounded to one decimal, so 120.04 and 120.0 compare equal in JeVychozi.
-            // Any unit other than Star is recorded as Pixel.
+            // The unit type is recorded by its name.
             var konfigurace = grid.Columns.Select(sloupec => new SloupecKonfigurace(
                 ZiskatKlic(sloupec),
                 sloupec.DisplayIndex,
                 Math.Round(sloupec.Width.Value, 1),
-                sloupec.Width.IsStar ? nameof(DataGridLengthUnitType.Star) : nameof(DataGridLengthUnitType.Pixel),
+                sloupec.Width.UnitType.ToString(),
                 sloupec.Visibility == Visibility.Visible)).ToList();
 
             var klicPocitace = SestavitKlicProPocitac(nazevTabulky);
@@ -210,7 +210,7 @@ namespace Účetní.Sluzby
             var vychozi = grid.Columns.ToDictionary(
                 ZiskatKlic,
                 sloupec => new SloupecKonfigurace(ZiskatKlic(sloupec), sloupec.DisplayIndex, Math.Round(sloupec.Width.Value, 1),
-                    sloupec.Width.IsStar ? nameof(DataGridLengthUnitType.Star) : nameof(DataGridLengthUnitType.Pixel), sloupec.Visibility == Visibility.Visible));
+                    sloupec.Width.UnitType.ToString(), sloupec.Visibility == Visibility.Visible));
             VychoziRozlozeniGridu.Add(grid, new VychoziRozlozeni { Sloupce = vychozi, NazevTabulky = nazevTabulky });
         }
 
@@ -226,8 +226,8 @@ namespace Účetní.Sluzby
                 // Zero, negative, NaN or infinite widths are skipped, so the column keeps its
                 // current width.
                 if (double.IsFinite(nastaveni.Sirka) && nastaveni.Sirka > 0)
-                    sloupec.Width = nastaveni.TypSirky == nameof(DataGridLengthUnitType.Star)
-                        ? new DataGridLength(nastaveni.Sirka, DataGridLengthUnitType.Star)
+                    sloupec.Width = Enum.TryParse<DataGridLengthUnitType>(nastaveni.TypSirky, out var typSirky)
+                        ? new DataGridLength(nastaveni.Sirka, typSirky)
                         : new DataGridLength(nastaveni.Sirka, DataGridLengthUnitType.Pixel);
             }
 
@@ -245,8 +245,8 @@ namespace Účetní.Sluzby
         private static string ZiskatKlic(DataGridColumn sloupec)
         {
             // The binding path is the preferred key, e.g. "Castka". Header text such as " Datum "
-            // becomes "__hdr:Datum". With neither, the key is built from the column's current
-            // DisplayIndex.
+            // becomes "__hdr:Datum". With neither, the key is built from the column's DisplayIndex
+            // when its key is first requested, and kept for that column.
             if (sloupec is DataGridBoundColumn boundSloupec &&
                 boundSloupec.Binding is System.Windows.Data.Binding vazba &&
                 !string.IsNullOrWhiteSpace(vazba.Path?.Path))
@@ -258,9 +258,11 @@ namespace Účetní.Sluzby
                 ? textovaHlavicka.Text
                 : sloupec.Header?.ToString() ?? string.Empty;
             return string.IsNullOrWhiteSpace(hlavicka)
-                ? $"__col:{sloupec.DisplayIndex}"
+                ? KliceSloupcuBezNazvu.GetValue(sloupec, s => $"__col:{s.DisplayIndex}")
                 : "__hdr:" + hlavicka.Trim();
         }
+
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<DataGridColumn, string> KliceSloupcuBezNazvu = new();
 
         public static bool JeHlavickaSloupce(System.Windows.DependencyObject zdroj)
             => NajitHlavicku(zdroj) is not null;
