@@ -109,9 +109,9 @@ namespace Účetní.Sluzby
             {
                 if (_nacteno)
                     return;
-            }
 
-            NacistPriStartu();
+                NacistPriStartu();
+            }
         }
 
         /// <summary>
@@ -293,7 +293,10 @@ namespace Účetní.Sluzby
 
                 lock (Zamek)
                 {
-                    _zmeneno = false;
+                    if (Polozky.Count == polozky.Count &&
+                        polozky.All(p => Polozky.TryGetValue(p.Key, out string? v) &&
+                            string.Equals(v, p.Value, StringComparison.Ordinal)))
+                        _zmeneno = false;
                     _souborExistoval = true;
                 }
 
