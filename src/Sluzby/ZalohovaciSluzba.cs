@@ -828,6 +828,7 @@ namespace Účetní.Sluzby
             db.SaveChanges();
             db.Inicializovat(true);
             transakce.Commit();
+            PredatNastaveniTabulekPoObnove(data, cestaDatabaze2);
             // The template cache is refreshed only after the commit, so it never shows uncommitted
             // templates.
             MezipametSablonSluzba.ObnovitZDatabaze(db);
@@ -1164,6 +1165,21 @@ namespace Účetní.Sluzby
                     existujici.KonfiguraceJson = zaloha.KonfiguraceJson;
                 }
             }
+        }
+
+        /// <summary>
+        /// Passes restored layouts and display settings to the program, only after the commit and
+        /// only when the target is the active database.
+        /// </summary>
+        private static void PredatNastaveniTabulekPoObnove(IReadOnlyDictionary<string, string> data, string cestaDatabaze)
+        {
+            if (!data.TryGetValue("nastaveni_tabulek.json", out var obsah))
+                return;
+            string aktivni = OchranaDatabaze.AktivniCesta ?? string.Empty;
+            if (string.IsNullOrWhiteSpace(aktivni)
+                || !string.Equals(Path.GetFullPath(cestaDatabaze), Path.GetFullPath(aktivni), StringComparison.OrdinalIgnoreCase))
+                return;
+            var zalohyNastaveni = JsonSerializer.Deserialize<List<NastaveniTabulky>>(obsah) ?? new List<NastaveniTabulky>();
 
             // Obnovená rozvržení se předají i do úložiště rozvržení v XML.
             UlozisteRozlozeniXml.NacistPoObnoveZalohy(zalohyNastaveni, null);
