@@ -826,6 +826,7 @@ public partial class App : Application
             MessageBox.Show(hlavniOkno, "Přepnutí agendy se nepodařilo:\n\n" + chyba.Message,
                 "Přepnutí agendy", MessageBoxButton.OK, MessageBoxImage.Error);
 
+            bool obnovaSelhala = false;
             if (!string.IsNullOrWhiteSpace(puvodniCesta) && !string.IsNullOrWhiteSpace(puvodniIco) && File.Exists(puvodniCesta))
             {
                 try
@@ -838,8 +839,17 @@ public partial class App : Application
                         OznacitDatabaziJakoOtevrenou();
                         hlavniOkno.ObnovitPoPrepnutiAgendy();
                     }
+                    else
+                        obnovaSelhala = true;
                 }
-                catch { }
+                catch { obnovaSelhala = true; }
+            }
+            if (obnovaSelhala)
+            {
+                MessageBox.Show(hlavniOkno, "Původní databázi se nepodařilo znovu otevřít. Aplikace se ukončí; zkontrolujte databázi a zálohy.",
+                    "Přepnutí agendy", MessageBoxButton.OK, MessageBoxImage.Error);
+                hlavniOkno.PovolitZavreniPoUkonceni();
+                Shutdown(1);
             }
             return false;
         }
@@ -886,7 +896,8 @@ public partial class App : Application
         // Doplňkové zápisy jsou izolovány od uvolnění zámku databáze a mutexu.
         try
         {
-            UlozisteRozlozeniXml.UlozitPokudZmeneno();
+            try { UlozisteRozlozeniXml.UlozitPokudZmeneno(); }
+            catch (Exception chyba) { System.Diagnostics.Trace.TraceError("Rozložení oken nelze uložit: {0}", chyba.GetType().FullName); }
             if (_databazeOtevrena)
                 NastaveniProgramu.VytvoritZalohuPriUkonceni();
         }
