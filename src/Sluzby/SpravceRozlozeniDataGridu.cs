@@ -319,6 +319,10 @@ namespace Účetní.Sluzby
                 };
                 menu.Items.Add(obnovit);
                 hlavicka.ContextMenu = menu;
+                // Opened here and marked handled, so the grid's own row menu, which WPF picked
+                // before this menu existed, does not open over the header.
+                menu.IsOpen = true;
+                e.Handled = true;
             }), handledEventsToo: true);
         }
 
