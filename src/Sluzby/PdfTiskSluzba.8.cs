@@ -36,7 +36,7 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
     {
         // Opens the generated file with whatever application the shell associates with PDF,
         // without waiting for it.
-        string soubor = VytvoritPdf(cislo, radky, titul, nadpis, ceny, prilohy, firma, obchodnik, faktura); Process.Start(new ProcessStartInfo(soubor) { UseShellExecute = true });
+        string soubor = VytvoritPdf(cislo, radky, titul, nadpis, ceny, prilohy, firma, obchodnik, faktura); Process.Start(new ProcessStartInfo(soubor) { UseShellExecute = true })?.Dispose();
     }
     public static string VytvoritPdf(string cislo, IEnumerable<Radek> radky, string? titul, string? nadpis, bool ceny, string prilohy, MojeFirma firma, PrijatyPartner? obchodnik, VydanaFaktura? faktura)
     {
