@@ -14,7 +14,7 @@ public class BankaTesty
 
     /// <summary>
     /// A bank CSV statement imported from the import window: an income whose variable symbol and
-    /// amount match an issued invoice pays it; importing the same file again skips both rows.
+    /// amount match an issued invoice pays it; importing the same file again skips every row.
     /// </summary>
     [Fact]
     public void CsvVypisSparujeFakturuADuplicityPreskoci()
@@ -37,17 +37,19 @@ public class BankaTesty
             "Výpis z účtu",
             Hlavicka,
             "123456789/0300;10.04.2026;1 210,00;CZK;5 210,00;987654321;0100;Odběratel s.r.o.;;;20260003;;;;;Úhrada faktury",
-            "123456789/0300;11.04.2026;-300,00;CZK;4 910,00;555;0800;Dodavatel;;;;;;;;Poplatek"
+            "123456789/0300;11.04.2026;-300,00;CZK;4 910,00;555;0800;Dodavatel;;;;;;;;Poplatek",
+            "123456789/0300;11.04.2026;-300,00;CZK;4 610,00;555;0800;Dodavatel;;;;;;;;Poplatek"
         ], Encoding.GetEncoding("windows-1250"));
 
+        // The two equal fees of one day differ only in the balance; both are movements.
         var prvni = ImportCsobCsvSluzba.ImportovatCsv(soubor, db);
-        Assert.Equal(2, prvni.ImportovanoPohybu);
+        Assert.Equal(3, prvni.ImportovanoPohybu);
         Assert.Equal(1, prvni.SparovanoSFakturami);
         Assert.Equal(1210m, db.VydaneFaktury.AsNoTracking().Single(f => f.CisloDokladu == "20260003").UhrazenoCelkem);
 
         var druhy = ImportCsobCsvSluzba.ImportovatCsv(soubor, db);
         Assert.Equal(0, druhy.ImportovanoPohybu);
-        Assert.Equal(2, druhy.PreskocenoDuplicit);
+        Assert.Equal(3, druhy.PreskocenoDuplicit);
     }
 
     /// <summary>A statement with the wrong columns is refused before anything is written.</summary>
@@ -67,7 +69,7 @@ public class BankaTesty
           <Acct><Id><IBAN>CZ6508000000192000145399</IBAN></Id><Ccy>CZK</Ccy></Acct>
           <Bal><Tp><CdOrPrtry><Cd>OPBD</Cd></CdOrPrtry></Tp><Amt Ccy="CZK">1000.00</Amt><CdtDbtInd>CRDT</CdtDbtInd></Bal>
           <Bal><Tp><CdOrPrtry><Cd>CLBD</Cd></CdOrPrtry></Tp><Amt Ccy="CZK">{konecnyZustatek}</Amt><CdtDbtInd>CRDT</CdtDbtInd></Bal>
-          <Ntry><Amt Ccy="CZK">500.00</Amt><CdtDbtInd>CRDT</CdtDbtInd><Sts>BOOK</Sts><BookgDt><Dt>2026-04-10</Dt></BookgDt></Ntry>
+          <Ntry><Amt Ccy="CZK">500.00</Amt><CdtDbtInd>CRDT</CdtDbtInd><Sts>BOOK</Sts><BookgDt><DtTm>2026-04-10T00:30:00+02:00</DtTm></BookgDt></Ntry>
         </Stmt></BkToCstmrStmt></Document>
         """;
 
@@ -91,6 +93,8 @@ public class BankaTesty
         Assert.Equal("ISO 20022 CAMT.053 (XML)", vysledek.RozpoznanyFormat);
         Assert.Equal(1, vysledek.ImportovanoPohybu);
         Assert.Equal(500m, db.BankovniDoklady.Single().Castka);
+        // The day is the one written, whatever the machine's time zone.
+        Assert.Equal(new DateTime(2026, 4, 10), db.BankovniDoklady.Single().DatumUhrady);
     }
 
     /// <summary>

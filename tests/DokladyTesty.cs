@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Účetní.Sluzby;
 using Xunit;
 
@@ -26,6 +27,14 @@ public class DokladyTesty
         Assert.Equal("20260050", prijata.EvidencniCisloDokladu);
         Assert.Equal(faktura.CelkemSDph, prijata.CelkemSDph);
         Assert.Equal(2, prijata.Polozky.Count);
+        // The document's UUID is marked as version 5 in its third group.
+        var dokument = XDocument.Load(soubor);
+        Assert.Equal('5', dokument.Root!.Element(dokument.Root.Name.Namespace + "UUID")!.Value[14]);
+
+        // Paid in advance in full, the invoice still has its gross total.
+        dokument.Descendants(dokument.Root.Name.Namespace + "PayableAmount").Single().Value = "0.00";
+        dokument.Save(soubor);
+        Assert.Equal(faktura.CelkemSDph, IsdocPrijataFakturaSluzba.Nacist(soubor).CelkemSDph);
     }
 
     /// <summary>

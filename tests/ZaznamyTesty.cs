@@ -122,6 +122,57 @@ public class ZaznamyTesty
         Assert.False(AgendaSluzba.JeRokUzamceny(db, 2027));
         Assert.Equal("20270001", CiselneRadySluzba.PridelitDalsiCislo(db, "VydanaFaktura", 2027));
         Assert.Throws<InvalidOperationException>(() => AgendaSluzba.ZalozitNovyUcetniRok(db, 2026, 2027, false));
+
+        // A year that has series but lacks the cash-desk one gets it added, with its own numbers.
+        db.CiselneRady.RemoveRange(db.CiselneRady.Where(r => r.UcetniRok == 2027 && r.Agenda == "PokladnaPrijem"));
+        db.SaveChanges();
+        Assert.Equal("PP20270001", CiselneRadySluzba.PridelitDalsiCislo(db, "PokladnaPrijem", 2027));
+        Assert.Equal("PP20270002", CiselneRadySluzba.PridelitDalsiCislo(db, "PokladnaPrijem", 2027));
+    }
+
+    /// <summary>
+    /// An invoice stored the old way as a template that was paid is copied into the templates and
+    /// kept as an invoice; opening the agenda again adds no second copy.
+    /// </summary>
+    [Fact]
+    public void StaryVzorFakturySePrevedeJednou()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using (var db = agenda.Otevrit())
+        {
+            var faktura = TestovaciDatabaze.PridatFakturu(db, "20260007");
+            faktura.JeVzor = true;
+            faktura.UhrazenoCelkem = 100m;
+            db.SaveChanges();
+        }
+        agenda.Otevrit().Dispose();
+        using var znovu = agenda.Otevrit();
+        Assert.Equal(1, znovu.VzoryFaktur.Count(v => v.Nazev == "Vzor faktury 20260007"));
+        Assert.True(znovu.VydaneFaktury.Any(f => f.CisloDokladu == "20260007"));
+    }
+
+    /// <summary>
+    /// A service order saved with its own number leaves the series alone; changing another
+    /// order's number to that one is refused.
+    /// </summary>
+    [Fact]
+    public void ServisniZakazkaSVlastnimCislem()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        TestovaciDatabaze.ZalozitRok2026(db);
+        ServisniZakazka Nova(string cislo) => new()
+        {
+            CisloZakazky = cislo, DatumPrijeti = new DateTime(2026, 5, 4),
+            ZakaznikNazev = "Jan Novák", ZarizeniNazev = "Pračka", PopisZavadyZakaznikem = "Neždímá"
+        };
+        ServisSluzba.UlozitZakazku(db, Nova("S-1"));
+        var druha = ServisSluzba.UlozitZakazku(db, Nova(""));
+        Assert.Equal("SR20260001", druha.CisloZakazky);
+
+        var zmena = Nova("S-1");
+        zmena.Id = druha.Id;
+        Assert.Throws<InvalidOperationException>(() => ServisSluzba.UlozitZakazku(db, zmena));
     }
 
     /// <summary>A monthly reminder done on 31 January comes back at the end of February.</summary>
