@@ -480,23 +480,23 @@ namespace Účetní.Okna
                     // The pairing is written through a fresh context and transaction. It therefore
                     // works on the voucher as stored after the dialog closes, not on the entity
                     // read before it.
-                    using var db2 = new UcetniDatabaze();
-                    db2.Inicializovat(vynutit: false);
-                    using var transaction = db2.Database.BeginTransaction();
+                    using var dbParovani = new UcetniDatabaze();
+                    dbParovani.Inicializovat(vynutit: false);
+                    using var transaction = dbParovani.Database.BeginTransaction();
                     
                     // Musíme original znovu načíst v novém kontextu
-                    var freshDoklad = db2.PokladniDoklady.Find(vybranyZaznam.Id)
+                    var freshDoklad = dbParovani.PokladniDoklady.Find(vybranyZaznam.Id)
                         ?? throw new InvalidOperationException("Pokladní doklad již neexistuje.");
 
                     if (!SparovatFakturuVPokladne(
-                        db2, freshDoklad, fakturaId, dialog.JeVydanaFaktura))
+                        dbParovani, freshDoklad, fakturaId, dialog.JeVydanaFaktura))
                     {
                         // A declined overpayment or a refused pairing leaves the transaction
                         // uncommitted, so nothing is written.
                         return;
                     }
 
-                    db2.SaveChanges();
+                    dbParovani.SaveChanges();
                     transaction.Commit();
 
                     _ = NacistDokladyAsync();

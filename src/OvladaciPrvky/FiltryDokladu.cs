@@ -191,11 +191,11 @@ internal sealed class FiltryDokladu<T>
 
         var text = new SolidColorBrush(barvaPodkladu);
         text.Freeze();
-        var podklad2 = new SolidColorBrush((Color)ColorConverter.ConvertFromString(podklad));
-        podklad2.Freeze();
+        var stetecPodkladu = new SolidColorBrush((Color)ColorConverter.ConvertFromString(podklad));
+        stetecPodkladu.Freeze();
         tlacitko.Foreground = text;
         tlacitko.BorderBrush = text;
-        tlacitko.Background = podklad2;
+        tlacitko.Background = stetecPodkladu;
         tlacitko.Tag = text;
     }
 }

@@ -600,9 +600,9 @@ public static class EmailOdeslaniSluzba
         casti.Add("body=" + BezpecnaHodnota(telo));
         // Attachments are joined with commas inside one quoted value, with blank entries dropped
         // and paths made absolute and passed as file URLs with apostrophes percent-encoded.
-        var soubory2 = soubory.Where(s => !string.IsNullOrWhiteSpace(s)).Select(Path.GetFullPath).ToList();
-        if (soubory2.Count > 0)
-            casti.Add("attachment='" + string.Join(",", soubory2.Select(s => new Uri(s).AbsoluteUri.Replace("'", "%27"))) + "'");
+        var prilohy = soubory.Where(s => !string.IsNullOrWhiteSpace(s)).Select(Path.GetFullPath).ToList();
+        if (prilohy.Count > 0)
+            casti.Add("attachment='" + string.Join(",", prilohy.Select(s => new Uri(s).AbsoluteUri.Replace("'", "%27"))) + "'");
 
         return string.Join(",", casti);
     }
@@ -890,10 +890,10 @@ public static class EmailOdeslaniSluzba
         var encoding = System.Text.Encoding.GetEncoding((int)GetACP(), System.Text.EncoderFallback.ExceptionFallback,
             System.Text.DecoderFallback.ExceptionFallback);
 
-        var soubory2 = soubory.Where(s => !string.IsNullOrWhiteSpace(s)).Select(Path.GetFullPath).ToList();
+        var prilohy = soubory.Where(s => !string.IsNullOrWhiteSpace(s)).Select(Path.GetFullPath).ToList();
         // Znaky, které kódová stránka ANSI neumí vyjádřit, vyvolají EncoderFallbackException
         // ještě před alokací paměti.
-        foreach (var text in prijemci.Append(predmet).Append(telo).Concat(soubory2))
+        foreach (var text in prijemci.Append(predmet).Append(telo).Concat(prilohy))
             encoding.GetByteCount(text);
 
         var velRecip = Marshal.SizeOf<MapiRecipDesc>();
@@ -901,7 +901,7 @@ public static class EmailOdeslaniSluzba
         // Arrays of zero length are passed as null pointers with a zero count, so a message
         // without recipients or attachments is still valid.
         var alokace = prijemci.Count == 0 ? IntPtr.Zero : Marshal.AllocHGlobal(velRecip * prijemci.Count);
-        var allocFiles = soubory2.Count == 0 ? IntPtr.Zero : Marshal.AllocHGlobal(velFile * soubory2.Count);
+        var allocFiles = prilohy.Count == 0 ? IntPtr.Zero : Marshal.AllocHGlobal(velFile * prilohy.Count);
         // These counters record how many structures were actually written, so the cleanup frees
         // marshalled strings only for filled slots, even if StructureToPtr throws partway.
         var pocetRecip = 0; var pocetFiles = 0;
@@ -915,7 +915,7 @@ public static class EmailOdeslaniSluzba
                 Marshal.StructureToPtr(recip, IntPtr.Add(alokace, velRecip * pocetRecip), false);
                 pocetRecip++;
             }
-            foreach (var cesta in soubory2)
+            foreach (var cesta in prilohy)
             {
                 var file = new MapiFileDesc { Position = -1, Path = cesta, Name = Path.GetFileName(cesta) };
                 Marshal.StructureToPtr(file, IntPtr.Add(allocFiles, velFile * pocetFiles), false);
@@ -924,7 +924,7 @@ public static class EmailOdeslaniSluzba
 
             var msg = new MapiMessage { Subject = predmet, NoteText = telo,
                 RecipCount = prijemci.Count, Recips = alokace,
-                FileCount = soubory2.Count, Files = allocFiles };
+                FileCount = prilohy.Count, Files = allocFiles };
             // A zero session and window handle let MAPI use its own session and window.
             return MAPISendMail(IntPtr.Zero, IntPtr.Zero, ref msg, 0x0008 | 0x0001, 0);
         }

@@ -431,8 +431,8 @@ namespace Účetní.Sluzby
                     // The index and next id are rebuilt after the display row was added, so layout
                     // rows continue the numbering, e.g. ids 1 to 3 plus display row 4 give layouts
                     // 5, 6 and onward.
-                    var indexPodleNazvu2 = nastaveniTabulek.ToDictionary(n => n.NazevTabulky, StringComparer.Ordinal);
-                    int dalsiId2 = nastaveniTabulek.Count == 0 ? 1 : nastaveniTabulek.Max(n => n.Id) + 1;
+                    var indexPoZobrazeni = nastaveniTabulek.ToDictionary(n => n.NazevTabulky, StringComparer.Ordinal);
+                    int dalsiIdRozlozeni = nastaveniTabulek.Count == 0 ? 1 : nastaveniTabulek.Max(n => n.Id) + 1;
                     foreach (var (klic, hodnota) in xmlLayouty)
                     {
                         // Only keys that JeKlicRozlozeni accepts are exported; other entries from
@@ -440,7 +440,7 @@ namespace Účetní.Sluzby
                         if (!UlozisteRozlozeniXml.JeKlicRozlozeni(klic)) continue;
                         // A layout already stored under the same name takes the XML value, so the
                         // XML store wins over the database copy.
-                        if (indexPodleNazvu2.TryGetValue(klic, out var existujici))
+                        if (indexPoZobrazeni.TryGetValue(klic, out var existujici))
                         {
                             existujici.KonfiguraceJson = hodnota;
                         }
@@ -448,12 +448,12 @@ namespace Účetní.Sluzby
                         {
                             var novy = new NastaveniTabulky
                             {
-                                Id = dalsiId2++,
+                                Id = dalsiIdRozlozeni++,
                                 NazevTabulky = klic,
                                 KonfiguraceJson = hodnota
                             };
                             nastaveniTabulek.Add(novy);
-                            indexPodleNazvu2[klic] = novy;
+                            indexPoZobrazeni[klic] = novy;
                         }
                     }
                 }
@@ -619,10 +619,10 @@ namespace Účetní.Sluzby
             Exception? puvodniChyba = null;
             try
             {
-                string heslo2 = klicDatabaze ?? SifrovaniDatabazeSluzba.AktivniKlic;
-                // The archive is opened with the user password, with heslo2 as the key to use for
+                string klicArchivu = klicDatabaze ?? SifrovaniDatabazeSluzba.AktivniKlic;
+                // The archive is opened with the user password, with klicArchivu as the key to use for
                 // archives protected by the database key.
-                using var zipStream = OtevritZalohu(cestaZalohy, heslo, heslo2);
+                using var zipStream = OtevritZalohu(cestaZalohy, heslo, klicArchivu);
                 using var archiv = new ZipArchive(zipStream, ZipArchiveMode.Read, true);
                 // OveritTypArchivu tells a snapshot archive from a JSON-only complete backup;
                 // NacistPodporovaneJson with true then requires a complete archive of either kind
@@ -708,21 +708,21 @@ namespace Účetní.Sluzby
         /// </summary>
         internal static string ObnovitZalohu(string cestaSouboruZalohy, string? heslo, string cestaDatabaze)
         {
-            string cestaDatabaze2 = Path.GetFullPath(cestaDatabaze);
+            string plnaCestaDatabaze = Path.GetFullPath(cestaDatabaze);
             if (!File.Exists(cestaSouboruZalohy)) throw new FileNotFoundException("Soubor zálohy nebyl nalezen.", cestaSouboruZalohy);
             // Whether the target is encrypted is judged from its .dbs extension; only then is the
             // active key used to open it.
-            bool jeCilSifrovany = JeSifrovanaDatabaze(cestaDatabaze2);
+            bool jeCilSifrovany = JeSifrovanaDatabaze(plnaCestaDatabaze);
             string? klicDatabaze = jeCilSifrovany ? SifrovaniDatabazeSluzba.AktivniKlic : null;
             if (jeCilSifrovany && klicDatabaze == null)
                 throw new InvalidOperationException("Pro obnovu do šifrované databáze není dostupný klíč SQLCipher.");
             // This key matches the backup side, where an encrypted database backed up without a
             // password uses its key as the archive password.
-            string heslo2 = klicDatabaze ?? SifrovaniDatabazeSluzba.AktivniKlic;
-            using var zipStream = OtevritZalohu(cestaSouboruZalohy, heslo, heslo2);
+            string klicArchivu = klicDatabaze ?? SifrovaniDatabazeSluzba.AktivniKlic;
+            using var zipStream = OtevritZalohu(cestaSouboruZalohy, heslo, klicArchivu);
             using var archiv = new ZipArchive(zipStream, ZipArchiveMode.Read, true);
             var json = NacistPodporovaneJson(archiv, false);
-            string zprava = ImportovatJsonDoDatabaze(json, cestaDatabaze2, true, klicDatabaze);
+            string zprava = ImportovatJsonDoDatabaze(json, plnaCestaDatabaze, true, klicDatabaze);
             // Template files are written only after the database transaction has committed.
             ObnovitSouborySablonZArchivu(archiv);
             return zprava;
@@ -750,9 +750,9 @@ namespace Účetní.Sluzby
         /// </summary>
         private static MemoryStream OtevritZalohu(string cestaSouboru, string? heslo, string automatickyKlic)
         {
-            string cestaSouboru2 = Path.GetFullPath(cestaSouboru);
-            if (!File.Exists(cestaSouboru2)) throw new FileNotFoundException("Soubor zálohy nebyl nalezen.", cestaSouboru2);
-            using var fs = new FileStream(cestaSouboru2, FileMode.Open, FileAccess.Read, FileShare.Read);
+            string plnaCestaSouboru = Path.GetFullPath(cestaSouboru);
+            if (!File.Exists(plnaCestaSouboru)) throw new FileNotFoundException("Soubor zálohy nebyl nalezen.", plnaCestaSouboru);
+            using var fs = new FileStream(plnaCestaSouboru, FileMode.Open, FileAccess.Read, FileShare.Read);
             return SifrovanyArchiv.Otevrit(fs, heslo, automatickyKlic);
         }
 
@@ -764,12 +764,12 @@ namespace Účetní.Sluzby
         /// </summary>
         private static string ImportovatJsonDoDatabaze(IReadOnlyDictionary<string, string> data, string cestaDatabaze, bool uchovatPojistnouKopii, string? klicDatabaze)
         {
-            string cestaDatabaze2 = Path.GetFullPath(cestaDatabaze);
+            string plnaCestaDatabaze = Path.GetFullPath(cestaDatabaze);
             string poJistenaKopiePredObnovou = string.Empty;
-            if (uchovatPojistnouKopii && File.Exists(cestaDatabaze2))
-                poJistenaKopiePredObnovou = VytvoritPojistnouZalohuPredObnovou(cestaDatabaze2, klicDatabaze);
+            if (uchovatPojistnouKopii && File.Exists(plnaCestaDatabaze))
+                poJistenaKopiePredObnovou = VytvoritPojistnouZalohuPredObnovou(plnaCestaDatabaze, klicDatabaze);
             var optBuilder = new DbContextOptionsBuilder<UcetniDatabaze>();
-            optBuilder.UseSqlite(VytvoritSpojeni(cestaDatabaze2, klicDatabaze, false).ToString());
+            optBuilder.UseSqlite(VytvoritSpojeni(plnaCestaDatabaze, klicDatabaze, false).ToString());
             var optionsImport = optBuilder.Options;
 
             using var db = new UcetniDatabaze(optionsImport);
@@ -828,7 +828,7 @@ namespace Účetní.Sluzby
             db.SaveChanges();
             db.Inicializovat(true);
             transakce.Commit();
-            PredatNastaveniTabulekPoObnove(data, cestaDatabaze2);
+            PredatNastaveniTabulekPoObnove(data, plnaCestaDatabaze);
             // The template cache is refreshed only after the commit, so it never shows uncommitted
             // templates.
             MezipametSablonSluzba.ObnovitZDatabaze(db);
