@@ -74,19 +74,19 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
         // of the same number. Unlike VytvoritPdf, it forwards the caller's template.
         string soubor = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "UcetniProgram"); Directory.CreateDirectory(soubor);
         string cesta = System.IO.Path.Combine(soubor, BezpecnyNazevSouboru(cislo) + ".pdf");
-        string sumatora = @"D:\Program\SumatraPDF\SumatraPDF.exe";
+        string cestaSumatraPdf = @"D:\Program\SumatraPDF\SumatraPDF.exe";
         VytvoritPdfDoSouboru(cesta, cislo, radky, titul, nadpis, ceny, prilohy, firma, obchodnik, faktura, sablona);
         PoslednyPdfDebugSoubor = cesta;
-        bool existujeSumatora = System.IO.File.Exists(sumatora);
+        bool existujeSumatraPdf = System.IO.File.Exists(cestaSumatraPdf);
 
-        if (existujeSumatora)
+        if (existujeSumatraPdf)
         {
             try
             {
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName = sumatora,
-                    // -print-dialog je volba pro SumatoraPDF, která otevře klasický dialog
+                    FileName = cestaSumatraPdf,
+                    // -print-dialog je volba pro SumatraPDF, která otevře klasický dialog
                     // tiskárny a POČKÁ na vaše ruční kliknutí OK, aby se dokument skutečně vytiskl.
                     Arguments = $"-print-dialog \"{cesta}\"",
                     UseShellExecute = false,
@@ -102,7 +102,7 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
             }
             catch (System.Exception ex)
             {
-                // Záchranná brzda: Pokud by se Sumatora na danou chvíli nemohla spustit,
+                // Záchranná brzda: Pokud by se SumatraPDF na danou chvíli nemohla spustit,
                 // vykolíkuje to alespoň standardní tisk zpět
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = cesta, UseShellExecute = true, Verb = "printdialog" });
             }

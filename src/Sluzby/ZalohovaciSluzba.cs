@@ -620,8 +620,8 @@ namespace Účetní.Sluzby
             try
             {
                 string klicArchivu = klicDatabaze ?? SifrovaniDatabazeSluzba.AktivniKlic;
-                // The archive is opened with the user password, with klicArchivu as the key to use for
-                // archives protected by the database key.
+                // The archive is opened with the user password, with klicArchivu as the key to use
+                // for archives protected by the database key.
                 using var zipStream = OtevritZalohu(cestaZalohy, heslo, klicArchivu);
                 using var archiv = new ZipArchive(zipStream, ZipArchiveMode.Read, true);
                 // OveritTypArchivu tells a snapshot archive from a JSON-only complete backup;
@@ -765,9 +765,9 @@ namespace Účetní.Sluzby
         private static string ImportovatJsonDoDatabaze(IReadOnlyDictionary<string, string> data, string cestaDatabaze, bool uchovatPojistnouKopii, string? klicDatabaze)
         {
             string plnaCestaDatabaze = Path.GetFullPath(cestaDatabaze);
-            string poJistenaKopiePredObnovou = string.Empty;
+            string pojistnaKopiePredObnovou = string.Empty;
             if (uchovatPojistnouKopii && File.Exists(plnaCestaDatabaze))
-                poJistenaKopiePredObnovou = VytvoritPojistnouZalohuPredObnovou(plnaCestaDatabaze, klicDatabaze);
+                pojistnaKopiePredObnovou = VytvoritPojistnouZalohuPredObnovou(plnaCestaDatabaze, klicDatabaze);
             var optBuilder = new DbContextOptionsBuilder<UcetniDatabaze>();
             optBuilder.UseSqlite(VytvoritSpojeni(plnaCestaDatabaze, klicDatabaze, false).ToString());
             var optionsImport = optBuilder.Options;
@@ -832,7 +832,7 @@ namespace Účetní.Sluzby
             // The template cache is refreshed only after the commit, so it never shows uncommitted
             // templates.
             MezipametSablonSluzba.ObnovitZDatabaze(db);
-            return poJistenaKopiePredObnovou;
+            return pojistnaKopiePredObnovou;
         }
 
         /// <summary>
