@@ -52,23 +52,20 @@ namespace Účetní.Sluzby
                         col.Spacing(8);
 
                         // --- Horní část (Header/QR) ---
-                        if (qr != null && s.PoziceQrKodu == "VpravoVHeaderu")
+                        // The title and document number are always written; the QR code joins
+                        // them only when the template puts it in the header.
+                        col.Item().Row(row =>
                         {
-                            // The title and document number are written only in this branch, that
-                            // is, only when a QR code exists and the template puts it in the
-                            // header.
-                            col.Item().Row(row =>
-                            {
-                                row.RelativeItem().Column(c => {
-                                    c.Item().Text(nadpis).Bold().FontSize(s.VelikostPisma + 5).FontColor(s.HlavniBarvaHex);
-                                    c.Item().Text(f.CisloDokladu).SemiBold().FontSize(s.VelikostPisma + 3);
-                                });
-                                // A fixed-width slot sized as QR size plus horizontal offset; for
-                                // example, size 100 and offset 10 reserve 110 points, and the
-                                // title column takes the rest.
-                                row.ConstantItem(s.VelikostQrKodu + s.PosunQrX).Element(e => VykreslitQr(e, qr, s, true));
+                            row.RelativeItem().Column(c => {
+                                c.Item().Text(nadpis).Bold().FontSize(s.VelikostPisma + 5).FontColor(s.HlavniBarvaHex);
+                                c.Item().Text(f.CisloDokladu).SemiBold().FontSize(s.VelikostPisma + 3);
                             });
-                        }
+                            // A fixed-width slot sized as QR size plus horizontal offset; for
+                            // example, size 100 and offset 10 reserve 110 points, and the
+                            // title column takes the rest.
+                            if (qr != null && s.PoziceQrKodu == "VpravoVHeaderu")
+                                row.ConstantItem(s.VelikostQrKodu + s.PosunQrX).Element(e => VykreslitQr(e, qr, s, true));
+                        });
 
                         // The supplier box shows the company's own `Ico` and `Dic`, the customer
                         // box the `odberatel` prepared by the caller.
@@ -192,17 +189,18 @@ namespace Účetní.Sluzby
                         if (s.ZobrazitPoznamku && !string.IsNullOrWhiteSpace(f.Poznamka))
                             col.Item().Text($"Poznámka: {f.Poznamka}");
 
-                        // Only the two below-table positions are handled here; the other positions
-                        // were drawn earlier in the header or beside the customer.
-                        if (qr != null && (s.PoziceQrKodu == "PodTabulkouVlevo" || s.PoziceQrKodu == "PodTabulkouVpravo"))
+                        // The two below-table positions and the under-customer one are handled
+                        // here; the other positions were drawn earlier in the header or beside the
+                        // customer.
+                        if (qr != null && (s.PoziceQrKodu == "PodTabulkouVlevo" || s.PoziceQrKodu == "PodTabulkouVpravo" || s.PoziceQrKodu == "PodOdberatelemVpravo"))
                         {
                             var qrContainer = col.Item();
-                            if (s.PoziceQrKodu == "PodTabulkouVpravo")
+                            if (s.PoziceQrKodu != "PodTabulkouVlevo")
                                 qrContainer = qrContainer.AlignRight();
-                            // For the right position the container is aligned right and `true` is
+                            // For the right positions the container is aligned right and `true` is
                             // passed; for the left position the plain container and `false` are
                             // used.
-                            VykreslitQr(qrContainer, qr, s, s.PoziceQrKodu == "PodTabulkouVpravo");
+                            VykreslitQr(qrContainer, qr, s, s.PoziceQrKodu != "PodTabulkouVlevo");
                         }
 
                         // The clause text is framed and needs both the switch and non-blank text.

@@ -136,7 +136,7 @@ public static string PoslednyPdfDebugSoubor { get; private set; } = "";
         if (!string.IsNullOrWhiteSpace(obchodnik?.Nazev)) udaje.Add("Organizace: " + obchodnik.Nazev); else if (!string.IsNullOrWhiteSpace(firma.Nazev)) udaje.Add("Firma: " + firma.Nazev);
         if (!string.IsNullOrWhiteSpace(obchodnik?.Ico)) udaje.Add("IČO: " + obchodnik.Ico);
         // Placing the QR code under the customer applies only in invoice mode.
-        bool qrPodOdberatelem = jeFaktura && s.PoziceQrKodu == "PodOdberatelem";
+        bool qrPodOdberatelem = jeFaktura && s.PoziceQrKodu == "PodOdberatelemVpravo";
         return Document.Create(doc =>
         {
             doc.Page(page =>

@@ -104,9 +104,9 @@ public static partial class PdfTiskSluzba
                         // Passing null as the firm selects the counterparty address offsets. The
                         // counterparty block is centred only in the centred header layout.
                         r.RelativeColumn().Element(cell => VykreslitStranuSablony(cell, protistranaNazev, protistrana, null, s, s.RozvrzeniHlavicky == "CentrovanáHlavička"));
-                        // With the "VedleOdberatele" position, an extra fixed 80 pt column appends
-                        // the QR code right-aligned after the counterparty.
-                        if (qr != null && s.PoziceQrKodu == "VedleOdberatele") r.ConstantColumn(80).Element(cell => VykreslitQr(cell, qr, s, true));
+                        // With the "VedleOdberatele" position, an extra column as wide as the QR
+                        // code and its offset appends the code right-aligned after the counterparty.
+                        if (qr != null && s.PoziceQrKodu == "VedleOdberatele") r.ConstantColumn(s.VelikostQrKodu + s.PosunQrX).Element(cell => VykreslitQr(cell, qr, s, true));
                     });
                     c.Item().Height(mezera);
                     // The table gets the resolved total colour, not the raw template value, so an
@@ -126,9 +126,9 @@ public static partial class PdfTiskSluzba
                     // When none apply, no block and no 12 pt padding are added.
                     if (poznamkaTexty.Count > 0) c.Item().PaddingTop(12).Text(string.Join("\n", poznamkaTexty)).FontColor("#475569");
                     // This covers both the under-customer case and the two under-table positions.
-                    // The QR is right-aligned only for "PodTabulkouVpravo".
+                    // The QR is right-aligned for "PodTabulkouVpravo" and "PodOdberatelemVpravo".
                     if (qrPodOdberatelem || (qr != null && s.PoziceQrKodu.StartsWith("PodTabulkou")))
-                        c.Item().PaddingTop(10).AlignLeft().Width(s.VelikostQrKodu).Element(cell => VykreslitQr(cell, qr!, s, s.PoziceQrKodu == "PodTabulkouVpravo"));
+                        c.Item().PaddingTop(10).Element(cell => VykreslitQr(cell, qr!, s, s.PoziceQrKodu is "PodTabulkouVpravo" or "PodOdberatelemVpravo"));
                     // The signature row splits into two equal columns, with the supplier's
                     // stamp-and-signature line left and the customer's line right.
                     if (podpisy) c.Item().PaddingTop(30).Row(r => { r.RelativeColumn().Text("___________________________\nRazítko a podpis dodavatele").FontSize(9).FontColor("#64748B"); r.RelativeColumn().AlignRight().Text("___________________________\nPodpis odběratele").FontSize(9).FontColor("#64748B"); });
@@ -224,25 +224,27 @@ public static partial class PdfTiskSluzba
                 // Logo standardně u dodavatele; volby vpravo/uprostřed nad hlavičkou se
                 // nesmějí omezit jen na klasické dvousloupcové rozvržení.
                 if (!logoNad && logo && (s.PoziceLoga == "Vlevo" || s.RozvrzeniHlavicky == "DodavatelVedleLoga"))
-                    r.ConstantColumn(105).Element(cell => VykreslitLogo(cell, firma.LogoObrazek!, s));
-                // The text column takes all width left over by the optional 105 pt logo column and
-                // 80 pt QR column.
+                    r.ConstantColumn(s.VelikostLoga + s.PosunLogaX).Element(cell => VykreslitLogo(cell, firma.LogoObrazek!, s));
+                // The text column takes all width left over by the optional logo column (logo
+                // width plus offset) and 80 pt QR column.
                 r.RelativeColumn().Column(sloupec =>
                 {
                     // Each call creates a fresh item, centred or not by layout, so every header
                     // line follows the same alignment without repeating the check.
                     IContainer Polozka() => centrovat ? sloupec.Item().AlignCenter() : sloupec.Item();
                     // A right-positioned logo sits inside the text column, above the firm name,
-                    // aligned right or centred.
-                    if (logo && !logoNad && s.PoziceLoga == "Vpravo") VykreslitLogo(sloupec.Item(), firma.LogoObrazek!, s, true, centrovat);
+                    // aligned right or centred; the supplier-beside-logo layout already drew it
+                    // in the logo column.
+                    if (logo && !logoNad && s.PoziceLoga == "Vpravo" && s.RozvrzeniHlavicky != "DodavatelVedleLoga") VykreslitLogo(sloupec.Item(), firma.LogoObrazek!, s, true, centrovat);
                     Polozka().Text(firma.Nazev).SemiBold().FontSize(s.VelikostPisma + 2);
                     Polozka().Text(cislo).SemiBold().FontSize(s.VelikostPisma + 5);
                     Polozka().Text(string.IsNullOrEmpty(nadpis) ? vlastniStrana : $"{nadpis} → {podnadpis}").FontColor("#64748B");
                     foreach (var u in udaje) Polozka().Element(item => VykreslitUdaj(item, u, s));
                 });
-                // Any QR position that is neither under the customer nor under the table gets a
-                // fixed 80 pt column at the right end of the header row.
-                if (qr != null && !qrPodOdberatelem && s.PoziceQrKodu != "PodTabulkouVlevo" && s.PoziceQrKodu != "PodTabulkouVpravo")
+                // Any QR position that is neither under the customer, under the table nor beside
+                // the customer (drawn in the content row) gets a fixed 80 pt column at the right
+                // end of the header row.
+                if (qr != null && !qrPodOdberatelem && s.PoziceQrKodu != "PodTabulkouVlevo" && s.PoziceQrKodu != "PodTabulkouVpravo" && s.PoziceQrKodu != "VedleOdberatele")
                     r.ConstantColumn(80).Element(cell => VykreslitQr(cell, qr, s, true));
             });
         });
