@@ -39,6 +39,68 @@ public class TiskTesty
         Assert.Contains(PdfTiskSluzba.Penize(3361.50m).Replace('\u00A0', ' '), text);
     }
 
+    /// <summary>
+    /// Template positions: the QR code beside the customer is drawn once, the one under the table
+    /// on the right sits in the right half, and a right logo beside the supplier is drawn once.
+    /// </summary>
+    [Fact]
+    public void SablonaUmistiQrALogoJednouNaZvolenemMiste()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        TestovaciDatabaze.PridatFirmu(db);
+        var faktura = TestovaciDatabaze.PridatFakturu(db, "20260043");
+        var sablona = PdfTiskSluzba.VychoziSablona(db, "Faktura");
+
+        sablona.PoziceQrKodu = "VedleOdberatele";
+        using (var dokument = PdfDocument.Open(PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, sablona)))
+            Assert.Single(dokument.GetPage(1).GetImages());
+
+        sablona.PoziceQrKodu = "PodTabulkouVpravo";
+        using (var dokument = PdfDocument.Open(PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, sablona)))
+        {
+            var strana = dokument.GetPage(1);
+            Assert.True(Assert.Single(strana.GetImages()).Bounds.Left > strana.Width / 2);
+        }
+
+        var firma = db.MojeFirma.Single();
+        firma.LogoObrazek = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+        db.SaveChanges();
+        var objednavka = new VydanaObjednavka { UcetniRok = 2026, CisloDokladu = "VO2026-0005", DatumVystaveni = new DateTime(2026, 4, 1), DodavatelNazev = "Velkoobchod" };
+        db.VydaneObjednavky.Add(objednavka);
+        db.SaveChanges();
+        var sablonaObjednavky = PdfTiskSluzba.VychoziSablona(db, "VydanaObjednavka");
+        sablonaObjednavky.ZobrazitLogo = true;
+        sablonaObjednavky.RozvrzeniHlavicky = "DodavatelVedleLoga";
+        sablonaObjednavky.PoziceLoga = "Vpravo";
+        using (var dokument = PdfDocument.Open(PdfTiskSluzba.GenerovatVydanouObjednavkuPdf(db, objednavka, sablonaObjednavky)))
+            Assert.Single(dokument.GetPage(1).GetImages());
+    }
+
+    /// <summary>
+    /// The classic invoice form prints its title and number without a QR code in the header, and
+    /// draws the QR code placed under the customer.
+    /// </summary>
+    [Fact]
+    public void KlasickaFakturaMaNadpisCisloAQr()
+    {
+        using var agenda = new TestovaciDatabaze();
+        using var db = agenda.Otevrit();
+        TestovaciDatabaze.PridatFirmu(db);
+        var faktura = TestovaciDatabaze.PridatFakturu(db, "20260044");
+        var sablona = PdfTiskSluzba.VychoziSablona(db, "Faktura");
+        sablona.StylRozvrzeni = "KlasickyMoneyS3";
+        sablona.PoziceQrKodu = "PodOdberatelemVpravo";
+
+        var pdf = PdfTiskSluzba.GenerovatVydanouFakturuPdf(db, faktura, sablona);
+        var text = TextPdf(pdf);
+        using (var dokument = PdfDocument.Open(pdf))
+            Assert.Single(dokument.GetPage(1).GetImages());
+
+        Assert.Contains("FAKTURA", text);
+        Assert.Contains("20260044", text);
+    }
+
     /// <summary>The template window's preview renders PNG pages.</summary>
     [Fact]
     public void NahledSablonyVykresliPng()
